@@ -1,0 +1,7 @@
+namespace Agilent.SA.GPSA
+{
+    /// <summary>
+    /// Called when a count has been completed.
+    /// </summary>
+    public delegate void CountComplete();
+}

@@ -1,0 +1,14 @@
+using Agilent.SA.Types;
+using Agilent.SA.GpsaTypes;
+
+namespace Agilent.SA.GPSA.Rules
+{
+	public class VbwRule
+	{
+      public VbwRule()
+		{
+		}
+
+	}
+
+}

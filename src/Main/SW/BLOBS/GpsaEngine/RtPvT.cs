@@ -1,0 +1,7 @@
+namespace Agilent.SA.GPSA
+{
+    public class RtPvT: RtSpectrum
+    {
+        public RtPvT() : base() { }
+    }
+}

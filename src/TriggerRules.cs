@@ -1,0 +1,10 @@
+namespace Agilent.SA.GPSA.Rules
+{
+	public class TriggerRules
+	{
+		public TriggerRules()
+		{
+		}
+	}
+
+}
