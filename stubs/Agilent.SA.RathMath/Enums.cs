@@ -1,0 +1,11 @@
+// Stand-in for the enums of Agilent.SA.RathMath that the GPSA engine names: only the members it uses.
+// Where the engine names one value in two spellings, both names carry the same value.
+using System;
+
+namespace Agilent.SA.RathMath
+{
+    public enum LegacyTraceAverageMode
+    {
+        RMS,
+    }
+}

@@ -1,0 +1,18 @@
+// Stand-in for the enums of Agilent.SAPhysics.CapturePlayback that the GPSA engine names: only the members it uses.
+// Where the engine names one value in two spellings, both names carry the same value.
+using System;
+
+namespace Agilent.SAPhysics.CapturePlayback
+{
+    public enum DataFormatEnum
+    {
+        DoublePrecision,
+        Int32,
+    }
+
+    public enum OperationEnum
+    {
+        GetHistory,
+        GetRanges,
+    }
+}

@@ -1,0 +1,11 @@
+// Stand-in for the enums of Agilent.SAPhysics.PowerAcquisition that the GPSA engine names: only the members it uses.
+// Where the engine names one value in two spellings, both names carry the same value.
+using System;
+
+namespace Agilent.SAPhysics.PowerAcquisition
+{
+    public enum DataFormat
+    {
+        Split11Into16BitFixedPoint,
+    }
+}

@@ -1,0 +1,11 @@
+// Stand-in for the enums of Agilent.SAPhysics that the GPSA engine names: only the members it uses.
+// Where the engine names one value in two spellings, both names carry the same value.
+using System;
+
+namespace Agilent.SAPhysics
+{
+    public enum CompatibleSource
+    {
+        None,
+    }
+}

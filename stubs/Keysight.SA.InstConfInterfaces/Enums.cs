@@ -1,0 +1,29 @@
+// Stand-in for the enums of Keysight.SA.InstConfInterfaces that the GPSA engine names: only the members it uses.
+// Where the engine names one value in two spellings, both names carry the same value.
+using System;
+
+namespace Keysight.SA.InstConfInterfaces
+{
+    public enum ProductFamilyEnum
+    {
+        PXA,
+    }
+
+    public enum RFPathLoopbackMode
+    {
+        LooptoRFIn,
+        LooptoRFOut,
+        Off,
+    }
+
+    public enum RfHalfDuplexPort
+    {
+        Front,
+        Rear,
+    }
+
+    public enum XFamilyMarket
+    {
+        HdrfPorts,
+    }
+}
