@@ -4,7 +4,7 @@ using System.Threading;
 
 using Agilent.Physics;
 using Agilent.Physics.Batch;
-using Agilent.Physics.DataSource;
+using static Agilent.Physics.DataSource;
 using Agilent.SA.Framework;
 using Agilent.SA.Framework.Types;
 using Agilent.SA.GPSA.Rules;
@@ -13,6 +13,7 @@ using Agilent.SA.MAC;
 using Agilent.SA.Types;
 using Agilent.SAPhysics.DetectorConfig;
 using Agilent.SAPhysics.SweptBuckets;
+using TriggerSource = Agilent.SA.Types.TriggerSource;
 
 
 namespace Agilent.SA.GPSA

@@ -9,14 +9,16 @@ using Agilent.Physics ;
 using Agilent.SA.GPSA.Rules ;
 using Agilent.SA.InstInterfaces ;
 using Agilent.SA.MAC ;
-using Agilent.SA.MAC.AcqBufferBase ;
-using Agilent.SA.MAC.SweptAcqBufferBase;
+using static Agilent.SA.MAC.AcqBufferBase ;
+using static Agilent.SA.MAC.SweptAcqBufferBase;
 using Agilent.SA.PlatformDatabase ;
 using Agilent.SA.Types ;
 using Agilent.SA.Utils ;
 using Agilent.SAPhysics ;
 using Agilent.SAPhysics.PowerAcquisition ;
 using Agilent.SAPhysics.PowerRanging ;
+using TriggerSource = Agilent.Physics.TriggerSource;
+using PeriodTrigSyncSource = Agilent.Physics.PeriodTrigSyncSource;
 
 
 namespace Agilent.SA.GPSA

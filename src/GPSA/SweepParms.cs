@@ -12,6 +12,10 @@ using Agilent.SA.Utils;
 using Agilent.Physics;
 using Agilent.SAPhysics.Power;
 using DataSource = Agilent.Physics.DataSource;
+using TriggerSource = Agilent.SA.Types.TriggerSource;
+using GateMethod = Agilent.SA.Types.GateMethod;
+using TVTriggerField = Agilent.SA.Types.TVTriggerField;
+using TVTriggerStandard = Agilent.SA.Types.TVTriggerStandard;
 
 namespace Agilent.SA.GPSA
 {

@@ -20,6 +20,9 @@ using Agilent.SAPhysics;
 using Agilent.SAPhysics.IQPairs;
 using Agilent.SAPhysics.PowerRanging;
 using Agilent.SAPhysics.RealTimeSA;
+using DspVector = Agilent.SA.BackusDsp.DspVector;
+using TriggerSource = Agilent.Physics.TriggerSource;
+using PeriodTrigSyncSource = Agilent.Physics.PeriodTrigSyncSource;
 
 namespace Agilent.SA.GPSA
 {
@@ -857,7 +860,7 @@ namespace Agilent.SA.GPSA
             acq.RFPresel_DDSFrequency = config.RFPresel_DDSFrequency;
             acq.RFPresel_FilterTuningFrequency = config.RFPresel_FilterTuningFrequency;
 
-            if (config.TriggerType == TriggerSource.FrequencyMaskTrigger)
+            if (config.TriggerType == Types.TriggerSource.FrequencyMaskTrigger)
             {
                 acq.FrequencyMaskTriggerSetup = config.FMTSetup;
             }

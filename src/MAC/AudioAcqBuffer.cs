@@ -6,6 +6,7 @@ using Agilent.SAPhysics.MMRXInputDigitizer;
 using Agilent.SAPhysics.DataMarshalling;
 using Agilent.Common.MemoryManager;
 using Agilent.SA.Instrument;
+using ScpiDiagLogger = Agilent.SA.Types.ScpiDiagLogger;
 
 namespace Agilent.SA.MAC
 {

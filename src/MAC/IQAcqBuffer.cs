@@ -6,6 +6,7 @@ using Agilent.Physics;
 using Agilent.SA.InstInterfaces;
 using Agilent.SA.Instrument;
 using Agilent.SA.Utils;
+using ScpiDiagLogger = Agilent.SA.Types.ScpiDiagLogger;
 
 namespace Agilent.SA.MAC
 {

@@ -15,6 +15,7 @@ using Agilent.SA.MAC;
 using Agilent.SA.InstInterfaces;
 using Agilent.SA.GPSA.Rules;
 using Agilent.Physics;
+using PeriodTrigSyncSource = Agilent.Physics.PeriodTrigSyncSource;
 
 namespace Agilent.SA.GPSA
 {

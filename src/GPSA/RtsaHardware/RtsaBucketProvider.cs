@@ -395,7 +395,7 @@ namespace Agilent.SA.GPSA
                     m_acq.AuxiliaryRealTimeSA.IFBW = p.PvtSpan;
                 }
                 // Basic IQ settings
-                StandardIqSetup(m_config, m_acq, m_platformConfig, m_tech);
+                FftBucketProvider.StandardIqSetup(m_config, m_acq, m_platformConfig, m_tech);
 
                 m_acq.UseRFPreselector = false;
 
@@ -2243,7 +2243,7 @@ namespace Agilent.SA.GPSA
             long singleUpdateOffset = m_singleUpdateOffset;
 
             this.m_acqState = AcquisitionState.Idle;
-            this.m_completeReason = Provider.LastCompleteReason.Finished;
+            this.m_completeReason = LastCompleteReason.Finished;
 
             lock (m_playbackLock)
             {

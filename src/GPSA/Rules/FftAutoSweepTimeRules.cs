@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Agilent.SA.Types;
 using Agilent.Physics;
+using GateMethod = Agilent.Physics.GateMethod;
 
 namespace Agilent.SA.GPSA.Rules
 {

@@ -19,6 +19,8 @@ using Agilent.SAPhysics.SweptBuckets;
 using Keysight.Physics;
 using Keysight.SAPhysics.SweptBuckets;
 using XRayInterface;
+using TriggerSource = Agilent.Physics.TriggerSource;
+using PeriodTrigSyncSource = Agilent.Physics.PeriodTrigSyncSource;
 
 namespace Agilent.SA.GPSA
 {

@@ -19,7 +19,7 @@ namespace Agilent.SA.GPSA
     /// It builds an array (traces) of UserTrace objects numbering the size handed to it
     /// and assigns them traceNumber which are ORed to pass or accept data
     /// </summary>
-    public class UserTraceHandler : Agilent.SAPhysics.IUserTraces
+    public class UserTraceHandler : IUserTraces
     {
         #region Member Fields
         protected int[] m_uiToEngineMap;

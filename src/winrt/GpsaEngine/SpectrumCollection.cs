@@ -1454,7 +1454,7 @@ namespace Agilent.SA.GPSA
          return GetTimeInDouble(ref absoluteTime, false);
       }
 
-      public virtual double PrepareHistoricalData(bool forcePreparation, bool externalTimeSource, double slotValue, int slotIndex, bool inPlace)
+      public virtual double PrepareHistoricalData(bool forcePreparation, bool externalTimeSource, double slotValue = 0, int slotIndex = 0, bool inPlace = false)
       {
          double value = slotValue;
 

@@ -16,6 +16,7 @@ using Agilent.SA.RathMath;
 using PhysicsTriggerSource = Agilent.Physics.TriggerSource;
 using InstTriggerSourceType = Agilent.SA.InstInterfaces.TriggerSourceType;
 using Agilent.SA.PlatformDatabase;
+using PeriodTrigSyncSource = Agilent.Physics.PeriodTrigSyncSource;
 
 namespace Agilent.SA.GPSA
 {

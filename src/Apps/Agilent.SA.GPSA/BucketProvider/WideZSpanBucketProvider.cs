@@ -1,5 +1,5 @@
 using Agilent.Physics;
-using Agilent.Physics.DataSource;
+using static Agilent.Physics.DataSource;
 using Agilent.SA.Instrument.Shared;
 using Agilent.SA.InstInterfaces;
 using Agilent.SA.MAC;

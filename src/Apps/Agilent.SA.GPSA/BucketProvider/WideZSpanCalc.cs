@@ -8,6 +8,7 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
+using TriggerSource = Agilent.SA.Types.TriggerSource;
 
 namespace Agilent.SA.GPSA
 {

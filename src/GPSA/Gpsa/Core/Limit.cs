@@ -311,7 +311,7 @@ namespace Agilent.SA.GPSA
                 if (test > -m_margin)
                     margin = false;
             }
-            m_limitPass = margin ? LimitPassEnum.Pass : LimitPassEnum.Margin;
+            m_limitPass = margin ? LimitPassEnum.Pass : LimitPassEnum.FailMargin;
             return;
         }
 

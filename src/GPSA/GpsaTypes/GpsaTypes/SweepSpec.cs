@@ -10,12 +10,19 @@ using Agilent.SAPhysics.Interfaces17;
 using Agilent.SAPhysics.Interfaces20;
 using Agilent.SAPhysics.Interfaces20_5;
 using Agilent.SA.MAC;
+using TriggerSource = Agilent.SA.Types.TriggerSource;
+using GateMethod = Agilent.SA.Types.GateMethod;
+using TVTriggerField = Agilent.SA.Types.TVTriggerField;
+using TVTriggerStandard = Agilent.SA.Types.TVTriggerStandard;
 
 namespace Agilent.SA.GPSA
 { 
     [Serializable]
     public struct SweepSpec
     {
+        public const double MHz = 1.0e6;
+        public const double msec = 1.0e-3;
+
         #region Fields
 
         public bool includeSpectrum; // IsSpectrum;

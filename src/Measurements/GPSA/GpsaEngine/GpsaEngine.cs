@@ -1,6 +1,4 @@
 using Agilent.SA.InstInterfaces;
-using Agilent.SA.Physics.Core.Tasks.MeasureSpectrum.NoiseCorrection;
-using Agilent.SA.Physics.Interfaces.Data;
 using Keysight.SA.Data;
 using System;
 using System.Collections;

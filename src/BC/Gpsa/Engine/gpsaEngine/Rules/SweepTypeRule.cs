@@ -6,6 +6,7 @@ using Agilent.SA.Instrument.Shared;
 using Agilent.SA.InstInterfaces;
 using Agilent.SA.Gpsa;
 using Agilent.SAPhysics.ExternalMixing;
+using GateMethod = Agilent.SA.Types.GateMethod;
 
 namespace Agilent.SA.GPSA.Rules
 {

@@ -1,7 +1,6 @@
 using System;
 using Agilent.SA.MAC;
 using Agilent.SA.Types;
-using Agilent.SA.Physics;
 using Agilent.SA.Vxd;
 using Agilent.SA.GpsaTypes;
 

@@ -15,6 +15,8 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Runtime.Serialization.Formatters.Binary;
+using ScpiDiagLogger = Agilent.SA.Types.ScpiDiagLogger;
+using CompleteEventArgs = Agilent.SAPhysics.SweptBuckets.CompleteEventArgs;
 
 namespace Agilent.SA.MAC
 {
@@ -171,7 +173,7 @@ namespace Agilent.SA.MAC
                         UpdatePhysicsProcessInstrumentEvent();
                         StartPhysicsRequest();
                         _acqState = _pipelinedAcqEnabled ?
-                            AcqStateType.FirstAcqInProgress : AcqStateType.LastAcqInProgress;
+                            AcqStateType.FirstAcqInProgress : AcqStateType.SingleShotAcqInProgress;
                     }
                     else if (_acqState == AcqStateType.SubsequentAcqInProgress)
                     {

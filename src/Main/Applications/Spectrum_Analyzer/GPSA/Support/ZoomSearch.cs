@@ -4,9 +4,11 @@ using System.Threading;
 
 using Agilent.Common.MemoryManager;
 using Agilent.Physics;
-using Agilent.Physics.DataSource;
+using static Agilent.Physics.DataSource;
 using Agilent.SA.MAC;
 using Agilent.SA.Types;
+using TriggerSource = Agilent.SA.Types.TriggerSource;
+using GateMethod = Agilent.SA.Types.GateMethod;
 
 namespace Agilent.SA.GPSA
 {

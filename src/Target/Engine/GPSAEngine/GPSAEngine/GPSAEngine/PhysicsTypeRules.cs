@@ -11,7 +11,7 @@ using AIF = Agilent.SA.InstInterfaces;
 namespace Agilent.SA.GPSA.Rules
 {
     #region isValid
-    public class PhysicsTypeRules
+    public static class PhysicsTypeRules
     {
         const string BadArgString = "Bad Argument";
 
@@ -33,7 +33,7 @@ namespace Agilent.SA.GPSA.Rules
 
         #region Type Conversions (UI -> Physics)
 
-        public static AP.TriggerSource ToPhysics(Types.TriggerSource t)
+        public static AP.TriggerSource ToPhysics(this Types.TriggerSource t)
         {
             switch( t )
             {
@@ -74,7 +74,7 @@ namespace Agilent.SA.GPSA.Rules
             }
         }
 
-        public static AP.TriggerSource ToPhysics(Types.TriggerSource t, int pxiLine)
+        public static AP.TriggerSource ToPhysics(this Types.TriggerSource t, int pxiLine)
         {
             switch (t)
             {
@@ -139,7 +139,7 @@ namespace Agilent.SA.GPSA.Rules
             }
         }
 
-        public static AP.TriggerSlope ToPhysics(Slope s)
+        public static AP.TriggerSlope ToPhysics(this Slope s)
         {
             AP.TriggerSlope physTS;
 
@@ -151,7 +151,7 @@ namespace Agilent.SA.GPSA.Rules
             return physTS;
         }
         // external trigger out should always use the OPPOSITE slope as the trigger in
-        public static AP.TriggerOutPolarity ToPhysicsTrigOut(Slope s)
+        public static AP.TriggerOutPolarity ToPhysicsTrigOut(this Slope s)
         {
             AP.TriggerOutPolarity physTS;
 
@@ -163,7 +163,7 @@ namespace Agilent.SA.GPSA.Rules
             return physTS;
         }
 
-        public static AP.TriggerOutType ToPhysics(Types.TrigOutMode m)
+        public static AP.TriggerOutType ToPhysics(this Types.TrigOutMode m)
         {
             switch (m)
             {
@@ -206,7 +206,7 @@ namespace Agilent.SA.GPSA.Rules
             }
         }
 
-        public static AP.TriggerOutType ToPhysics(Types.Trig2OutMode m)
+        public static AP.TriggerOutType ToPhysics(this Types.Trig2OutMode m)
         {
             switch (m)
             {
@@ -225,7 +225,7 @@ namespace Agilent.SA.GPSA.Rules
             }
         }
 
-        public static Agilent.SAPhysics.FrequencyMaskTrigger.TriggerCriteriaEnum ToPhysics(Types.FmtMaskTrigCriteria t)
+        public static Agilent.SAPhysics.FrequencyMaskTrigger.TriggerCriteriaEnum ToPhysics(this Types.FmtMaskTrigCriteria t)
         {
             switch (t)
             {
@@ -246,7 +246,7 @@ namespace Agilent.SA.GPSA.Rules
             }
         }
 
-        public static Agilent.SAPhysics.FrequencyMaskTrigger.TriggerMaskEnum ToPhysics(Types.FmtTriggerMask t)
+        public static Agilent.SAPhysics.FrequencyMaskTrigger.TriggerMaskEnum ToPhysics(this Types.FmtTriggerMask t)
         {
             switch (t)
             {
@@ -261,7 +261,7 @@ namespace Agilent.SA.GPSA.Rules
             }
         }
 
-        public static AP.TriggerTimeQualificationCriteria ToPhysics(Types.TimeQualifiedCriteria t)
+        public static AP.TriggerTimeQualificationCriteria ToPhysics(this Types.TimeQualifiedCriteria t)
         {
             switch (t)
             {
@@ -280,7 +280,7 @@ namespace Agilent.SA.GPSA.Rules
             }
         }
 
-        public static AP.DetectorMode ToPhysics(Types.Detector det)
+        public static AP.DetectorMode ToPhysics(this Types.Detector det)
         {
             switch (det)
             {
@@ -313,7 +313,7 @@ namespace Agilent.SA.GPSA.Rules
             }
         }
 
-        public static AP.EMIDetector ToPhysicsEMI(Types.Detector det)
+        public static AP.EMIDetector ToPhysicsEMI(this Types.Detector det)
         {
             switch (det)
             {
@@ -336,7 +336,7 @@ namespace Agilent.SA.GPSA.Rules
             }
         }
 
-        public static AP.VBWAverageType ToPhysics(AverageType a)
+        public static AP.VBWAverageType ToPhysics(this AverageType a)
         {
             switch (a)
             {
@@ -350,7 +350,7 @@ namespace Agilent.SA.GPSA.Rules
             }
         }
 
-        public static AP.RBWType ToPhysics(RbwShape rbwShape)
+        public static AP.RBWType ToPhysics(this RbwShape rbwShape)
         {
             switch (rbwShape)
             {
@@ -367,7 +367,7 @@ namespace Agilent.SA.GPSA.Rules
             }
         }
 
-        public static bool ToPhysics(Types.ManualAutoOff FeGainMode)
+        public static bool ToPhysics(this Types.ManualAutoOff FeGainMode)
         {
             if (Utils.IoUtils.AutoFeGainAvailable() == false) return false;
             switch (FeGainMode)
@@ -382,7 +382,7 @@ namespace Agilent.SA.GPSA.Rules
             }
         }
 
-        public static AP.SignalInput ToPhysics(Types.RFSignalInput input, Types.RfInputPort port)
+        public static AP.SignalInput ToPhysics(this Types.RFSignalInput input, Types.RfInputPort port)
         {
             switch (input)
             {
@@ -490,7 +490,7 @@ namespace Agilent.SA.GPSA.Rules
             throw new ArgumentException(BadArgString, input.ToString());
         }
 
-        public static AP.ExternalSignalInput ToPhysics(Types.MultiportAdapterInputPort mpAdapterInputPort)
+        public static AP.ExternalSignalInput ToPhysics(this Types.MultiportAdapterInputPort mpAdapterInputPort)
         {
             switch (mpAdapterInputPort)
             {
@@ -517,7 +517,7 @@ namespace Agilent.SA.GPSA.Rules
             }
         }
 
-        public static AP.FrequencyReferenceType ToPhysics(Types.ReferenceOscillator osc)
+        public static AP.FrequencyReferenceType ToPhysics(this Types.ReferenceOscillator osc)
         {
             switch (osc)
             {
@@ -534,7 +534,7 @@ namespace Agilent.SA.GPSA.Rules
             }
         }
 
-        public static AP.PeriodTrigSyncSource ToPhysics(Types.PeriodTrigSyncSource t)
+        public static AP.PeriodTrigSyncSource ToPhysics(this Types.PeriodTrigSyncSource t)
         {
             switch (t)
             {
@@ -555,7 +555,7 @@ namespace Agilent.SA.GPSA.Rules
             }
         }
 
-        public static AP.PeriodTrigSyncSource ToPhysics(Types.PeriodTrigSyncSource t, int pxiLine)
+        public static AP.PeriodTrigSyncSource ToPhysics(this Types.PeriodTrigSyncSource t, int pxiLine)
         {
             switch (t)
             {
@@ -857,7 +857,7 @@ namespace Agilent.SA.GPSA.Rules
             }
         }
 
-        public Agilent.SAPhysics.AnalogDemod.LPF DoubleToLowpass(double filtFreq)
+        public static Agilent.SAPhysics.AnalogDemod.LPF DoubleToLowpass(double filtFreq)
         {
             if (filtFreq >= 300000.0)
                 return Agilent.SAPhysics.AnalogDemod.LPF.Lp300kHz;
@@ -895,7 +895,7 @@ namespace Agilent.SA.GPSA.Rules
             }
         }
 
-        public static AP.AnalogOutType ToPhysics(Types.AnalogOutMode a)
+        public static AP.AnalogOutType ToPhysics(this Types.AnalogOutMode a)
         {
             switch (a)
             {
@@ -917,7 +917,7 @@ namespace Agilent.SA.GPSA.Rules
             }
         }
 
-        public static AP.AuxIFOutType ToPhysics(Types.AuxIFOutMode a)
+        public static AP.AuxIFOutType ToPhysics(this Types.AuxIFOutMode a)
         {
             switch (a)
             {
@@ -938,14 +938,14 @@ namespace Agilent.SA.GPSA.Rules
             }
         }
 
-        public static AP.ExternalReferenceLockBWType ToPhysics(Types.ExtRefLockBwType lockBw)
+        public static AP.ExternalReferenceLockBWType ToPhysics(this Types.ExtRefLockBwType lockBw)
         {
             if (lockBw != Types.ExtRefLockBwType.Wide)
                 return AP.ExternalReferenceLockBWType.Narrow;
             return AP.ExternalReferenceLockBWType.Wide;
         }
 
-        public static AP.RFPresel_BandLockEnum ToPhysics(Types.RFPreselBandLock bandlock)
+        public static AP.RFPresel_BandLockEnum ToPhysics(this Types.RFPreselBandLock bandlock)
         {
             switch (bandlock)
             {
@@ -1002,7 +1002,7 @@ namespace Agilent.SA.GPSA.Rules
             }
         }
 
-        public static AP.RFPresel_CalPathEnum ToPhysics(Types.RfPreselCalibratorType caltype)
+        public static AP.RFPresel_CalPathEnum ToPhysics(this Types.RfPreselCalibratorType caltype)
         {
             switch (caltype)
             {
@@ -1055,7 +1055,7 @@ namespace Agilent.SA.GPSA.Rules
             }
         }
 
-        public static AP.ADCDitherMode AdcDitherToPhysics(Types.OnOffHighAuto uiDither)
+        public static AP.ADCDitherMode AdcDitherToPhysics(this Types.OnOffHighAuto uiDither)
         {
             var ditherMode = AP.ADCDitherMode.DitherOn;
             switch (uiDither)
@@ -1077,7 +1077,7 @@ namespace Agilent.SA.GPSA.Rules
             return ditherMode;
         }
 
-        public static KP.ImageProtectMode ToPhysics(Types.SWPreselectionEnum sp, bool spState)
+        public static KP.ImageProtectMode ToPhysics(this Types.SWPreselectionEnum sp, bool spState)
         {
             if (spState == false) return KP.ImageProtectMode.Off;
             switch (sp)
@@ -1091,7 +1091,7 @@ namespace Agilent.SA.GPSA.Rules
             }
         }
 
-        public static KP.ImageProtectedTraceMode ToPhysics(TraceType traceType)
+        public static KP.ImageProtectedTraceMode ToPhysics(this TraceType traceType)
         {
             switch (traceType)
             {
@@ -1110,7 +1110,7 @@ namespace Agilent.SA.GPSA.Rules
             return KP.ImageProtectedTraceMode.Clear;
         }
 
-        public static Agilent.SAPhysics.DataMarshalling.ClientSideBuffer.DetectorTraceEnum[] ToPhysics(TraceType[] traceType)
+        public static Agilent.SAPhysics.DataMarshalling.ClientSideBuffer.DetectorTraceEnum[] ToPhysics(this TraceType[] traceType)
         {
             Agilent.SAPhysics.DataMarshalling.ClientSideBuffer.DetectorTraceEnum[] detectorTraces = new Agilent.SAPhysics.DataMarshalling.ClientSideBuffer.DetectorTraceEnum[traceType.Length];
             for (int i = 0; i < traceType.Length; i++)
@@ -1138,7 +1138,7 @@ namespace Agilent.SA.GPSA.Rules
             return detectorTraces;
         }
 
-        public static AP.FreqConversionMode FreqConversionToPhysics(bool state)
+        public static AP.FreqConversionMode FreqConversionToPhysics(this bool state)
         {
             if (state == false) return AP.FreqConversionMode.FoBlank;
             return AP.FreqConversionMode.FoRf;
@@ -1214,7 +1214,7 @@ namespace Agilent.SA.GPSA.Rules
             }
         }
 
-        public static KP.ImageShiftFrequency ToPhysics(ImageShiftMixingLockEnum imageShiftMixingLock, bool imageShiftMixing)
+        public static KP.ImageShiftFrequency ToPhysics(this ImageShiftMixingLockEnum imageShiftMixingLock, bool imageShiftMixing)
         {
             switch (imageShiftMixingLock)
             {

@@ -4,6 +4,8 @@ using Agilent.Physics;
 using Keysight.Physics;
 using Keysight.SAPhysics.Interfaces25;
 using Keysight.SAPhysics.Interfaces26;
+using ExternalMixing = Agilent.SAPhysics.ExternalMixing;
+using GateMethod = Agilent.SA.Types.GateMethod;
 
 namespace Agilent.SA.GPSA.Rules
 {
