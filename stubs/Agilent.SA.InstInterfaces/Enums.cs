@@ -6,13 +6,16 @@ namespace Agilent.SA.InstInterfaces
 {
     public enum OnOffValue
     {
+        Off,
         On,
     }
 
+    /// <summary>The format of recorded raw data. RfIQAcqBuffer checks for Float and ApdAcqBuffer for RawDataFloat
+    /// the same answer of FillRawData (float samples), so both names carry one value.</summary>
     public enum RawDataType
     {
         Float,
-        RawDataFloat,
+        RawDataFloat = Float,
     }
 
     public enum TriggerSourceType
