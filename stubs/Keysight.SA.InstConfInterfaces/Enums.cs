@@ -7,6 +7,7 @@ namespace Keysight.SA.InstConfInterfaces
     public enum ProductFamilyEnum
     {
         PXA,
+        Basic,
     }
 
     public enum RFPathLoopbackMode
