@@ -4,20 +4,26 @@ using System;
 
 namespace Agilent.SAPhysics.RealTimeSA
 {
+    /// <summary>
+    /// The results a real-time request produces. RtsaRules.cs names them by result kind (Histogram, Spectrum,
+    /// HistogramPvt, TimeSeries), RtsaBucketProvider.cs by result (PersistenceSpace, RealtimeSpectrum, PowerVsTime,
+    /// TimeCorrelatedPower): the two names of one result share its bit.
+    /// </summary>
+    [Flags]
     public enum ActiveResults
     {
-        Histogram,
-        HistogramPvt,
-        IQDataRaw,
-        None,
-        PersistenceSpace,
-        PowerVsTime,
-        RealtimeSpectrum,
-        Spectrogram,
-        Spectrum,
-        StandardFft,
-        TimeCorrelatedPower,
-        TimeSeries,
+        None = 0,
+        PersistenceSpace = 1,
+        Histogram = PersistenceSpace,
+        RealtimeSpectrum = 2,
+        Spectrum = RealtimeSpectrum,
+        Spectrogram = 4,
+        PowerVsTime = 8,
+        HistogramPvt = PowerVsTime,
+        TimeCorrelatedPower = 16,
+        TimeSeries = TimeCorrelatedPower,
+        StandardFft = 32,
+        IQDataRaw = 64,
     }
 
     public enum FFTWindowType
@@ -30,25 +36,29 @@ namespace Agilent.SAPhysics.RealTimeSA
         Uniform,
     }
 
+    /// <summary>What the digital bus streams; None and Disabled both mean no streaming.</summary>
     public enum IQStreamingState
     {
-        Disabled,
-        IFData,
-        IQData,
-        None,
+        None = 0,
+        Disabled = None,
+        IQData = 1,
+        IFData = 2,
     }
 
+    /// <summary>Bits of the streaming marks that fired, as the engine ORs them into an int.</summary>
+    [Flags]
     public enum RadarTriggerMarkBit
     {
-        None,
-        StreamingMark1,
-        StreamingMark2,
+        None = 0,
+        StreamingMark1 = 1,
+        StreamingMark2 = 2,
     }
 
+    /// <summary>Index into RealTimeSARequest.ResultsUpdateRate.</summary>
     public enum StorageUpdateRate
     {
-        Histogram,
-        Powergram,
-        Spectrogram,
+        Histogram = 0,
+        Spectrogram = 1,
+        Powergram = 2,
     }
 }
