@@ -34,6 +34,7 @@ namespace Agilent.Physics
         public enum SimulationType
         {
             Default,
+            Black,
             HadsPlayback,
             Ideal,
             Realtime,

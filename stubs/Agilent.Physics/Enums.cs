@@ -47,37 +47,45 @@ namespace Agilent.Physics
         WidebandIF,
     }
 
+    /// <summary>When a measurement takes over the system's input/output settings. YES is 0: SweepEngine.Setup
+    /// reads the default as "copy on every setup" (its comment: "0, True for backwards compat").</summary>
     public enum CopyFromSystemOnSetupType
     {
+        YES,
         EmbedInData,
         GetOnPreset,
         Sweep,
-        YES,
     }
 
+    /// <summary>
+    /// Bucket detectors. PhysicsTypeRules.ToPhysics(Detector) produces PosPeak, NegativePeak, Quasi, Norm and
+    /// CAVERAGE; RtsaBucketProvider switches on Peak and Pit, FftAutoSweepTimeRules indexes and compares MaxPeak,
+    /// QP, Normal and EMA: those names are the same detectors. Values stay below the member count, since
+    /// FftAutoSweepTimeRules sizes arrays by Enum.GetValues and indexes them by value.
+    /// </summary>
     public enum DetectorMode
     {
         Average,
         CAVERAGE,
-        EMA,
-        MaxPeak,
         MinMaxSignal,
         Negative,
         NegativePeak,
         Norm,
-        Normal,
-        Peak,
-        Pit,
         Point,
         Positive,
         PosPeak,
-        QP,
         Quasi,
         QUICKNEG,
         RMS,
         Rosen,
         RosenfellSample,
         Sample,
+        EMA = CAVERAGE,
+        MaxPeak = PosPeak,
+        Normal = Norm,
+        Peak = PosPeak,
+        Pit = NegativePeak,
+        QP = Quasi,
     }
 
     public enum EMIDetector
@@ -136,12 +144,14 @@ namespace Agilent.Physics
         Manual,
     }
 
+    /// <summary>SweepTimeRule produces OFF for "gate off"; FftAutoSweepTimeRules tests gateMethod != None.</summary>
     public enum GateMethod
     {
         Fft,
         LO,
         Lo = LO,
         OFF,
+        None = OFF,
     }
 
     public enum GateSlope
@@ -259,6 +269,8 @@ namespace Agilent.Physics
         None,
     }
 
+    /// <summary>Frame-trigger sync sources; the members after PxiLine7 are named (unqualified) on request settings
+    /// in files that also import Agilent.SA.Types (BucketProvider, SweptBucketProvider, SteppedBucketProvider, ...).</summary>
     public enum PeriodTrigSyncSource
     {
         Accessory,
@@ -275,8 +287,19 @@ namespace Agilent.Physics
         PxiLine5,
         PxiLine6,
         PxiLine7,
+        ExternSync,
+        ExternSync100M,
+        IFOverload,
+        PreselOverload,
+        RFBurst,
+        RfBurstNarrowband,
+        RfBurstTrigger,
+        TriggerSource,
+        TriggerSourceTimeOut,
+        WBTriggerSource,
     }
 
+    /// <summary>The stage of a physics acquisition that an instrument-event recording notes.</summary>
     public enum PhysicsState
     {
         AcqBuffer,
@@ -483,6 +506,8 @@ namespace Agilent.Physics
         Positive,
     }
 
+    /// <summary>Trigger sources; the members after WideBandIF are named (unqualified) on request settings in files
+    /// that also import Agilent.SA.Types (SweptBucketProvider, PowerAcquisitionBucketProvider, FftBucketProvider).</summary>
     public enum TriggerSource
     {
         AccessoryPortExternal,
@@ -520,6 +545,11 @@ namespace Agilent.Physics
         TV,
         Video,
         WideBandIF,
+        Level,
+        LevelFullScale,
+        RfBurstTriggerSource,
+        SignalAnalyzer,
+        WBTriggerSource,
     }
 
     public enum TriggerTimeQualificationCriteria

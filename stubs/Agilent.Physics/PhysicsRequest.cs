@@ -21,6 +21,49 @@ namespace Agilent.Physics
         {
             return handler;
         }
+
+        /// <summary>A result handler named as a method group (void (object, object)): it becomes the result delegate it is assigned to.</summary>
+        public static ResultHandler Create(Action<object, object> handler)
+        {
+            return new ResultHandler(handler);
+        }
+
+        /// <summary>A notification handler named as a method group (void (object, EventArgs)).</summary>
+        public static EventHandler Create(Action<object, EventArgs> handler)
+        {
+            return new EventHandler(handler);
+        }
+    }
+
+    /// <summary>A result handler that converts to each result delegate type of the physics requests.</summary>
+    public sealed class ResultHandler
+    {
+        private readonly Action<object, object> _handler;
+
+        internal ResultHandler(Action<object, object> handler)
+        {
+            _handler = handler;
+        }
+
+        public static implicit operator AbortCompleteEventHandler(ResultHandler handler)
+        {
+            return new AbortCompleteEventHandler(handler._handler);
+        }
+
+        public static implicit operator BaseCompleteEventHandler(ResultHandler handler)
+        {
+            return new BaseCompleteEventHandler(handler._handler);
+        }
+
+        public static implicit operator WaitForTriggerEventHandler(ResultHandler handler)
+        {
+            return new WaitForTriggerEventHandler(handler._handler);
+        }
+
+        public static implicit operator WaitingToArmTriggerEventHandler(ResultHandler handler)
+        {
+            return new WaitingToArmTriggerEventHandler(handler._handler);
+        }
     }
 
     public static class PhysicsResultShim2
@@ -28,6 +71,16 @@ namespace Agilent.Physics
         public static T Create<T>(T handler) where T : Delegate
         {
             return handler;
+        }
+
+        public static ResultHandler Create(Action<object, object> handler)
+        {
+            return PhysicsResultShim.Create(handler);
+        }
+
+        public static EventHandler Create(Action<object, EventArgs> handler)
+        {
+            return PhysicsResultShim.Create(handler);
         }
     }
 
@@ -111,6 +164,18 @@ namespace Agilent.Physics
                 };
                 AbortComplete?.Invoke(this, args);
             });
+        }
+
+        /// <summary>The acquisition started last (done when idle).</summary>
+        internal Task Pending
+        {
+            get { lock (_lock) { return _worker; } }
+        }
+
+        /// <summary>Runs one acquisition on the caller's thread (a batch runs its requests this way).</summary>
+        internal void AcquireNow(CancellationToken cancel)
+        {
+            Acquire(RequestID, cancel);
         }
 
         /// <summary>Computes this request's results and raises its result events; returns early when cancelled.</summary>

@@ -66,8 +66,7 @@ namespace Agilent.Physics
             switch (mode)
             {
                 case DetectorMode.Negative:
-                case DetectorMode.NegativePeak:
-                case DetectorMode.Pit:
+                case DetectorMode.NegativePeak:   // also Pit
                 case DetectorMode.QUICKNEG:
                     return BucketDetector.Negative;
                 case DetectorMode.Sample:
@@ -75,8 +74,7 @@ namespace Agilent.Physics
                 case DetectorMode.RosenfellSample:
                     return BucketDetector.Sample;
                 case DetectorMode.Average:
-                case DetectorMode.CAVERAGE:
-                case DetectorMode.EMA:
+                case DetectorMode.CAVERAGE:       // also EMA
                 case DetectorMode.RMS:
                     return BucketDetector.Average;
                 default:

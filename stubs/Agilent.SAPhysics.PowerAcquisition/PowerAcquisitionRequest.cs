@@ -1,0 +1,127 @@
+// Stand-in for the physics server's power-vs-time acquisition (zero span). The engine sets the hardware settings
+// (recorded as plain properties) and calls Process(); the stand-in hardware then measures the simulated input at
+// CenterFrequency through an AcquisitionBW filter: AcquisitionPoints points spread over AcquisitionTime, each
+// detector's power per point, delivered in a few NewData parts and a Complete, taking about AcquisitionTime.
+using System;
+using System.Threading;
+using Agilent.Physics;
+using Agilent.SAPhysics.DataMarshalling;
+using Agilent.SAPhysics.ExternalMixing;
+using Agilent.SAPhysics.PowerRanging;
+
+namespace Agilent.SAPhysics.PowerAcquisition
+{
+    public class PowerAcquisitionRequest : PhysicsRequest
+    {
+        public event CompleteEventHandler Complete;
+        public event NewDataEventHandler NewData;
+
+        /// <summary>Raised when the acquisition is triggered.</summary>
+        public event EventHandler Trigger;
+
+        // Frequency, bandwidths, detectors, data
+        public double CenterFrequency { get; set; }
+        public double AcquisitionBW { get; set; } = 1e6;
+        public RBWType FilterShape { get; set; }
+        public int AcquisitionPoints { get; set; } = 1001;
+        public double AcquisitionTime { get; set; }
+        public int DataOffset { get; set; }
+        public DataFormat DataFormat { get; set; }
+        public int NumDetectors { get; set; } = 1;
+        public DetectorMode DetectorMode1 { get; set; }
+        public DetectorMode DetectorMode2 { get; set; }
+        public DetectorMode DetectorMode3 { get; set; }
+        public double VideoBW1 { get; set; }
+        public double VideoBW2 { get; set; }
+        public double VideoBW3 { get; set; }
+        public VBWAverageType AverageDetectorType1 { get; set; }
+        public VBWAverageType AverageDetectorType2 { get; set; }
+        public VBWAverageType AverageDetectorType3 { get; set; }
+        public double UpdateInterval { get; set; } = 0.05;
+
+        // Front end, LO and input
+        public SignalInput SignalInput { get; set; }
+        public bool DCCoupled { get; set; }
+        public IFrontEndSetup FrontEndSetup { get; set; }
+        public LOMode LOMode { get; set; }
+        public MixerSetup MixerSetup { get; set; } = new MixerSetup();
+        public Guid ResourceHandle { get; set; }
+        public FrequencyReferenceType FrequencyReferenceSource { get; set; }
+        public double ExternalReferenceFrequency { get; set; }
+        public ExternalReferenceLockBWType ExternalReferenceLockBWType { get; set; }
+        public bool UseExternalSwitchBox { get; set; }
+        public ExternalSignalInput ExternalRxInSwitch { get; set; }
+
+        // Outputs
+        public AuxIFOutType AuxIFOutType { get; set; }
+        public double ArbIFOutFreq { get; set; }
+        public TriggerOutType Trigger1Output { get; set; }
+        public TriggerOutPolarity Trigger1OutputPolarity { get; set; }
+        public TriggerOutType Trigger2Output { get; set; }
+        public TriggerOutPolarity Trigger2OutputPolarity { get; set; }
+        public TriggerOutType Trigger3Output { get; set; }
+        public TriggerOutPolarity Trigger3OutputPolarity { get; set; }
+        public TriggerOutType Trigger4Output { get; set; }
+        public TriggerOutPolarity Trigger4OutputPolarity { get; set; }
+
+        // Trigger
+        public TriggerSource TriggerSource { get; set; } = TriggerSource.Immediate;
+        public TriggerSlope TriggerSlope { get; set; }
+        public double TriggerLevel { get; set; }
+        public double TriggerDelay { get; set; }
+        public double TriggerHoldoff { get; set; }
+        public double TriggerGlitchMaskLow { get; set; }
+        public double TriggerGlitchMaskHigh { get; set; }
+        public double AutoTriggerTime { get; set; }
+        public double FrameTrigPeriod { get; set; }
+        public double FrameTrigOffsetOnce { get; set; }
+        public PeriodTrigSyncSource FrameTrigSync { get; set; }
+        public double FrameTrigSyncGlitchMaskHigh { get; set; }
+        public double FrameTrigSyncGlitchMaskLow { get; set; }
+
+        // Data source
+        public DataSource.LocationType DataSourceLocationType { get; set; }
+        public DataSource.SimulationType DataSourceSimulationType { get; set; }
+        public string DataSourceLocation { get; set; }
+
+        protected override void Acquire(Guid requestId, CancellationToken cancel)
+        {
+            SimulatedInput input = Input;
+            double center = CenterFrequency;
+            double bandwidth = AcquisitionBW;
+            int points = AcquisitionPoints;
+            DetectorMode[] detectors = BucketSweep.Detectors(NumDetectors, DetectorMode1, DetectorMode2, DetectorMode3);
+            double acquisitionTime = Math.Max(BucketSweep.MinSweepTime, AcquisitionTime);
+            DataMarshallingObject marshalling = PhysicsParameters.DataMarshallingObject;
+
+            if (TriggerSource != TriggerSource.Immediate && TriggerSource != TriggerSource.FreeRun)
+            {
+                RaiseWaitForTrigger(requestId, true);
+            }
+            Trigger?.Invoke(this, EventArgs.Empty);
+
+            // zero span: every point is at the centre frequency, one after the other in time
+            BucketSweep.Run(points, detectors.Length, acquisitionTime, UpdateInterval, marshalling, cancel,
+                (d, first, count) => BucketSweep.Buckets(input, center, 0, points, bandwidth, detectors[d], first, count),
+                (first, count, data, isLast) =>
+                {
+                    NewDataEventArgs args = isLast ? new CompleteEventArgs() : new NewDataEventArgs();
+                    args.RequestID = requestId;
+                    args.NumberOfBuckets = count;
+                    args.Data1 = data[0];
+                    args.Data2 = data.Length > 1 ? data[1] : null;
+                    args.Data3 = data.Length > 2 ? data[2] : null;
+                    // the front-end setup of this request carries no attenuation
+                    args.ADCOverRange = BucketSweep.Overranged(data, 0);
+                    if (isLast)
+                    {
+                        Complete?.Invoke(this, args);
+                    }
+                    else
+                    {
+                        NewData?.Invoke(this, args);
+                    }
+                });
+        }
+    }
+}

@@ -1,0 +1,138 @@
+// Stand-in for the physics server's stepped-bucket (FFT-stepped) sweep. The engine sets the hardware settings
+// (recorded as plain properties) and calls Process(); the stand-in hardware then measures the simulated input:
+// DataAmount buckets across CenterFrequency +- Span/2, each detector's power per bucket through the RBW filter,
+// delivered in a few NewData parts and a Complete, taking about SweepTime (the auto sweep time when none is set).
+using System;
+using System.Threading;
+using Agilent.Physics;
+using Agilent.SAPhysics.DataMarshalling;
+using Agilent.SAPhysics.PowerRanging;
+
+namespace Agilent.SAPhysics.SteppedBuckets
+{
+    public class SteppedBucketsRequest : PhysicsRequest
+    {
+        public event CompleteEventHandler Complete;
+        public event NewDataEventHandler NewData;
+
+        /// <summary>Raised when the sweep is triggered.</summary>
+        public event EventHandler Trigger;
+
+        // Frequency, bandwidths, detectors, data
+        public double CenterFrequency { get; set; }
+        public double Span { get; set; }
+        public int DataAmount { get; set; } = 1001;
+        public int DataOffset { get; set; }
+        public DataFormat DataFormat { get; set; }
+        public int NumDetectors { get; set; } = 1;
+        public DetectorMode DetectorMode1 { get; set; }
+        public DetectorMode DetectorMode2 { get; set; }
+        public DetectorMode DetectorMode3 { get; set; }
+        public double ResolutionBW { get; set; } = 1e6;
+        public RBWType RBWType { get; set; }
+        public double VideoBW1 { get; set; }
+        public double VideoBW2 { get; set; }
+        public double VideoBW3 { get; set; }
+        public VBWAverageType VBWAverageType1 { get; set; }
+        public VBWAverageType VBWAverageType2 { get; set; }
+        public VBWAverageType VBWAverageType3 { get; set; }
+        public double UpdateInterval { get; set; } = 0.05;
+
+        // Sweep time
+        public double SweepTime { get; set; }
+        public AutoSweepTimeRule AutoSweepTime { get; set; }
+        public bool SweepAccuracyMode { get; set; }
+
+        // Front end and input
+        public SignalInput SignalInput { get; set; }
+        public bool DCCoupled { get; set; }
+        public IFrontEndSetup FrontEndSetup { get; set; }
+        public FreqConversionMode FreqConversion { get; set; }
+        public bool LODither { get; set; }
+        public FrequencyReferenceType FrequencyReferenceSource { get; set; }
+        public double ExternalReferenceFrequency { get; set; }
+        public ExternalReferenceLockBWType ExternalReferenceLockBWType { get; set; }
+        public TriggerOutType Trigger1Output { get; set; }
+        public TriggerOutPolarity Trigger1OutputPolarity { get; set; }
+
+        // Trigger
+        public TriggerSource TriggerSource { get; set; } = TriggerSource.Immediate;
+        public TriggerSlope TriggerSlope { get; set; }
+        public double TriggerLevel { get; set; }
+        public double TriggerDelay { get; set; }
+        public double TriggerHoldoff { get; set; }
+        public double TriggerGlitchMaskLow { get; set; }
+        public double TriggerGlitchMaskHigh { get; set; }
+        public double AutoTriggerTime { get; set; }
+        public bool ForceFrameTrigSync { get; set; }
+        public double FrameTrigPeriod { get; set; }
+        public PeriodTrigSyncSource FrameTrigSync { get; set; }
+        public double FrameTrigSyncGlitchMaskHigh { get; set; }
+        public double FrameTrigSyncGlitchMaskLow { get; set; }
+
+        // Gate
+        public bool GateEnable { get; set; }
+        public GateSource GateSource { get; set; }
+        public GateSlope GateSlope { get; set; }
+        public double GateLevel { get; set; }
+        public double GateDelay { get; set; }
+        public double GateLength { get; set; }
+
+        // Data source
+        public DataSource.LocationType DataSourceLocationType { get; set; }
+        public DataSource.SimulationType DataSourceSimulationType { get; set; }
+        public string DataSourceLocation { get; set; }
+
+        /// <summary>What a stepped sweep with the current settings would be, without sweeping (no buckets).</summary>
+        public CompleteEventArgs PreviewSettings()
+        {
+            return new CompleteEventArgs
+            {
+                RequestID = RequestID,
+                EquivalentSweepTime = BucketSweep.AutoSweepTime(Span, ResolutionBW, VideoBW1),
+            };
+        }
+
+        protected override void Acquire(Guid requestId, CancellationToken cancel)
+        {
+            SimulatedInput input = Input;
+            double center = CenterFrequency;
+            double span = Span;
+            double rbw = ResolutionBW;
+            int amount = DataAmount;
+            DetectorMode[] detectors = BucketSweep.Detectors(NumDetectors, DetectorMode1, DetectorMode2, DetectorMode3);
+            double equivalentSweepTime = BucketSweep.AutoSweepTime(span, rbw, VideoBW1);
+            double sweepTime = SweepTime > 0 ? SweepTime : equivalentSweepTime;
+            DataMarshallingObject marshalling = PhysicsParameters.DataMarshallingObject;
+
+            if (TriggerSource != TriggerSource.Immediate && TriggerSource != TriggerSource.FreeRun)
+            {
+                RaiseWaitForTrigger(requestId, true);
+            }
+            Trigger?.Invoke(this, EventArgs.Empty);
+
+            BucketSweep.Run(amount, detectors.Length, sweepTime, UpdateInterval, marshalling, cancel,
+                (d, first, count) => BucketSweep.Buckets(input, center, span, amount, rbw, detectors[d], first, count),
+                (first, count, data, isLast) =>
+                {
+                    NewDataEventArgs args = isLast ? new CompleteEventArgs() : new NewDataEventArgs();
+                    args.RequestID = requestId;
+                    args.NumberOfBuckets = count;
+                    args.Data1 = data[0];
+                    args.Data2 = data.Length > 1 ? data[1] : null;
+                    args.Data3 = data.Length > 2 ? data[2] : null;
+                    // the front-end setup of this request carries no attenuation
+                    args.ADCOverRange = BucketSweep.Overranged(data, 0);
+                    args.EquivalentSweepTime = equivalentSweepTime;
+                    if (isLast)
+                    {
+                        Complete?.Invoke(this, args);
+                    }
+                    else
+                    {
+                        NewData?.Invoke(this, args);
+                    }
+                });
+        }
+    }
+}

@@ -1,0 +1,241 @@
+// Stand-in for the physics server's swept-LO bucket sweep. The engine sets the hardware settings (recorded as
+// plain properties) and calls Process(); the stand-in hardware then sweeps the simulated input: DataAmount buckets
+// across CenterFrequency +- Span/2, each detector's power per bucket through the RBW filter, delivered in a few
+// NewData parts and a Complete, taking about SweepTime (the auto sweep time when none is set).
+using System;
+using System.Collections.Generic;
+using System.Threading;
+using Agilent.Physics;
+using Agilent.SAPhysics.DataMarshalling;
+using Agilent.SAPhysics.ExternalMixing;
+using Agilent.SAPhysics.PowerRanging;
+using Keysight.Physics;
+using Keysight.SAPhysics.SweptBuckets;
+
+namespace Agilent.SAPhysics.SweptBuckets
+{
+    public class SweptBucketsRequest : PhysicsRequest
+    {
+        public SweptBucketsRequest()
+        {
+            SoftwareImageSuppressionInfo = new List<SoftwareImageSuppressionInfo>
+            {
+                new SoftwareImageSuppressionInfo(),
+                new SoftwareImageSuppressionInfo(),
+                new SoftwareImageSuppressionInfo(),
+            };
+        }
+
+        public event CompleteEventHandler Complete;
+        public event NewDataEventHandler NewData;
+
+        /// <summary>Raised when the sweep is triggered.</summary>
+        public event EventHandler Trigger;
+
+        // Frequency, bandwidths, detectors, data
+        public double CenterFrequency { get; set; }
+        public double Span { get; set; }
+        public int DataAmount { get; set; } = 1001;
+        public int DataOffset { get; set; }
+        public DataFormat DataFormat { get; set; }
+        public int NumDetectors { get; set; } = 1;
+        public DetectorMode DetectorMode1 { get; set; }
+        public DetectorMode DetectorMode2 { get; set; }
+        public DetectorMode DetectorMode3 { get; set; }
+        public double ResolutionBW { get; set; } = 1e6;
+        public RBWType RBWType { get; set; }
+        public double VideoBW1 { get; set; }
+        public double VideoBW2 { get; set; }
+        public double VideoBW3 { get; set; }
+        public VBWAverageType VBWAverageType1 { get; set; }
+        public VBWAverageType VBWAverageType2 { get; set; }
+        public VBWAverageType VBWAverageType3 { get; set; }
+        public double UpdateInterval { get; set; } = 0.05;
+        public bool Repeat { get; set; }
+        public bool SetupOnly { get; set; }
+        public bool StripChartMode { get; set; }
+        public bool EMIDetInitialSettlingMode { get; set; }
+
+        // Sweep time
+        public double SweepTime { get; set; }
+        public AutoSweepTimeRule AutoSweepTime { get; set; }
+        public bool SweepAccuracyMode { get; set; }
+        public bool StimulusResponse { get; set; }
+
+        // Front end, LO and input
+        public SignalInput SignalInput { get; set; }
+        public bool DCCoupled { get; set; }
+        public double MechAttenuation { get; set; }
+        public bool MechanicalAttenuatorBypass { get; set; }
+        public double ElecAttenuation { get; set; }
+        public bool ElecAttBypass { get; set; }
+        public double SecondInputAttenuation { get; set; }
+        public IFrontEndSetup FrontEndSetup { get; set; }
+        public PreAmpMode PreAmpMode { get; set; }
+        public double AutoFeGain { get; set; }
+        public bool AutoFeGainMode { get; set; }
+        public bool LowBandSwitchBypass { get; set; }
+        public ADCDitherMode ADCDither { get; set; }
+        public double IFGain { get; set; }
+        public int IFGainOffset { get; set; }
+        public bool IFMixACPFilter { get; set; }
+        public double RefLevel { get; set; }
+        public double ScalePerDiv { get; set; }
+        public Agilent.SA.Types.ScaleType ScaleType { get; set; }
+        public LOMode LOMode { get; set; }
+        public int LOBandLock { get; set; }
+        public int BandLock { get; set; } = -1;
+        public ParkLOMode ParkLO { get; set; }
+        public double ParkLOFrequency { get; set; }
+        public bool ParkPreselector { get; set; }
+        public bool UsePreSelector { get; set; }
+        public double PreSelectorOffset { get; set; }
+        public bool YtfLowNoise { get; set; }
+        public bool ImageShiftMixing { get; set; }
+        public ImageShiftFrequency ImageShiftType { get; set; }
+        public ImageProtectMode ImageProtect { get; set; }
+        public IList<SoftwareImageSuppressionInfo> SoftwareImageSuppressionInfo { get; set; }
+        public MixerSetup MixerSetup { get; set; } = new MixerSetup();
+        public Guid ResourceHandle { get; set; }
+        public FrequencyReferenceType FrequencyReferenceSource { get; set; }
+        public double ExternalReferenceFrequency { get; set; }
+        public ExternalReferenceLockBWType ExternalReferenceLockBWType { get; set; }
+        public bool UseExternalSwitchBox { get; set; }
+        public ExternalSignalInput ExternalRxInSwitch { get; set; }
+        public bool ExternalRxPreampOn { get; set; }
+
+        // RF preselector
+        public bool UseRFPreselector { get; set; }
+        public RFPresel_BandLockEnum RFPresel_BandLock { get; set; }
+        public RFPresel_CalPathEnum RFPresel_CalPath { get; set; }
+        public double RFPresel_DDSFrequency { get; set; }
+        public double RFPresel_FilterTuningFrequency { get; set; }
+        public bool RFPreselStepMode { get; set; }
+
+        // Outputs
+        public AnalogOutType AnalogOutType { get; set; }
+        public AuxIFOutType AuxIFOutType { get; set; }
+        public double ArbIFOutFreq { get; set; }
+        public bool CustomUserPortEnabled { get; set; }
+        public int IOBCustomOutput { get; set; }
+        public LISNUserPortDirection UserPort1Direction { get; set; }
+        public TriggerOutType Trigger1Output { get; set; }
+        public TriggerOutPolarity Trigger1OutputPolarity { get; set; }
+        public TriggerOutType Trigger2Output { get; set; }
+        public TriggerOutPolarity Trigger2OutputPolarity { get; set; }
+        public TriggerOutType PxiTriggerOutput { get; set; }
+        public TriggerOutPolarity PxiTriggerOutputPolarity { get; set; }
+        public int PxiTriggerOutputIndex { get; set; }
+
+        // Trigger
+        public TriggerSource TriggerSource { get; set; } = TriggerSource.Immediate;
+        public TriggerSlope TriggerSlope { get; set; }
+        public double TriggerLevel { get; set; }
+        public double TriggerDelay { get; set; }
+        public bool TriggerDelayMode { get; set; }
+        public bool CompensateZeroSpanTriggerDelay { get; set; }
+        public double TriggerHoldoff { get; set; }
+        public bool TriggerHoldoffMode { get; set; }
+        public double TriggerGlitchMaskLow { get; set; }
+        public double TriggerGlitchMaskHigh { get; set; }
+        public bool AutoTriggerMode { get; set; }
+        public double AutoTriggerTime { get; set; }
+        public bool RelativeWBBurstTrigger { get; set; }
+        public bool ForceFrameTrigSync { get; set; }
+        public double FrameTrigPeriod { get; set; }
+        public double FrameTrigOffsetOnce { get; set; }
+        public PeriodTrigSyncSource FrameTrigSync { get; set; }
+        public double FrameTrigSyncGlitchMaskHigh { get; set; }
+        public double FrameTrigSyncGlitchMaskLow { get; set; }
+        public int TVTriggerLine { get; set; }
+        public TVTriggerField TVTriggerField { get; set; }
+        public TVTriggerStandard TVTriggerStandard { get; set; }
+
+        // Gate
+        public GateMethod GateMethod { get; set; }
+        public GateSource GateSource { get; set; }
+        public GateType GateType { get; set; }
+        public GateSlope GateSlope { get; set; }
+        public double GateLevel { get; set; }
+        public double GateDelay { get; set; }
+        public double GateDuration { get; set; }
+        public double GateHoldOff { get; set; }
+        public GateHoldOffMode GateHoldOffMode { get; set; }
+        public GateCompensationMode GateCompensationMode { get; set; }
+
+        // Tracking generator
+        public bool TGState { get; set; }
+        public bool InternalTGState { get; set; }
+        public int InternalTGBandLock { get; set; }
+        public bool InternalTGTemperatureGainSwitch { get; set; }
+        public double ManualTrackDelayTime { get; set; }
+        public CompatibleSource TGSelectedSource { get; set; }
+        public SourceTriggerSource TGTriggerSource { get; set; }
+        public bool TGRFOn { get; set; }
+        public double TGAmplitudeStart { get; set; }
+        public double TGAmplitudeStop { get; set; }
+        public double TGFrequencyStart { get; set; }
+        public double TGFrequencyStop { get; set; }
+
+        // Data source
+        public DataSource.LocationType DataSourceLocationType { get; set; }
+        public DataSource.SimulationType DataSourceSimulationType { get; set; }
+        public string DataSourceLocation { get; set; }
+
+        /// <summary>What a sweep with the current settings would be, without sweeping (no buckets).</summary>
+        public CompleteEventArgs PreviewSettings()
+        {
+            double autoSweepTime = BucketSweep.AutoSweepTime(Span, ResolutionBW, VideoBW1);
+            return new CompleteEventArgs
+            {
+                RequestID = RequestID,
+                AutoSweepTimeSec = autoSweepTime,
+                EstimatedTotalSweepTime = SweepTime > 0 ? SweepTime : autoSweepTime,
+                TGMinSweepTimeSec = autoSweepTime,
+                MultiSegmentSweep = false,
+                SoftwarePreselected = false,
+                BandBreakLimitsWhenLocked = null,
+            };
+        }
+
+        protected override void Acquire(Guid requestId, CancellationToken cancel)
+        {
+            SimulatedInput input = Input;
+            double center = CenterFrequency;
+            double span = Span;
+            double rbw = ResolutionBW;
+            int amount = DataAmount;
+            DetectorMode[] detectors = BucketSweep.Detectors(NumDetectors, DetectorMode1, DetectorMode2, DetectorMode3);
+            double attenuation = (MechanicalAttenuatorBypass ? 0 : MechAttenuation) + (ElecAttBypass ? 0 : ElecAttenuation);
+            CompleteEventArgs complete = PreviewSettings();
+            complete.RequestID = requestId;
+            DataMarshallingObject marshalling = PhysicsParameters.DataMarshallingObject;
+
+            if (TriggerSource != TriggerSource.Immediate && TriggerSource != TriggerSource.FreeRun)
+            {
+                RaiseWaitForTrigger(requestId, true);
+            }
+            Trigger?.Invoke(this, EventArgs.Empty);
+
+            BucketSweep.Run(amount, detectors.Length, complete.EstimatedTotalSweepTime, UpdateInterval, marshalling, cancel,
+                (d, first, count) => BucketSweep.Buckets(input, center, span, amount, rbw, detectors[d], first, count),
+                (first, count, data, isLast) =>
+                {
+                    NewDataEventArgs args = isLast ? complete : new NewDataEventArgs { RequestID = requestId };
+                    args.NumberOfBuckets = count;
+                    args.Data1 = data[0];
+                    args.Data2 = data.Length > 1 ? data[1] : null;
+                    args.Data3 = data.Length > 2 ? data[2] : null;
+                    args.ADCOverRange = BucketSweep.Overranged(data, attenuation);
+                    if (isLast)
+                    {
+                        Complete?.Invoke(this, args);
+                    }
+                    else
+                    {
+                        NewData?.Invoke(this, args);
+                    }
+                });
+        }
+    }
+}
