@@ -1,7 +1,6 @@
-// Stand-in for the result record the instrument's event recorder replays during playback
-// (IInstrumentEventNotifier.SendPhysicsComplete): which playback request it answers, how many points the first
-// data array holds, and the recorded result args as name/value pairs. Declared here for the notifier; only the
-// members the acquisition buffers read.
+// Stand-in for the physics server's playback completion message: when a recorded measurement is played back, the
+// instrument event notifier announces the recorded completion of a request (its id), the recorded result
+// arguments by property name, and how many points the first data trace held. It only carries these values.
 using System;
 using System.Collections.Generic;
 
@@ -10,11 +9,13 @@ namespace Agilent.Physics
     [Serializable]
     public class PhysicsCompleteEventArgs : EventArgs
     {
-        /// <summary>The playback request id passed to PhysicsProcessRequest.</summary>
+        /// <summary>The request id the playback was started with.</summary>
         public Guid ID { get; set; }
 
-        public int NumValidPointsData1 { get; set; }
+        /// <summary>Number of valid points recorded in the first data trace.</summary>
+        public long NumValidPointsData1 { get; set; }
 
+        /// <summary>The recorded result arguments: property name to value.</summary>
         public Dictionary<string, object> ResultArgsTable { get; set; } = new Dictionary<string, object>();
     }
 }
