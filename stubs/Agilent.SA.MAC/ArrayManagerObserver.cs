@@ -19,7 +19,7 @@ namespace Agilent.SA.MAC
     }
 
     /// <summary>The allocation side of an observer.</summary>
-    public interface IArrayManagerObserverImpl : IDisposable
+    public interface IArrayManagerObserverImpl : IArrayManagerObserver, IDisposable
     {
         event EventHandler AllocateArraySegments;
         void AddParentArrayManagerObserver(IArrayManagerObserver parentArrManObserver);

@@ -256,6 +256,11 @@ namespace Agilent.SA.MAC
 			}
 		}
 
+		protected override void CopyCompleteDataFromPhysics(PhysicsResultEventArgs physicsArgs)
+		{
+			GetPhysicsData(_physicsFillingBuffer as ApdAcqBufferEventArgs, (CompleteEventArgs)physicsArgs);
+		}
+
 		/// <summary>
 		/// Copy complete data from apdRequest into the buffer.
 		/// </summary>

@@ -68,6 +68,16 @@ namespace Agilent.SA.MAC
         {   return ((PowerAcquisitionRequest)req).PhysicsParameters.DataMarshallingObject;      }
         protected override void SetDataMarshallingObject(PhysicsRequest req, DataMarshallingObject marshallingObject)
         {   ((PowerAcquisitionRequest)req).PhysicsParameters.DataMarshallingObject = marshallingObject;      }
+        protected override bool             GetADCOverRange(PhysicsResultEventArgs args)
+        {   return ((PhysicsAcqBuckets.NewDataEventArgs)args).ADCOverRange;     }
+        protected override float[]          GetData1Float(PhysicsResultEventArgs args)
+        {   return ((PhysicsAcqBuckets.NewDataEventArgs)args).Data1;     }
+        protected override float[]          GetData2Float(PhysicsResultEventArgs args)
+        {   return ((PhysicsAcqBuckets.NewDataEventArgs)args).Data2;     }
+        protected override float[]          GetData3Float(PhysicsResultEventArgs args)
+        {   return ((PhysicsAcqBuckets.NewDataEventArgs)args).Data3;     }
+        protected override int              GetNumberOfBuckets(PhysicsResultEventArgs args)
+        {   return ((PhysicsAcqBuckets.NewDataEventArgs)args).NumberOfBuckets;     }
 
         //
         // These methods are required by Swept and Stepped, but not by Power Acq

@@ -185,6 +185,22 @@ namespace Agilent.SA.MAC
         protected override void SetDataMarshallingObject(PhysicsRequest req, DataMarshallingObject marshallingObject)
         {   ((SweptBucketsRequest)req).PhysicsParameters.DataMarshallingObject = marshallingObject;      }
         
+        protected override bool             GetADCOverRange(PhysicsResultEventArgs args)
+        {   return ((PhysicsAcqBuckets.NewDataEventArgs)args).ADCOverRange;     }
+        protected override float[]          GetData1Float(PhysicsResultEventArgs args)
+        {   return ((PhysicsAcqBuckets.NewDataEventArgs)args).Data1;     }
+        protected override float[]          GetData2Float(PhysicsResultEventArgs args)
+        {   return ((PhysicsAcqBuckets.NewDataEventArgs)args).Data2;     }
+        protected override float[]          GetData3Float(PhysicsResultEventArgs args)
+        {   return ((PhysicsAcqBuckets.NewDataEventArgs)args).Data3;     }
+        protected override int              GetNumberOfBuckets(PhysicsResultEventArgs args)
+        {   return ((PhysicsAcqBuckets.NewDataEventArgs)args).NumberOfBuckets;     }
+        protected override bool             GetNoiseFactorBucketsReturned(PhysicsResultEventArgs args)
+        {   return ((PhysicsAcqBuckets.NewDataEventArgs)args).NoiseFactorBucketsReturned;     }
+        protected override float[]          GetNoiseFactorBuckets(PhysicsResultEventArgs args)
+        {   return ((PhysicsAcqBuckets.NewDataEventArgs)args).NoiseFactorBuckets;     }
+        protected override bool             GetRFPreselectorOverloaded(PhysicsResultEventArgs args)
+        {   return ((PhysicsAcqBuckets.NewDataEventArgs)args).RFPreselectorOverloaded;     }
         protected override Type             GetPhysicsCompleteEventArgsType()
         {   return typeof(PhysicsAcqBuckets.CompleteEventArgs);     }
         protected override bool GetSWPreselected(PhysicsResultEventArgs args)
