@@ -1,5 +1,8 @@
-// Stand-in for the enums of Agilent.SA.Types that the GPSA engine names: only the members it uses.
-// Where the engine names one value in two spellings, both names carry the same value.
+// Stand-in for the UI-level setting enums of Agilent.SA.Types that the GPSA engine names: only the members it uses.
+// Where one file of the engine produces a value under one name and another file compares or switches on another
+// name for the same thing, both names carry the same value (aliases are listed after the distinct members, each
+// with the place that needs it). The member a default-constructed setting should hold comes first (value 0), so a
+// setting nobody wrote still converts to physics.
 using System;
 
 namespace Agilent.SA.Types
@@ -37,18 +40,19 @@ namespace Agilent.SA.Types
 
     public enum AnalogOutMode
     {
+        Off,
         Auto,
         Default,
         DemodAudio,
         LinearVideo,
         LogVideo,
-        Off,
         ScreenVideo,
         TrkGen,
     }
 
     public enum AuxIFOutMode
     {
+        Off,
         ArbitraryIF,
         ConversionFactorIF,
         FastLogVideo,
@@ -56,34 +60,41 @@ namespace Agilent.SA.Types
         IqBB,
         IqIF,
         NarrowbandIF,
-        Off,
         SecondIF,
         Sweep,
         Trigger,
         WidebandIF,
     }
 
+    /// <summary>VBW/averaging scale: log-power (video), power (RMS) or voltage.</summary>
     public enum AverageType
     {
         Log,
-        LogarithmicScale,
-        LogPower,
         Power,
-        PowerMagnitude,
-        RMS,
-        Rms = RMS,
         Voltage,
-        VoltageScale,
         VoltageVideo,
+
+        // AutoPeakCriteria.AvgTypeSigma (AutoPeakCriteria.cs:210-216) switches on Power/LogarithmicScale/VoltageScale
+        // and throws otherwise; the setting it gets is the VbwAvgType the rest of the engine writes as Log/Power/Voltage.
+        LogarithmicScale = Log,
+        VoltageScale = Voltage,
+        // FftInterpolator (FftInterpolator.cs:422-438, 500-503): Rms averages 10^(x/10) (power), LogPower 10^(x/20)
+        // (voltage), PowerMagnitude the dB values unchanged (log).
+        Rms = Power,
+        LogPower = Voltage,
+        PowerMagnitude = Log,
+        // SweepEngine.cs:749 sets RMS for the EMI noise parameters; NoiseCorrections.cs:445 handles it as Power
+        // ("This path is used for Normal detector RMS average").
+        RMS = Power,
     }
 
     public enum Deemphasis
     {
+        NoDeemphasis,
         DeemphasisTime1,
         DeemphasisTime2,
         DeemphasisTime3,
         DeemphasisTime4,
-        NoDeemphasis,
     }
 
     public enum DemodType
@@ -95,83 +106,112 @@ namespace Agilent.SA.Types
         PM,
     }
 
+    /// <summary>
+    /// Trace detector. The eight detectors the engine computes come first (Normal is the default); the names other files
+    /// use for them are aliases at the end. Values are dense from 0 because SweepTimeRule sizes its error tables with
+    /// Enum.GetValues(typeof(Detector)).Length and indexes them with (int)detector.
+    /// </summary>
     public enum Detector
     {
-        Average,
-        AVERage = Average,
-        AVERAGE = Average,
-        AVERAGE_DETECTOR,
-        AverageLog,
-        CAVERAGE,
-        Center,
-        CIS_E3000_DETECtOR_AVER,
-        CIS_E3000_DETECtOR_CISSPR,
-        CIS_E3000_DETECtOR_NEGPK,
-        CIS_E3000_DETECtOR_POSPK,
-        CIS_E3000_DETECtOR_QPEAK,
-        CIS_E3000_DETECtOR_RMS,
-        CIS_E3000_DETECtOR_SAMPL,
-        CISPR_LOG_Average,
-        CISPR_Peak,
-        CisprAveragePower,
-        CisprQuasiPeak,
-        CisprRmsAverage,
-        Emiaverage,
-        EMIAverage = Emiaverage,
-        EMIRMSAverage,
-        EPEAK,
-        FPA_3,
-        LogP3p0,
-        MaxPeak,
-        MinPeak,
-        Negative,
-        NEGATIVE = Negative,
-        NEGATIVE_PEAK_DETECtOR,
-        NegativePeak,
-        NegativePeakIF,
-        NegativePeakVideo,
-        NegPeak,
-        NEGPEAK = NegPeak,
-        None,
-        Norm,
         Normal,
-        NORMAL = Normal,
-        NORMAL_DETECTOR,
-        NormalIQ,
-        NormalMax,
-        NormalMin,
-        NormalVideo,
-        Off,
+        Average,
         Peak,
-        Peak_3rd,
-        Peak_5th,
-        PeakNegative,
-        PeakPositive,
-        Positive,
-        POSITIVE = Positive,
-        POSITIVE_PEAK_DETECtOR,
-        PositivePeak,
-        PositivePeakVideo,
-        PosPeak,
-        POSPEAK = PosPeak,
+        Sample,
+        NegPeak,
         QPeak,
-        QPEAK = QPeak,
-        Quasi_Peak,
-        QUASI_PEAK_DETECTOR,
-        QuasiPeak,
+        EMIAverage,
+        RMSAverage,
+
+        None,
+        Off,
+        POSPEAK,
+        NEGPEAK,
+        EPEAK,
+        VRMS,
+        QUICKNEG,
         QuasiPeak2,
         QuasiPeakMilTimeConstant,
-        QUICKNEG,
-        Rms,
-        RMS = Rms,
+        NormalMax,
+        NormalMin,
+        LogP3p0,
+        CISPR_Peak,
+        Peak_3rd,
+        Peak_5th,
+        FPA_3,
+        NegativePeakIF,
+        CIS_E3000_DETECtOR_QPEAK,
+        POSITIVE_PEAK_DETECtOR,
+        NEGATIVE_PEAK_DETECtOR,
+        QUASI_PEAK_DETECTOR,
         RMS_AVERAGE_DETECTOR,
-        RMSAverage,
-        Sample,
+
+        // Normal: PhysicsTypeRules.ToPhysics/ToPhysicsEMI (NORMAL), FftInterpolator/FftPeakFix (Norm),
+        // AutoPeakCriteria.AutoExcursion (NormalVideo), NoiseCorrections.TraceTypeForDetector (NORMAL_DETECTOR).
+        NORMAL = Normal,
+        Norm = Normal,
+        NormalVideo = Normal,
+        NORMAL_DETECTOR = Normal,
+        // Average: ToPhysics (AVERAGE), FftDirective.cs:676 (AVERage), ZoomSearch.cs:50 sets AverageLog for its zoom
+        // sweeps, SteppedBucketProvider.cs:298 looks for Center where SweptBucketProvider.cs:563 looks for Average,
+        // TraceTypeForDetector (AVERAGE_DETECTOR).
+        AVERAGE = Average,
+        AVERage = Average,
+        AverageLog = Average,
+        Center = Average,
+        AVERAGE_DETECTOR = Average,
+        // Peak: SweepEngine.cs:151 sets Positive as the default detector, ToPhysics/ToPhysicsEMI (POSITIVE),
+        // FftSweepProcessor/FftBleedthru/RtsaBucketMerge (PosPeak), FftInterpolator/FftPeakFix (PositivePeak),
+        // GpsaSim (PeakPositive), DetectorRule (MaxPeak), AutoPeakCriteria.cs:275 sets PositivePeakVideo for
+        // BandNoise.CalcCorrection, which switches on Peak; NoiseCorrections KDet/TraceTypeForDetector (..._POSPK).
+        POSITIVE = Peak,
+        Positive = Peak,
+        PosPeak = Peak,
+        PositivePeak = Peak,
+        PeakPositive = Peak,
+        PositivePeakVideo = Peak,
+        MaxPeak = Peak,
+        CIS_E3000_DETECtOR_POSPK = Peak,
+        // Sample: ToPhysics (SAMPLE), GpsaSim (SampleDetector), AutoPeakCriteria (SampleTraceDet), NoiseCorrections
+        // (..._SAMPL).
         SAMPLE = Sample,
-        SampleDetector,
-        SampleTraceDet,
-        Volts,
-        VRMS,
+        SampleDetector = Sample,
+        SampleTraceDet = Sample,
+        CIS_E3000_DETECtOR_SAMPL = Sample,
+        // Negative peak: SweptBucketProvider.cs:581 (Negative, the alternate EMI trace) where SteppedBucketProvider.cs:317
+        // looks for NormalIQ, ToPhysics/ToPhysicsEMI (NEGATIVE), FftInterpolator (NegativePeak), GpsaSim (PeakNegative),
+        // DetectorRule (MinPeak), AutoPeakCriteria.cs:277 sets NegativePeakVideo for BandNoise (NegPeak),
+        // NoiseCorrections (..._NEGPK).
+        NEGATIVE = NegPeak,
+        Negative = NegPeak,
+        NegativePeak = NegPeak,
+        PeakNegative = NegPeak,
+        NegativePeakVideo = NegPeak,
+        MinPeak = NegPeak,
+        NormalIQ = NegPeak,
+        CIS_E3000_DETECtOR_NEGPK = NegPeak,
+        // Quasi-peak: ToPhysics (QPEAK), CISPRRules/BandNoise/DetectorRule (QuasiPeak), AutoPeakCriteria (Quasi_Peak),
+        // GpsaSim (CisprQuasiPeak), NoiseCorrections.cs:369-371 runs the "QPeak NFE" for ..._CISSPR.
+        QPEAK = QPeak,
+        QuasiPeak = QPeak,
+        Quasi_Peak = QPeak,
+        CisprQuasiPeak = QPeak,
+        CIS_E3000_DETECtOR_CISSPR = QPeak,
+        // CISPR (EMI) average: BandNoise (Emiaverage), ToPhysics (CAVERAGE), GpsaSim (CisprAveragePower),
+        // AutoPeakCriteria (CISPR_LOG_Average, its only CISPR-average case), NoiseCorrections (..._AVER).
+        Emiaverage = EMIAverage,
+        CAVERAGE = EMIAverage,
+        CisprAveragePower = EMIAverage,
+        CISPR_LOG_Average = EMIAverage,
+        CIS_E3000_DETECtOR_AVER = EMIAverage,
+        // RMS average: SweptBucketProvider.cs:572 (RMSAverage) where SteppedBucketProvider.cs:308 looks for Volts,
+        // DetectorRule/BandNoise (Rms), ToPhysics (RMS), SweepTimeRule (EMIRMSAverage), GpsaSim (CisprRmsAverage),
+        // NoiseCorrections.cs:378 (..._RMS, linear compensation).
+        Rms = RMSAverage,
+        RMS = RMSAverage,
+        EMIRMSAverage = RMSAverage,
+        CisprRmsAverage = RMSAverage,
+        Volts = RMSAverage,
+        CIS_E3000_DETECtOR_RMS = RMSAverage,
     }
 
     public enum DigitalBusData
@@ -186,9 +226,9 @@ namespace Agilent.SA.Types
 
     public enum ExternalSourceTrigger
     {
-        External,
         Free,
         Line,
+        External,
     }
 
     public enum FftIfGainUI
@@ -198,30 +238,30 @@ namespace Agilent.SA.Types
 
     public enum FftWindow
     {
-        BlackmanHarris,
-        Cisper4,
-        Flattop,
         Gaussian,
-        Hamming,
-        Hanning,
+        Flattop,
         Uniform,
+        Hanning,
+        Hamming,
+        Cisper4,
+        BlackmanHarris,
     }
 
     public enum FmtMaskTrigCriteria
     {
         FMT_CRITERIA_ENTER,
-        FMT_CRITERIA_ENTEREXIT,
         FMT_CRITERIA_EXIT,
+        FMT_CRITERIA_ENTEREXIT,
         FMT_CRITERIA_INSIDE,
-        FMT_CRITERIA_INSIDEOUTSIDE,
         FMT_CRITERIA_OUTSIDE,
+        FMT_CRITERIA_INSIDEOUTSIDE,
     }
 
     public enum FmtTriggerMask
     {
-        FMT_MASK_BOTH,
         FMT_MASK_MASK1,
         FMT_MASK_MASK2,
+        FMT_MASK_BOTH,
     }
 
     public enum GateControl
@@ -232,36 +272,43 @@ namespace Agilent.SA.Types
 
     public enum GateDelayCompensation
     {
-        Backwards,
         Off,
         On,
+        Backwards,
     }
 
     public enum GateMethod
     {
-        FFT,
         LO,
+        FFT,
         SWEPT,
+
+        // ZoomSearch.cs:158 passes GateMethod.Normal (gate off) to SweepTimeRule.CalcSweptAcqSweepTime, where
+        // SweepTimeRule.cs:443 passes LO in the same call with the gate off.
+        Normal = LO,
     }
 
     public enum HPBPFilter
     {
-        AWeighted,
-        Hp20Hz,
-        Hp300Hz,
-        Hp50Hz,
         Off,
+        Hp20Hz,
+        Hp50Hz,
+        Hp300Hz,
+        AWeighted,
     }
 
     public enum ImageShiftMixingLockEnum
     {
-        AlwaysOn,
-        Auto,
         Off,
         On,
+        AlwaysOn,
+        Auto,
         RealImagFnorm,
         RealImagFshift,
-        SignalIdentification,
+
+        // The alternate-mixing (signal identification) pass: SweptBucketProvider.cs:642/854 test SignalIdentification
+        // where SteppedBucketProvider.cs:490 tests Auto, in the same copy-or-combine decision.
+        SignalIdentification = Auto,
     }
 
     public enum InputCoupling
@@ -272,13 +319,13 @@ namespace Agilent.SA.Types
 
     public enum LPFilter
     {
-        Lp15kHz,
-        Lp300Hz,
-        Lp300kHz,
-        Lp30kHz,
-        Lp3kHz,
-        Lp80kHz,
         Off,
+        Lp300Hz,
+        Lp3kHz,
+        Lp15kHz,
+        Lp30kHz,
+        Lp80kHz,
+        Lp300kHz,
     }
 
     public enum LegacyEmulationMode
@@ -288,9 +335,9 @@ namespace Agilent.SA.Types
 
     public enum LegacyTraceMathMode
     {
+        NORM,
         AminusB,
         AminusB_DL,
-        NORM,
         Normalize,
     }
 
@@ -313,13 +360,15 @@ namespace Agilent.SA.Types
 
     public enum ManualAutoOff
     {
+        Off,
         Auto,
         Manual,
-        Off,
     }
 
+    /// <summary>Input port of the multiport adapter.</summary>
     public enum MultiportAdapterInputPort
     {
+        PortNone,
         PortA,
         PortB,
         PortC,
@@ -328,31 +377,36 @@ namespace Agilent.SA.Types
         PortF,
         PortG,
         PortH,
-        PortNone,
-        RF0,
-        RF1,
-        RF2,
-        RF3,
-        RF4,
-        RF5,
-        RF6,
-        RF7,
+
+        // The correction of a multiport-adapter port (AmpCorLocal.cs:33, 441-464) names the eight adapter inputs RF0..RF7;
+        // the sweep converts the same setting to physics by PortA..PortH (PhysicsTypeRules.ToPhysics, :497-513).
+        RF0 = PortA,
+        RF1 = PortB,
+        RF2 = PortC,
+        RF3 = PortD,
+        RF4 = PortE,
+        RF5 = PortF,
+        RF6 = PortG,
+        RF7 = PortH,
     }
 
     public enum OnOffAuto
     {
-        Auto,
-        Default,
         Off,
         On,
+        Auto,
+
+        // YtfLowNoise: SweepParms.cs:41 sets Auto and FftBucketProvider.cs:997 tests Auto; SweptBucketProvider.cs:483
+        // tests Default for the same automatic choice.
+        Default = Auto,
     }
 
     public enum OnOffHighAuto
     {
-        Auto,
-        High,
         Off,
         On,
+        High,
+        Auto,
     }
 
     public enum PNOMappingTable
@@ -363,12 +417,12 @@ namespace Agilent.SA.Types
 
     public enum PeriodTrigSyncSource
     {
-        Accessory,
-        AccessoryInternal,
+        Off,
         External,
         ExternalRear,
         Line,
-        Off,
+        Accessory,
+        AccessoryInternal,
         PXI,
     }
 
@@ -386,7 +440,16 @@ namespace Agilent.SA.Types
 
     public enum RFPreselBandLock
     {
+        OFF,
         Band1,
+        Band2,
+        Band3,
+        Band4,
+        Band5,
+        Band6,
+        Band7,
+        Band8,
+        Band9,
         Band10,
         Band11,
         Band12,
@@ -397,26 +460,18 @@ namespace Agilent.SA.Types
         Band17,
         Band18,
         Band19,
-        Band2,
         Band20,
         Band21,
         Band22,
         Band23,
         Band24,
-        Band3,
-        Band4,
-        Band5,
-        Band6,
-        Band7,
-        Band8,
-        Band9,
         BandA_070_030,
-        BandA_1062_605,
         BandA_150_070,
-        BandA_2000_1062,
         BandA_295_150,
-        BandA_3600_2000,
         BandA_605_295,
+        BandA_1062_605,
+        BandA_2000_1062,
+        BandA_3600_2000,
         BandB_100_015,
         BandCD_034_024,
         BandCD_040_020,
@@ -429,24 +484,30 @@ namespace Agilent.SA.Types
         BandCD_059_001,
         Direct,
         NotCovered,
-        OFF,
     }
 
+    /// <summary>Signal path of the RF input.</summary>
     public enum RFSignalInput
     {
-        Calibrator,
-        Direct,
-        ExternalMixer,
-        ExternalMixing,
-        ExtMixer,
-        InputOff,
-        InputOne,
+        Main,
         LowBand,
         LowHigh,
-        Main,
-        Opt2,
         Preselector,
-        RFInput,
+        Opt2,
+        Calibrator,
+        InputOff,
+        ExternalMixing,
+
+        // The main RF input: PhysicsTypeRules.ToPhysics (:398) knows it as Main; SweepTimeRule.cs:193/378 passes RFInput
+        // to it by default. SweptBucketProvider.cs:300 (RFInput), FftBucketProvider.cs:832 (InputOne) and FreqCount.cs:159
+        // (Direct) make the same test before setting the second input's attenuation.
+        RFInput = Main,
+        InputOne = Main,
+        Direct = Main,
+        // External mixer: SweepParms.cs:386/1771 (ExternalMixing), SweepTimeRule.cs:959 (ExtMixer),
+        // FftBucketProviderEmcTime.cs:526 (ExternalMixer).
+        ExtMixer = ExternalMixing,
+        ExternalMixer = ExternalMixing,
     }
 
     public enum RbwFilterBw
@@ -459,26 +520,29 @@ namespace Agilent.SA.Types
 
     public enum ReferenceOscillator
     {
-        EXTERNAL,
-        EXTERNAL_AUTO,
-        EXTERNAL_REAR_SIDE,
         INTERNAL,
+        EXTERNAL,
+        EXTERNAL_REAR_SIDE,
+        EXTERNAL_AUTO,
     }
 
     public enum RfBurstTriggerBandwidth
     {
-        Bw100MHz,
-        Narrow,
-        Narrowband,
         NORM,
+        Narrow,
         WideBW,
+        Bw100MHz,
+
+        // FftBucketProvider.cs:887/987 test Narrow where SteppedBucketProvider.cs:230 tests Narrowband, each switching
+        // the frame-trigger sync to its narrowband variant.
+        Narrowband = Narrow,
     }
 
     public enum RfBurstTriggerLevelType
     {
         Auto,
-        FullScale,
         Relative,
+        FullScale,
     }
 
     public enum RfCorrectionPort
@@ -488,8 +552,8 @@ namespace Agilent.SA.Types
         RFIO2,
         RFIO3,
         RFIO4,
-        RFIOFD,
         RFIOHD,
+        RFIOFD,
     }
 
     public enum RfCorrectionRFIODevice
@@ -499,38 +563,45 @@ namespace Agilent.SA.Types
         NotConnected,
     }
 
+    /// <summary>RF input connector.</summary>
     public enum RfInputPort
     {
-        Frequency2,
-        Input1,
-        Input2,
-        Input3,
-        Input4,
-        Input5,
-        Input50Ohm,
-        Input6,
-        Input7,
+        RFIN_RF,
         None,
-        One,
         Port2,
+        RFIN_Baseband,
+        RFIN_Mixint,
+        RFIN_PmPlus,
+        RFIN_PulseClean,
+        RFIN_PhaseNoiseOneSixty,
+        RFIN_ExternalBaseband,
+        RFIN_MixingInput,
         RFIN_A,
         RFIN_B,
-        RFIN_Baseband,
         RFIN_C,
         RFIN_E,
-        RFIN_ExternalBaseband,
         RFIN_F,
         RFIN_G,
         RFIN_H,
         RFIN_I,
         RFIN_J,
-        RFIN_MixingInput,
-        RFIN_Mixint,
-        RFIN_PhaseNoiseOneSixty,
-        RFIN_PmPlus,
-        RFIN_PulseClean,
-        RFIN_RF,
-        Standard,
+        Input2,
+        Input3,
+        Input4,
+        Input5,
+        Input6,
+        Input7,
+
+        // The standard RF input: PhysicsTypeRules.ToPhysics (:407) tests RFIN_RF; SweepTimeRule.cs:194/379 passes
+        // Standard to it by default; the corrections apply on the plain RF input as Input1 (Ampcor.cs:389) and
+        // Input50Ohm (AmpCorLocal.cs:31, 441).
+        Standard = RFIN_RF,
+        Input1 = RFIN_RF,
+        Input50Ohm = RFIN_RF,
+        // The second RF input, before setting its attenuation: SweptBucketProvider.cs:300 (Port2),
+        // FftBucketProvider.cs:833 (One), FreqCount.cs:159 (Frequency2).
+        One = Port2,
+        Frequency2 = Port2,
     }
 
     public enum RfPreselCalibratorType
@@ -542,21 +613,21 @@ namespace Agilent.SA.Types
     public enum RtsaBWType
     {
         Bnum1024,
-        Bnum128,
-        Bnum256,
-        Bnum32,
         Bnum512,
+        Bnum256,
+        Bnum128,
         Bnum64,
+        Bnum32,
     }
 
     public enum RtsaFilterType
     {
-        BlackmanHarris,
-        Flattop,
         Gaussian,
-        Hamming,
-        Hanning,
+        Flattop,
         Uniform,
+        Hanning,
+        Hamming,
+        BlackmanHarris,
     }
 
     public enum SWPreselectionEnum
@@ -567,40 +638,46 @@ namespace Agilent.SA.Types
 
     public enum ScaleType
     {
-        LINEAR,
-        Linear = LINEAR,
-        LOG,
+        Linear,
         Logarithmic,
+
+        // SweepEngine.cs:1007 writes LINEAR into the trace metadata, BaseMathTransformer.cs:206/235 test Linear;
+        // SweptBucketProvider.cs:325 writes Logarithmic, LegacyTraces tests LOG.
+        LINEAR = Linear,
+        LOG = Logarithmic,
     }
 
     public enum ScpiDiagCategories
     {
-        PowerAcq,
         Sweep,
+        PowerAcq,
     }
 
     public enum Slope
     {
-        NEGatvie,
         Positive,
+        NEGatvie,
     }
 
     public enum StoredGramType
     {
-        Powergram,
-        RtPowergram,
-        RtSpectrogram,
         Spectrogram,
+        Powergram,
+        RtSpectrogram,
+        RtPowergram,
     }
 
     public enum SwpTimeAutoRule
     {
-        Accuracy,
-        Accy,
         Normal,
+        Accuracy,
         Stimulus,
-        SweepTimeAccuracy,
         User,
+
+        // ZoomSearch.cs:51 sets Accy into SweepParms.SweepTimeRule; SweptBucketProvider.cs:337 tests Accuracy and
+        // SteppedBucketProvider.cs:185 tests SweepTimeAccuracy on the same setting.
+        Accy = Accuracy,
+        SweepTimeAccuracy = Accuracy,
     }
 
     public enum SwpTypeAutoRule
@@ -612,97 +689,109 @@ namespace Agilent.SA.Types
     public enum TVTriggerField
     {
         Entire,
-        Even,
         Odd,
+        Even,
     }
 
     public enum TVTriggerStandard
     {
-        Hdtv1080,
-        Hdtv720,
-        NtscJapan,
         NtscM,
-        PalBGHI,
+        NtscJapan,
         PalM,
         PalN,
         PalNCombination,
+        PalBGHI,
         SecamL,
+        Hdtv720,
+        Hdtv1080,
     }
 
     public enum TimeQualifiedCriteria
     {
         ENTER,
-        ENTEREXIT,
         EXIT,
+        ENTEREXIT,
         INSIDE,
         OUTSIDE,
     }
 
+    /// <summary>Trace write mode.</summary>
     public enum TraceType
     {
-        Average,
-        Clear,
         ClearWrite,
+        Average,
         Max,
-        Maximum,
         Min,
-        Minimum,
         Normal,
         Positive,
         Sample,
+
+        // NoiseCorrections.TraceTypeForDetector (NoiseCorrections.cs:1258-1280) returns Max/Min as the write mode that
+        // AutoPeakCriteria.DenomCalc (AutoPeakCriteria.cs:251-255) tests as Maximum/Minimum.
+        Maximum = Max,
+        Minimum = Min,
+        // RtsaBucketProvider.cs:578 names clear/write ClearWrite, PhysicsTypeRules.ToPhysics(TraceType) (:1098) Clear.
+        Clear = ClearWrite,
     }
 
     public enum Trig2OutMode
     {
+        Off,
         GPIB,
-        MeasTrig,
         Measurement,
         MPTBAlarm,
-        Off,
+        MeasTrig,
     }
 
     public enum TrigOutMode
     {
-        EnableInhibit,
-        External,
-        FftSwpDone,
-        Frequency,
-        Gate,
-        GPIB,
-        Measurement,
-        Measuring,
-        Metsweep,
-        Missed,
         Off,
+        External,
+        Video,
+        Sweep,
+        Measurement,
+        Metsweep,
         RES,
+        GPIB,
+        Sync,
+        EnableInhibit,
+        Gate,
         RfBDyna,
         RfBStat,
+        Measuring,
         RfBurstWbif,
-        Sweep,
-        Sync,
-        Video,
+        Missed,
+        Frequency,
+        FftSwpDone,
     }
 
     public enum TriggerSource
     {
-        AccessoryPortExternal,
-        AccessoryPortInternal,
-        AudioTrigger,
-        BasebandIQ,
-        EDGE,
+        Immediate,
+        Line,
+        Video,
         External,
         ExternalRear,
-        Immediate,
-        Internal,
-        Line,
-        MASK,
-        Periodic,
-        PXI,
-        RfBurst,
-        SingleManual,
-        SWGATE,
-        TV,
-        Video,
         WBIF,
+        SWGATE,
+        AccessoryPortExternal,
+        AccessoryPortInternal,
+        PXI,
+        EDGE,
+        MASK,
+        AudioTrigger,
+        RfBurst,
+        Periodic,
+        TV,
+        BasebandIQ,
+        Internal,
+        SingleManual,
+
+        // ListSweepEngine.cs:170 and ZoomSearch.cs:53 set Free (free run); PhysicsTypeRules.ToPhysics converts Immediate
+        // and throws on a name it does not know.
+        Free = Immediate,
+        // FftBucketProvider.cs:860 tests FrequencyMaskTrigger; PhysicsTypeRules.ToPhysics converts MASK to the
+        // physics frequency-mask trigger.
+        FrequencyMaskTrigger = MASK,
     }
 }

@@ -7,13 +7,14 @@ namespace Keysight.SA.InstConfInterfaces
     public enum ProductFamilyEnum
     {
         PXA,
+        Basic,
     }
 
     public enum RFPathLoopbackMode
     {
-        LooptoRFIn,
-        LooptoRFOut,
         Off,
+        LooptoRFOut,
+        LooptoRFIn,
     }
 
     public enum RfHalfDuplexPort
