@@ -12,9 +12,9 @@ namespace Keysight.SA.InstConfInterfaces
 
     public enum RFPathLoopbackMode
     {
-        LooptoRFIn,
-        LooptoRFOut,
         Off,
+        LooptoRFOut,
+        LooptoRFIn,
     }
 
     public enum RfHalfDuplexPort
