@@ -7,35 +7,40 @@ using System;
 
 namespace Agilent.SA.Types
 {
+    /// <summary>
+    /// How a sweep is acquired. The engine names each technique several ways (the sweep engine stores Swept,
+    /// IF_FFT, IF_FFT_TIME...; the rules, providers and trace code report or test Sweep, Fft, Tds, Meter...):
+    /// the names of one technique share its value. Swept is 0, the technique of a trace nobody set.
+    /// </summary>
     public enum AcquisitionTech
     {
-        ACQ_EmcSpec,
-        ACQ_EmcTime,
-        ACQ_TECH_FFT,
-        ADVANCED_ANALOG_SWEPT,
-        Analyzer,
-        EMC,
-        Emc = EMC,
-        Fft,
-        FFT = Fft,
-        HIGH_BAND_FFT,
-        IF_FFT,
-        IF_FFT_TIME,
-        MCP,
-        Meter,
-        NonSwept,
-        Normal,
-        POWER_ACQ_W_BUCKET,
-        PowerAcq,
-        RTSA,
-        Sweep,
-        SWEEP = Sweep,
         Swept,
-        SweptSA,
-        Tds,
-        VECTOR_SWEEP,
+        SWEEP = Swept,
+        Sweep = Swept,
+        SweptSA = Swept,
+        Normal = Swept,
+        IF_FFT,
+        Fft = IF_FFT,
+        FFT = IF_FFT,
+        ACQ_TECH_FFT = IF_FFT,
+        IF_FFT_TIME,
+        Tds = IF_FFT_TIME,
+        EMC = IF_FFT_TIME,
+        ACQ_EmcTime = IF_FFT_TIME,
+        Meter,
+        Emc = Meter,
+        ACQ_EmcSpec = Meter,
+        PowerAcq,
+        NonSwept = PowerAcq,
+        POWER_ACQ_W_BUCKET,
+        MCP,
+        RTSA,
         WbIf,
+        Analyzer,
+        VECTOR_SWEEP,
         ZERO_SPAN_TIME_CHANNEL_POWER,
+        HIGH_BAND_FFT,
+        ADVANCED_ANALOG_SWEPT,
     }
 
     public enum AnalogOutMode
