@@ -1,5 +1,5 @@
-// Stand-in for the enums of Agilent.SAPhysics.BBIQ that the GPSA engine names: only the members it uses.
-// Where the engine names one value in two spellings, both names carry the same value.
+// Stand-in for the enums of Agilent.SAPhysics.BBIQ that the GPSA engine names, plus the input mode that enables
+// a receiver (IQ), which the stand-in's receiver A uses by default.
 using System;
 
 namespace Agilent.SAPhysics.BBIQ
@@ -13,5 +13,6 @@ namespace Agilent.SAPhysics.BBIQ
     public enum InputModeEnum
     {
         Disable,
+        IQ,
     }
 }

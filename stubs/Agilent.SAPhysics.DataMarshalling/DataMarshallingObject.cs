@@ -59,9 +59,11 @@ namespace Agilent.SAPhysics.DataMarshalling
 
         public int ClientBufferOffset { get; set; }
 
-        public int DataLength { get; set; }
+        /// <summary>Values (or, for a playback, scans) the buffer takes.</summary>
+        public long DataLength { get; set; }
 
-        public int DataOffset { get; set; }
+        /// <summary>Where the data starts in the server's record (for a playback: the first scan number).</summary>
+        public long DataOffset { get; set; }
 
         public int Flags { get; set; }
 

@@ -25,7 +25,7 @@ using Keysight.SAPhysics.RealTimeSA;
 
 namespace Agilent.SAPhysics.RealTimeSA
 {
-    public class RealTimeSARequest : PhysicsRequest
+    public class RealTimeSARequest : PhysicsRequest, Agilent.SAPhysics.IQPairs.IIQPairsParams18
     {
         /// <summary>Bins of one power-vs-time slice.</summary>
         public const int PvtBins = 1024;
@@ -147,6 +147,22 @@ namespace Agilent.SAPhysics.RealTimeSA
         #endregion
 
         #region Front end, data source and trigger settings
+
+        // The I/Q settings (IIQPairsParams18) that the real-time stand-in only stores: it streams whole slices
+        // in double precision, always time-corrected, at its own rate.
+        public int AcquisitionPoints { get; set; }
+
+        public bool ArbitrarySampleRate { get; set; }
+
+        public Agilent.SAPhysics.IQPairs.DataFormat DataFormat { get; set; }
+
+        public Agilent.SAPhysics.PowerRanging.IFrontEndSetup FrontEndSetup { get; set; }
+
+        public Agilent.SAPhysics.IQPairs.PreFilterEnable PreFilterEnable { get; set; }
+
+        public OnOff TimeCorrections { get; set; }
+
+        public AutoManual VideoDecimationMode { get; set; }
 
         public ADCDitherMode ADCDither { get; set; }
 
