@@ -100,12 +100,38 @@ namespace Agilent.Common.MemoryManager
             CopyFrom(source, 0, 0, source.Length);
         }
 
+        public void CopyFrom(ArraySegmentEx<T> source, int sourceIndex, int destIndex, int length)
+        {
+            CopyFrom(source._array, source._offset + sourceIndex, destIndex, length);
+        }
+
+        /// <summary>Takes over the valid part of source.</summary>
+        public void CopyFrom(ArraySegmentEx<T> source)
+        {
+            Resize(source._length);
+            CopyFrom(source, 0, 0, source._length);
+        }
+
         public void CopyTo(T[] dest, int sourceIndex, int destIndex, int length)
         {
             Array.Copy(_array, _offset + sourceIndex, dest, destIndex, length);
         }
 
         public void CopyTo(T[] dest, int destIndex)
+        {
+            CopyTo(dest, 0, destIndex, _length);
+        }
+
+        /// <summary>Copies into an array of another element type (e.g. float samples into a double trace).</summary>
+        public void CopyTo<TDest>(TDest[] dest, int sourceIndex, int destIndex, int length)
+        {
+            for (int i = 0; i < length; i++)
+            {
+                dest[destIndex + i] = (TDest)Convert.ChangeType(_array[_offset + sourceIndex + i], typeof(TDest));
+            }
+        }
+
+        public void CopyTo<TDest>(TDest[] dest, int destIndex)
         {
             CopyTo(dest, 0, destIndex, _length);
         }

@@ -1,5 +1,5 @@
 // Stand-in for the platform's debug assertion helper. A failed assertion writes its context, message and detail
-// to Trace; it throws only when the caller asks for it with onAssertException_CrashTheProgram_NotifyWatson: true.
+// (and the exception that caused it, if any) to Trace; it throws only when the caller asks for it with onAssertException_CrashTheProgram_NotifyWatson: true.
 using System;
 using System.Diagnostics;
 
@@ -14,7 +14,7 @@ namespace Agilent.SA.Utils
         }
 
         public static void DebugAssert(string context, bool condition, string message = null, string detail = null,
-            bool? onAssertException_CrashTheProgram_NotifyWatson = null)
+            Exception exception = null, bool? onAssertException_CrashTheProgram_NotifyWatson = null)
         {
             if (condition)
             {
@@ -28,6 +28,10 @@ namespace Agilent.SA.Utils
             if (!string.IsNullOrEmpty(detail))
             {
                 text += " (" + detail + ")";
+            }
+            if (exception != null)
+            {
+                text += " " + exception.GetType().Name + ": " + exception.Message;
             }
             Trace.WriteLine(text, "AssertUtil");
             if (onAssertException_CrashTheProgram_NotifyWatson == true)
