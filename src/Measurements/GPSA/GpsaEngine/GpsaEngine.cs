@@ -550,6 +550,12 @@ namespace Agilent.SA.GPSA
             config["RfBurstTriggerNarrowAllowedOnWbdif"] = false;
             config["AuxWBDIFAvailable"] = false;
             config["WideZerospanAvailable"] = false;
+            config["FrequencyCountAvailable"] = true;
+            config["DIFB40MAvailable"] = false;
+            config["RtsaSpanMax"] = 160e6;
+            config["RtsaSteppedDensityMax"] = 160e6;
+            config["RtsaMaxStepWhileStreaming"] = 160e6;
+            config["UWStopFreqMin"] = -1.0;
             return config;
         }
 

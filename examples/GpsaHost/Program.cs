@@ -1,0 +1,204 @@
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.Linq;
+using System.Threading;
+using Agilent.Physics;
+using Agilent.SA.GPSA;
+using Agilent.SA.InstInterfaces;
+using Agilent.SA.MAC;
+using Agilent.SA.Types;
+
+namespace GpsaHost
+{
+    /// <summary>
+    /// The host's part, as the analyzer application does it: registers the instrument services, builds the
+    /// physics factory (here the stand-in, with the simulated RF input of the command line) and a GPSA engine,
+    /// runs one sweep and reads the trace and marker 1 after a peak search.
+    /// </summary>
+    public static class Program
+    {
+        private const string Usage =
+            "usage: GpsaHost [--tech Swept|IF_FFT|IF_FFT_TIME|Meter|PowerAcq|MCP|RTSA] [--source hw|sim] [--sim Peak|Noise|...]\n" +
+            "                [--cf Hz] [--span Hz] [--points N] [--rbw Hz] [--tone Hz,dBm]...";
+
+        public static int Main(string[] args)
+        {
+            Settings settings;
+            try
+            {
+                settings = Settings.Parse(args);
+            }
+            catch (ArgumentException e)
+            {
+                Console.Error.WriteLine("GpsaHost: " + e.Message);
+                Console.Error.WriteLine(Usage);
+                return 2;
+            }
+
+            RegisterServices();
+            PhysicsRequestFactory physics = new PhysicsRequestFactory("localhost");
+            foreach (KeyValuePair<double, double> tone in settings.Tones)
+            {
+                physics.Input.AddTone(tone.Key, tone.Value);
+            }
+
+            using (GpsaEngine engine = NewEngine(physics))
+            {
+                engine.PrepareResources();
+                try
+                {
+                    if (!Sweep(engine, settings.ApplyTo, TimeSpan.FromSeconds(60)))
+                    {
+                        Console.Error.WriteLine("GpsaHost: the sweep did not complete");
+                        return 1;
+                    }
+                    engine.Markers[0].Mode = MarkerMode.Normal;
+                    engine.PeakSearch(1, PeakSearchType.MAX);
+                    ISpectrum trace = engine.UserTraces[0].Result;
+                    double[] y = trace.Y.Take(trace.NumValidPoints).ToArray();
+                    Console.WriteLine(string.Format(CultureInfo.InvariantCulture,
+                        "{0} sweep: {1} points, marker 1 at {2:0.######} MHz, {3:0.00} dBm; trace min {4:0.00} dBm, mean {5:0.00} dBm",
+                        settings.TechName, y.Length, engine.Markers[0].X / 1e6, engine.Markers[0].Y, y.Min(), y.Average()));
+                }
+                finally
+                {
+                    engine.ReleaseResources();
+                }
+            }
+            return 0;
+        }
+
+        /// <summary>The services the engine fetches from the instrument.</summary>
+        public static void RegisterServices()
+        {
+            InstrumentServiceProvider.Register<IPhysicsStatusProvider>(new PhysicsStatusProvider());
+            InstrumentServiceProvider.Register<IInstrumentEventNotifier>(new InstrumentEventNotifier());
+            InstrumentServiceProvider.Register<IPhysicsResourceLockProvider>(new PhysicsResourceLockProvider());
+            InstrumentServiceProvider.Register<IUsbPreampService>(new UsbPreampService());
+        }
+
+        /// <summary>A GPSA engine on the given physics, with the engine's own platform database and 7 user traces.</summary>
+        public static GpsaEngine NewEngine(PhysicsRequestFactory physics)
+        {
+            return new GpsaEngine(physics, null, new ArrayManagerObserver(), 7);
+        }
+
+        /// <summary>Sets the measurement, runs one sweep and waits for it; false when it did not complete in time.</summary>
+        public static bool Sweep(GpsaEngine engine, Action<SweepParms> configure, TimeSpan timeout)
+        {
+            ManualResetEvent completed = new ManualResetEvent(false);
+            EventHandler onCompleted = (sender, e) => completed.Set();
+            engine.Completed += onCompleted;
+            try
+            {
+                configure(engine.SweepParms);
+                engine.Setup();
+                engine.Execute();
+                return completed.WaitOne(timeout);
+            }
+            finally
+            {
+                engine.Completed -= onCompleted;
+            }
+        }
+    }
+
+    /// <summary>The measurement asked for on the command line.</summary>
+    public class Settings
+    {
+        public AcquisitionTech Tech = AcquisitionTech.Swept;
+        public string TechName = "Swept";
+        public SweepSpec.SimulationType? Simulation;
+        public double CenterFrequency = 1e9;
+        public double Span = 100e6;
+        public int Points = 1001;
+        public double Rbw = 1e6;
+        public List<KeyValuePair<double, double>> Tones = new List<KeyValuePair<double, double>>();
+
+        public void ApplyTo(SweepParms p)
+        {
+            p.AcquisitionTech = Tech;
+            p.DataSourceType = Simulation.HasValue ? SweepSpec.DataSourceType.InternalSimulated : SweepSpec.DataSourceType.HadsDirect;
+            if (Simulation.HasValue)
+            {
+                p.SimulationType = Simulation.Value;
+            }
+            p.CenterFrequency = CenterFrequency;
+            p.Span = Span;
+            p.DataAmount = Points;
+            p.ResolutionBW = Rbw;
+            p.VideoBW1 = Rbw;
+        }
+
+        public static Settings Parse(string[] args)
+        {
+            Settings s = new Settings();
+            string source = "hw";
+            for (int i = 0; i < args.Length; i += 2)
+            {
+                if (i + 1 >= args.Length)
+                {
+                    throw new ArgumentException("no value after " + args[i]);
+                }
+                string value = args[i + 1];
+                switch (args[i])
+                {
+                    case "--tech": s.Tech = ParseEnum<AcquisitionTech>(value, "technique"); s.TechName = value; break;
+                    case "--source": source = value; break;
+                    case "--sim": s.Simulation = ParseEnum<SweepSpec.SimulationType>(value, "simulation"); break;
+                    case "--cf": s.CenterFrequency = ParseNumber(value, "centre frequency"); break;
+                    case "--span": s.Span = ParseNumber(value, "span"); break;
+                    case "--points": s.Points = (int)ParseNumber(value, "number of points"); break;
+                    case "--rbw": s.Rbw = ParseNumber(value, "RBW"); break;
+                    case "--tone":
+                        string[] parts = value.Split(',');
+                        if (parts.Length != 2)
+                        {
+                            throw new ArgumentException("a tone is Hz,dBm: " + value);
+                        }
+                        s.Tones.Add(new KeyValuePair<double, double>(ParseNumber(parts[0], "tone frequency"), ParseNumber(parts[1], "tone power")));
+                        break;
+                    default: throw new ArgumentException("unknown argument " + args[i]);
+                }
+            }
+            if (source == "sim" && !s.Simulation.HasValue)
+            {
+                s.Simulation = SweepSpec.SimulationType.Peak;
+            }
+            else if (source != "sim" && source != "hw")
+            {
+                throw new ArgumentException("unknown source " + source + " (hw or sim)");
+            }
+            if (s.Span < 0)
+            {
+                throw new ArgumentException("the span is below zero");
+            }
+            if (s.Points < 1 || s.Rbw <= 0)
+            {
+                throw new ArgumentException("the number of points and the RBW must be above zero");
+            }
+            return s;
+        }
+
+        private static T ParseEnum<T>(string value, string what) where T : struct
+        {
+            T result;
+            if (!Enum.TryParse(value, false, out result) || !Enum.IsDefined(typeof(T), value))
+            {
+                throw new ArgumentException("unknown " + what + " " + value);
+            }
+            return result;
+        }
+
+        private static double ParseNumber(string value, string what)
+        {
+            double result;
+            if (!double.TryParse(value, NumberStyles.Float, CultureInfo.InvariantCulture, out result))
+            {
+                throw new ArgumentException("not a number for the " + what + ": " + value);
+            }
+            return result;
+        }
+    }
+}
