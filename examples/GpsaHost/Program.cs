@@ -20,7 +20,7 @@ namespace GpsaHost
     {
         private const string Usage =
             "usage: GpsaHost [--tech Swept|IF_FFT|IF_FFT_TIME|Meter|PowerAcq|MCP|RTSA] [--source hw|sim] [--sim Peak|Noise|...]\n" +
-            "                [--cf Hz] [--span Hz] [--points N] [--rbw Hz] [--tone Hz,dBm]...";
+            "                [--cf Hz] [--span Hz] [--points N] [--rbw Hz] [--stepped On|Off|Auto] [--tone Hz,dBm]...";
 
         public static int Main(string[] args)
         {
@@ -60,6 +60,11 @@ namespace GpsaHost
                     Console.WriteLine(string.Format(CultureInfo.InvariantCulture,
                         "{0} sweep: {1} points, marker 1 at {2:0.######} MHz, {3:0.00} dBm; trace min {4:0.00} dBm, mean {5:0.00} dBm",
                         settings.TechName, y.Length, engine.Markers[0].X / 1e6, engine.Markers[0].Y, y.Min(), y.Average()));
+                    if (settings.Tech == AcquisitionTech.Meter)
+                    {
+                        Console.WriteLine(string.Format(CultureInfo.InvariantCulture, "meter 1 at {0:0.######} MHz: {1:0.00} dBm",
+                            settings.CenterFrequency / 1e6, engine.Sweep.Data[engine.SweepParms.SimultaneousTraces - 1].Y[0]));
+                    }
                 }
                 finally
                 {
@@ -114,6 +119,7 @@ namespace GpsaHost
         public double Span = 100e6;
         public int Points = 1001;
         public double Rbw = 1e6;
+        public OnOffAuto? Stepped;
         public List<KeyValuePair<double, double>> Tones = new List<KeyValuePair<double, double>>();
 
         public void ApplyTo(SweepParms p)
@@ -129,6 +135,23 @@ namespace GpsaHost
             p.DataAmount = Points;
             p.ResolutionBW = Rbw;
             p.VideoBW1 = Rbw;
+            if (Stepped.HasValue)
+            {
+                p.SteppedBucketEnable = Stepped.Value;
+            }
+            if (Tech == AcquisitionTech.IF_FFT_TIME)
+            {
+                // The EMC time-domain scan steps by its FFT bins, 4 per RBW, one trace point per step.
+                p.StepSize = Rbw / 4;
+                p.DataAmount = (int)Math.Round(Span / p.StepSize) + 1;
+            }
+            else if (Tech == AcquisitionTech.Meter)
+            {
+                // The EMC meter measures with the RBW at the centre (one detector); its readings come in the next trace.
+                p.MeterRBW = Rbw;
+                p.NumDetectors = 1;
+                p.SimultaneousTraces = 2;
+            }
         }
 
         public static Settings Parse(string[] args)
@@ -151,6 +174,7 @@ namespace GpsaHost
                     case "--span": s.Span = ParseNumber(value, "span"); break;
                     case "--points": s.Points = (int)ParseNumber(value, "number of points"); break;
                     case "--rbw": s.Rbw = ParseNumber(value, "RBW"); break;
+                    case "--stepped": s.Stepped = ParseEnum<OnOffAuto>(value, "stepped buckets setting"); break;
                     case "--tone":
                         string[] parts = value.Split(',');
                         if (parts.Length != 2)

@@ -1212,7 +1212,8 @@ namespace Agilent.SA.GPSA {
                     return m_steppedProvider;
                 } 
 
-                if (m_fftProvider == null) {
+                if (m_fftProvider == null || m_fftProvider.AcquisitionTech != AcquisitionTech.FFT) {
+                    if (m_fftProvider != null) m_fftProvider.Dispose();
                     if(Inputs.AutoTech == true && Inputs.AutoTechRule == SwpTypeAutoRule.Fastest && m_configType == FftConfigType.CSAS_SegmentRequest) {
                         m_configType = FftConfigType.CSAS_NewAquire;  // This weird case is SC1 platform with SystemView
                     }
@@ -1221,7 +1222,8 @@ namespace Agilent.SA.GPSA {
                 m_fftProvider.AddParentArrayManagerObserver(m_arrManObserver);
                 return m_fftProvider;        
             } else if (m_parms.AcquisitionTech == AcquisitionTech.IF_FFT_TIME) {
-                if (m_fftProvider == null) {
+                if (m_fftProvider == null || m_fftProvider.AcquisitionTech != AcquisitionTech.EMC) {
+                    if (m_fftProvider != null) m_fftProvider.Dispose();
                     if(Inputs.AutoTech == true && Inputs.AutoTechRule == SwpTypeAutoRule.Fastest && m_configType == FftConfigType.CSAS_SegmentRequest) {
                         m_configType = FftConfigType.CSAS_NewAquire;  // This weird case is SC1 platform with SystemView
                     }
@@ -1230,7 +1232,8 @@ namespace Agilent.SA.GPSA {
                 m_fftProvider.AddParentArrayManagerObserver(m_arrManObserver);
                 return m_fftProvider;        
             } else {
-                if (m_fftProvider == null) {
+                if (m_fftProvider == null || m_fftProvider.AcquisitionTech != AcquisitionTech.Meter) {
+                    if (m_fftProvider != null) m_fftProvider.Dispose();
                     if(Inputs.AutoTech == true && Inputs.AutoTechRule == SwpTypeAutoRule.Fastest && m_configType == FftConfigType.CSAS_SegmentRequest) {
                         m_configType = FftConfigType.CSAS_NewAquire;  // This weird case is SC1 platform with SystemView
                     }

@@ -1,6 +1,7 @@
 // Stand-in for the platform's array-manager observer chain (Agilent.SA.MAC): each engine object that owns
 // buffers has an observer; observers are chained to a parent, the allocation event reaches the children, and
-// segments are allocated from managed .NET memory (an unlimited ArrayManager).
+// segments are allocated from managed .NET memory (an unlimited ArrayManager). As that memory is always there, an
+// observer that joins a parent is asked at once to allocate its segments (and so are the children it brings).
 using System;
 using System.Collections.Generic;
 using Agilent.Common.MemoryManager;
@@ -44,6 +45,7 @@ namespace Agilent.SA.MAC
                 {
                     parent._children.Add(this);
                 }
+                RaiseAllocateArraySegmentsEvent();
             }
         }
 
