@@ -24,7 +24,8 @@ namespace GpsaEngine.Tests
                 engine.Markers[0].Mode = MarkerMode.Normal;
                 Assert.True(engine.PeakSearch(1, PeakSearchType.MAX));
 
-                Assert.Equal(1e9, engine.Markers[0].X, 0);
+                // the simulated noise (+-2 dB) moves the maximum within about 0.12 of the peak's half width (span / 20)
+                Assert.InRange(engine.Markers[0].X, 1e9 - 0.6e6, 1e9 + 0.6e6);
                 Assert.InRange(engine.Markers[0].Y, -6.0, 2.0);
                 ISpectrum trace = engine.UserTraces[0].Result;
                 Assert.Equal(1001, trace.NumValidPoints);
