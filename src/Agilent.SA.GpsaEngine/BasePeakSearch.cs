@@ -704,7 +704,7 @@ namespace Agilent.SA.GPSA
 
         public bool CalcMaxPeak(IXYZData trace)
         {
-            DoubleArray pYArray = m_traceData.FindYArrayFromZIndex(m_currentZIndex);
+            DoubleArray pYArray = trace.FindYArrayFromZIndex(m_currentZIndex);
             m_currentX = trace.X[0];
             m_currentY = pYArray[0];
 

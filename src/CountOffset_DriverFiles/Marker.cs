@@ -226,9 +226,9 @@ namespace Agilent.SA.GPSA
 			}
 			set
 			{
+				m_refMarker = value;
 				if (value != null)
 				{
-					m_refMarker = value;
 					m_config.RefMarkerNum = m_refMarker.MarkerNum;
 
 					if (m_refMarker.Mode == MarkerMode.Off)
