@@ -333,9 +333,15 @@ namespace Agilent.SA.Types
         Lp300kHz,
     }
 
+    /// <summary>
+    /// The analyzer a legacy remote language emulates. LegacyTraces.cs reads the model number from characters 2..5
+    /// of the name: models up to 8565 and later ones do trace math differently.
+    /// </summary>
     public enum LegacyEmulationMode
     {
         None,
+        HP8560E,
+        HP8566B,
     }
 
     public enum LegacyTraceMathMode

@@ -1,6 +1,8 @@
 using System;
+using System.Collections;
 using Agilent.Physics;
 using Agilent.SA.GPSA;
+using Agilent.SA.MAC;
 using Agilent.SA.Types;
 using GpsaHost;
 
@@ -20,10 +22,17 @@ namespace GpsaEngine.Tests
         }
 
         public Bench(params double[] tones)
+            : this(null, tones)
+        {
+        }
+
+        /// <summary>An engine on the host's own platform database (null: the engine's default one).</summary>
+        public Bench(Hashtable platform, params double[] tones)
         {
             Physics = new PhysicsRequestFactory("localhost");
             Tones(tones);
-            Engine = Program.NewEngine(Physics);
+            Engine = platform == null ? Program.NewEngine(Physics)
+                : new Agilent.SA.GPSA.GpsaEngine(Physics, platform, new ArrayManagerObserver(), 7);
             Engine.PrepareResources();
         }
 
@@ -57,6 +66,23 @@ namespace GpsaEngine.Tests
                 }
                 configure?.Invoke(p);
             });
+        }
+
+        /// <summary>The next sweep of the same measurement, as a continuous measurement runs it: no new Setup.</summary>
+        public void Again()
+        {
+            var completed = new System.Threading.ManualResetEvent(false);
+            EventHandler onCompleted = (sender, e) => completed.Set();
+            Engine.Completed += onCompleted;
+            try
+            {
+                Engine.Execute();
+                Xunit.Assert.True(completed.WaitOne(TimeSpan.FromSeconds(60)), "the sweep did not complete");
+            }
+            finally
+            {
+                Engine.Completed -= onCompleted;
+            }
         }
 
         /// <summary>The user trace's value at the bucket of frequency x.</summary>
