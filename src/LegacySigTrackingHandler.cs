@@ -51,6 +51,7 @@ namespace Agilent.SA.GPSA
                 if (m_valid)
                 {
                     m_refX = m_peakSearch.Results.X;
+                    m_refY = m_peakSearch.Results.Y;
                 }
                 else
                 {

@@ -729,16 +729,17 @@ namespace Agilent.SA.GPSA
 
         public bool CalcMaxPeakAll(IXYZData trace)
         {
+            m_pkResult.Y = double.MinValue;
+            m_pkResult.Valid = false;
+
             for (int i = 0; i < m_traceData.NumValidSlots; i++)
             {
+                m_currentZIndex = i;
                 DoubleArray pYArray = m_traceData.FindYArrayFromZIndex(m_currentZIndex);
                 m_currentX = trace.X[0];
                 m_currentY = pYArray[0];
 
                 BuildPeakList(trace);
-
-                m_pkResult.Y = double.MinValue;
-                m_pkResult.Valid = false;
 
                 for (int j = 0; j < m_peaksLength; j++)
                 {
