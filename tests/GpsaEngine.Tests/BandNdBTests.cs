@@ -28,7 +28,7 @@ namespace GpsaEngine.Tests
                 SetBand(e, 2, BandFunctionMode.BandNoise, 0.97e9, 10e6);
                 SetBand(e, 3, BandFunctionMode.BandOff, 1.01e9, 5e6);
                 SetBand(e, 4, BandFunctionMode.BandPower, 1.048e9, 10e6);     // reaches past the span
-                e.DataChanged(Agilent.SA.GPSA.GpsaEngine.Data.BaseMarkers);
+                e.DataChanged(Agilent.SA.GPSA.GpsaEngine.Data.BandFunctions);
 
                 IBandFunction[] f = e.BandFunctions;
                 Assert.True(f[0].Valid);
@@ -69,11 +69,12 @@ namespace GpsaEngine.Tests
             {
                 var e = b.Engine;
                 b.Sweep(p => { p.CenterFrequency = 1.01e9; p.Span = 20e6; p.Detector1 = Detector.Sample; }); // 20 kHz buckets
+                e.Markers[0].Mode = MarkerMode.Normal;
+                Assert.True(e.PeakSearch(1, PeakSearchType.MAX));
                 NdBPoint ndb = e.NdBPoints[0];
                 ndb.Active = true;
                 ndb.Threshold = n;
-                e.Markers[0].Mode = MarkerMode.Normal;
-                Assert.True(e.PeakSearch(1, PeakSearchType.MAX));
+                e.DataChanged(Agilent.SA.GPSA.GpsaEngine.Data.NdBPoints);
 
                 double halfWidth = Bench.Rbw / 2 * Math.Sqrt(n / (10 * Math.Log10(0.5)));
                 Assert.True(ndb.Valid);

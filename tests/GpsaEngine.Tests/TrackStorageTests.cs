@@ -1,6 +1,5 @@
 using System;
 using System.Threading;
-using Agilent.Common.Data;
 using Agilent.SA.GPSA;
 using Agilent.SA.Types;
 using Xunit;
@@ -23,7 +22,7 @@ namespace GpsaEngine.Tests
             var platform = Agilent.SA.GPSA.GpsaEngine.BuildFakePlatformDatabase();
             if (legacy)
             {
-                platform["LegacyEmuMode"] = new EmulationSetting();
+                platform["LegacyEmuMode"] = new Bench.LegacyEmulation();
             }
             using (var b = new Bench(platform, 1.0e9, -40))
             {
@@ -138,10 +137,6 @@ namespace GpsaEngine.Tests
                 Assert.Equal(-15, slots.FindYArrayFromZIndex(4)[900], 0.01);
                 Assert.True(slots.FindYArrayFromZIndex(1)[900] < -79);
             }
-        }
-
-        private sealed class EmulationSetting : IEnumParameter
-        {
         }
     }
 }

@@ -1,6 +1,5 @@
 using System;
 using System.Collections;
-using Agilent.Common.Data;
 using Agilent.SA.GPSA;
 using Agilent.SA.Types;
 using Xunit;
@@ -111,7 +110,7 @@ namespace GpsaEngine.Tests
         public void LegacyTracesHoldAndSubtractLikeTheEmulatedAnalyzer()
         {
             var platform = Agilent.SA.GPSA.GpsaEngine.BuildFakePlatformDatabase();
-            platform["LegacyEmuMode"] = new EmulationSetting();
+            platform["LegacyEmuMode"] = new Bench.LegacyEmulation();
             using (var b = new Bench(platform, 1.01e9, -26))
             {
                 IUserTraces traces = b.Engine.UserTraceHandler;
@@ -135,10 +134,6 @@ namespace GpsaEngine.Tests
                 Assert.Equal(-20 - b.TraceAt(1, 1.03e9), b.TraceAt(0, 1.03e9), 0.1);
                 Assert.InRange(b.TraceAt(0, 1.01e9), -62.0, -57.0);  // noise less B's -26 dBm tone
             }
-        }
-
-        private sealed class EmulationSetting : IEnumParameter
-        {
         }
     }
 }

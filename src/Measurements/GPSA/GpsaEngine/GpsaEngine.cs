@@ -1822,9 +1822,9 @@ namespace Agilent.SA.GPSA
                 UpdateContPeak(dataSet);
             }
 
-            if (dataSet <= Data.PeakSearches) { UpdateBandFunctions(); }
+            if (dataSet <= Data.BandFunctions) { UpdateBandFunctions(); }
 
-            if (dataSet <= Data.BandFunctions) { UpdateNdBPoints(); }
+            if (dataSet <= Data.NdBPoints) { UpdateNdBPoints(); }
 
             if (dataSet == Data.DRITrace) { UpdateDRITrace(); }
         }
