@@ -341,7 +341,6 @@ namespace Agilent.SA.Types
     {
         None,
         HP8560E,
-        HP8566B,
     }
 
     public enum LegacyTraceMathMode
