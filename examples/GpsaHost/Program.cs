@@ -20,7 +20,7 @@ namespace GpsaHost
     {
         private const string Usage =
             "usage: GpsaHost [--tech Swept|IF_FFT|IF_FFT_TIME|Meter|PowerAcq|MCP|RTSA] [--source hw|sim] [--sim Peak|Noise|...]\n" +
-            "                [--cf Hz] [--span Hz] [--points N] [--rbw Hz] [--tone Hz,dBm]...";
+            "                [--cf Hz] [--span Hz] [--points N] [--rbw Hz] [--tone Hz,dBm]... [--count gate-s]";
 
         public static int Main(string[] args)
         {
@@ -60,6 +60,20 @@ namespace GpsaHost
                     Console.WriteLine(string.Format(CultureInfo.InvariantCulture,
                         "{0} sweep: {1} points, marker 1 at {2:0.######} MHz, {3:0.00} dBm; trace min {4:0.00} dBm, mean {5:0.00} dBm",
                         settings.TechName, y.Length, engine.Markers[0].X / 1e6, engine.Markers[0].Y, y.Min(), y.Average()));
+                    if (settings.CountGate.HasValue)
+                    {
+                        // The counter counts near marker 1 after each sweep: one more sweep with it on.
+                        engine.FreqCntHandler.CounterOn = true;
+                        engine.FreqCntHandler.SelectedMarker = 1;
+                        engine.FreqCntHandler.GateTime = settings.CountGate.Value;
+                        if (!Sweep(engine, settings.ApplyTo, TimeSpan.FromSeconds(60)))
+                        {
+                            Console.Error.WriteLine("GpsaHost: the counted sweep did not complete");
+                            return 1;
+                        }
+                        Console.WriteLine(string.Format(CultureInfo.InvariantCulture, "marker 1 count: {0:0.###} MHz",
+                            engine.FreqCntHandler.Results[0] / 1e6));
+                    }
                 }
                 finally
                 {
@@ -114,6 +128,7 @@ namespace GpsaHost
         public double Span = 100e6;
         public int Points = 1001;
         public double Rbw = 1e6;
+        public double? CountGate;
         public List<KeyValuePair<double, double>> Tones = new List<KeyValuePair<double, double>>();
 
         public void ApplyTo(SweepParms p)
@@ -151,6 +166,7 @@ namespace GpsaHost
                     case "--span": s.Span = ParseNumber(value, "span"); break;
                     case "--points": s.Points = (int)ParseNumber(value, "number of points"); break;
                     case "--rbw": s.Rbw = ParseNumber(value, "RBW"); break;
+                    case "--count": s.CountGate = ParseNumber(value, "counter gate time"); break;
                     case "--tone":
                         string[] parts = value.Split(',');
                         if (parts.Length != 2)
@@ -173,6 +189,10 @@ namespace GpsaHost
             if (s.Span < 0)
             {
                 throw new ArgumentException("the span is below zero");
+            }
+            if (s.CountGate < 0)
+            {
+                throw new ArgumentException("the counter gate time is below zero");
             }
             if (s.Points < 1 || s.Rbw <= 0)
             {

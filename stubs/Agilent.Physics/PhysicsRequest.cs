@@ -155,7 +155,7 @@ namespace Agilent.Physics
                 worker = _worker;
             }
             Guid id = RequestID;
-            worker.ContinueWith(t =>
+            Task raised = worker.ContinueWith(t =>
             {
                 PhysicsResultEventArgs args = new PhysicsResultEventArgs
                 {
@@ -164,6 +164,16 @@ namespace Agilent.Physics
                 };
                 AbortComplete?.Invoke(this, args);
             });
+            if (AbortCompletesBeforeReturn)
+            {
+                raised.Wait();
+            }
+        }
+
+        /// <summary>True for a kind whose Abort() returns only once AbortComplete has been raised.</summary>
+        protected virtual bool AbortCompletesBeforeReturn
+        {
+            get { return false; }
         }
 
         /// <summary>The acquisition started last (done when idle).</summary>

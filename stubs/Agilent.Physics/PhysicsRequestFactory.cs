@@ -1,6 +1,7 @@
 // Stand-in for the physics server's request factory: builds a request by its kind name ("SweptBuckets",
 // "IQPairs", ...), i.e. the stand-in request class named <kind>Request, and hands it the simulated RF input that
-// the host set on this factory.
+// the host set on this factory. A factory built on a stand-in PhysicsServer reaches that server's hardware, so
+// every factory on one server sees the same input.
 using System;
 using System.Linq;
 
@@ -18,6 +19,19 @@ namespace Agilent.Physics
         string HostName { get; }
     }
 
+    /// <summary>The stand-in physics server a host may register (IPhysicsServer, IPhysicsRequestFactories): its hardware.</summary>
+    public class PhysicsServer : IPhysicsServer, IPhysicsRequestFactories
+    {
+        public PhysicsServer(string hostName)
+        {
+            HostName = hostName;
+        }
+
+        public string HostName { get; private set; }
+
+        public SimulatedInput Input { get; } = new SimulatedInput();
+    }
+
     public class PhysicsRequestFactory
     {
         public PhysicsRequestFactory(string hostName)
@@ -28,12 +42,17 @@ namespace Agilent.Physics
         public PhysicsRequestFactory(IPhysicsServer server)
             : this(server == null ? null : server.HostName)
         {
+            PhysicsServer simulated = server as PhysicsServer;
+            if (simulated != null)
+            {
+                Input = simulated.Input;
+            }
         }
 
         public string HostName { get; private set; }
 
         /// <summary>What the stand-in hardware sees at its RF input.</summary>
-        public SimulatedInput Input { get; } = new SimulatedInput();
+        public SimulatedInput Input { get; private set; } = new SimulatedInput();
 
         public PhysicsRequest ConstructRequest(string kind)
         {

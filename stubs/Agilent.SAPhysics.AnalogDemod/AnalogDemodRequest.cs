@@ -1,7 +1,8 @@
 // Stand-in for the physics server's analog demodulation (tune and listen) request. The stand-in hardware has no
-// audio device: a demodulation at CenterFrequency simply lasts DemodTime. Single (or triggered) completes after one
-// DemodTime; continuous completes after every DemodTime until aborted; Off (or Disable) switches the demodulator
-// off and completes at once. Abort() ends a demodulation in progress.
+// audio device: a demodulation at CenterFrequency simply lasts DemodTime, and the input shows meanwhile where the
+// demodulator listens (SimulatedInput.ListeningAt). Single (or triggered) completes after one DemodTime; continuous
+// completes after every DemodTime until aborted; Off (or Disable) switches the demodulator off and completes at
+// once. Abort() ends a demodulation in progress and returns once AbortComplete has been raised.
 using System;
 using System.Threading;
 using Agilent.Physics;
@@ -46,15 +47,27 @@ namespace Agilent.SAPhysics.AnalogDemod
             DemodState state = DemodState;
             bool off = state == DemodState.Off || state == DemodState.Disable;
             bool continuous = state == DemodState.Cont || state == DemodState.Enable;
+            Input.ListeningAt = off ? (double?)null : CenterFrequency;
             do
             {
                 if (!off && cancel.WaitHandle.WaitOne(TimeSpan.FromSeconds(Math.Max(0, DemodTime))))
                 {
+                    Input.ListeningAt = null;
                     return;
+                }
+                if (!continuous)
+                {
+                    Input.ListeningAt = null;
                 }
                 Complete?.Invoke(this, new PhysicsResultEventArgs { RequestID = requestId });
             }
             while (continuous && DemodTime > 0 && !cancel.IsCancellationRequested);
+            Input.ListeningAt = null;
+        }
+
+        protected override bool AbortCompletesBeforeReturn
+        {
+            get { return true; }
         }
     }
 }

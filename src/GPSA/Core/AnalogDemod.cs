@@ -479,6 +479,7 @@ namespace Agilent.SA.GPSA
             set
             {
                 bool oldActive = m_active;
+                m_active = value;
                 if (oldActive && (value == false))
                 {
                     StopAnalogDemodListen();
@@ -491,7 +492,6 @@ namespace Agilent.SA.GPSA
                         Execute();
                     }
                 }
-                m_active = value;
             }
         }
 

@@ -556,6 +556,7 @@ namespace Agilent.SA.GPSA
             config["RtsaSteppedDensityMax"] = 160e6;
             config["RtsaMaxStepWhileStreaming"] = 160e6;
             config["UWStopFreqMin"] = -1.0;
+            config["SyncPXIeSupported"] = false;
             return config;
         }
 

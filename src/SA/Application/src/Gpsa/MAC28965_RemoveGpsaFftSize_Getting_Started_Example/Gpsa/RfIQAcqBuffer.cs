@@ -577,6 +577,7 @@ namespace Agilent.SA.MAC
             switch (physicsReq.DataFormat)
             {
                 case DataFormat.Float:
+                case DataFormat.SPInt32Ieee:
                     // We need to remember the original data format requested by the client,
                     // as we'll need it later.
                     buff._originalDataFormat = physicsReq.DataFormat;
