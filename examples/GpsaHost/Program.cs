@@ -20,7 +20,7 @@ namespace GpsaHost
     {
         private const string Usage =
             "usage: GpsaHost [--tech Swept|IF_FFT|IF_FFT_TIME|Meter|PowerAcq|MCP|RTSA] [--source hw|sim] [--sim Peak|Noise|...]\n" +
-            "                [--cf Hz] [--span Hz] [--points N] [--rbw Hz] [--tone Hz,dBm]...";
+            "                [--cf Hz] [--span Hz] [--points N] [--rbw Hz] [--count N] [--tone Hz,dBm]...";
 
         public static int Main(string[] args)
         {
@@ -114,6 +114,7 @@ namespace GpsaHost
         public double Span = 100e6;
         public int Points = 1001;
         public double Rbw = 1e6;
+        public int Count = 1;
         public List<KeyValuePair<double, double>> Tones = new List<KeyValuePair<double, double>>();
 
         public void ApplyTo(SweepParms p)
@@ -129,6 +130,10 @@ namespace GpsaHost
             p.DataAmount = Points;
             p.ResolutionBW = Rbw;
             p.VideoBW1 = Rbw;
+            // RTSA: spectrum and density of Count acquisitions (0 runs until aborted) with 1024-point FFTs
+            p.AcquisitionCount = Count;
+            p.DoSpectrum[0] = p.DoHistogram = Tech == AcquisitionTech.RTSA;
+            p.FFTWindowLength = 1024;
         }
 
         public static Settings Parse(string[] args)
@@ -151,6 +156,7 @@ namespace GpsaHost
                     case "--span": s.Span = ParseNumber(value, "span"); break;
                     case "--points": s.Points = (int)ParseNumber(value, "number of points"); break;
                     case "--rbw": s.Rbw = ParseNumber(value, "RBW"); break;
+                    case "--count": s.Count = (int)ParseNumber(value, "acquisition count"); break;
                     case "--tone":
                         string[] parts = value.Split(',');
                         if (parts.Length != 2)

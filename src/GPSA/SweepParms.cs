@@ -1806,7 +1806,7 @@ namespace Agilent.SA.GPSA
             set
             {
                 m_parms.doHistogram = value;
-                m_dirty = value;
+                m_dirty = true;
             }
         }
 
@@ -1816,7 +1816,7 @@ namespace Agilent.SA.GPSA
             set
             {
                 m_parms.doSpectrogram = value;
-                m_dirty = value;
+                m_dirty = true;
             }
         }
 
@@ -1826,7 +1826,7 @@ namespace Agilent.SA.GPSA
             set
             {
                 m_parms.doRtPvt = value;
-                m_dirty = value;
+                m_dirty = true;
             }
         }
 
@@ -1836,7 +1836,7 @@ namespace Agilent.SA.GPSA
             set
             {
                 m_parms.doRtSpectrogram = value;
-                m_dirty = value;
+                m_dirty = true;
             }
         }
 
@@ -1846,7 +1846,7 @@ namespace Agilent.SA.GPSA
             set
             {
                 m_parms.doPowergram = value;
-                m_dirty = value;
+                m_dirty = true;
             }
         }
 
@@ -1856,7 +1856,7 @@ namespace Agilent.SA.GPSA
             set
             {
                 m_parms.doRtPowergram = value;
-                m_dirty = value;
+                m_dirty = true;
             }
         }
 

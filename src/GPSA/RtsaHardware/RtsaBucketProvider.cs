@@ -1124,7 +1124,7 @@ namespace Agilent.SA.GPSA
                 {
                     m_traces[1].NumValidPoints = m_config.DataAmountTimeDomain;
                 }
-                if (m_traces[3].ForceTimeDomain && m_traces[3].NumValidPoints == 0)
+                if (m_traces.Length > 3 && m_traces[3].ForceTimeDomain && m_traces[3].NumValidPoints == 0)
                 {
                     m_traces[3].NumValidPoints = m_config.DataAmountTimeDomain;
                 }
