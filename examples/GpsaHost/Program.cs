@@ -20,7 +20,7 @@ namespace GpsaHost
     {
         private const string Usage =
             "usage: GpsaHost [--tech Swept|IF_FFT|IF_FFT_TIME|Meter|PowerAcq|MCP|RTSA] [--source hw|sim] [--sim Peak|Noise|...]\n" +
-            "                [--cf Hz] [--span Hz] [--points N] [--rbw Hz] [--tone Hz,dBm]... [--count gate-s]";
+            "                [--cf Hz] [--span Hz] [--points N] [--rbw Hz] [--acquisitions N] [--counter gate-s] [--tone Hz,dBm]...";
 
         public static int Main(string[] args)
         {
@@ -129,6 +129,7 @@ namespace GpsaHost
         public int Points = 1001;
         public double Rbw = 1e6;
         public double? CountGate;
+        public int Acquisitions = 1;
         public List<KeyValuePair<double, double>> Tones = new List<KeyValuePair<double, double>>();
 
         public void ApplyTo(SweepParms p)
@@ -144,6 +145,10 @@ namespace GpsaHost
             p.DataAmount = Points;
             p.ResolutionBW = Rbw;
             p.VideoBW1 = Rbw;
+            // RTSA: spectrum and density of that many acquisitions (0 runs until aborted) with 1024-point FFTs
+            p.AcquisitionCount = Acquisitions;
+            p.DoSpectrum[0] = p.DoHistogram = Tech == AcquisitionTech.RTSA;
+            p.FFTWindowLength = 1024;
         }
 
         public static Settings Parse(string[] args)
@@ -166,7 +171,8 @@ namespace GpsaHost
                     case "--span": s.Span = ParseNumber(value, "span"); break;
                     case "--points": s.Points = (int)ParseNumber(value, "number of points"); break;
                     case "--rbw": s.Rbw = ParseNumber(value, "RBW"); break;
-                    case "--count": s.CountGate = ParseNumber(value, "counter gate time"); break;
+                    case "--counter": s.CountGate = ParseNumber(value, "counter gate time"); break;
+                    case "--acquisitions": s.Acquisitions = (int)ParseNumber(value, "acquisition count"); break;
                     case "--tone":
                         string[] parts = value.Split(',');
                         if (parts.Length != 2)
