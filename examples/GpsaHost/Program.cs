@@ -20,7 +20,8 @@ namespace GpsaHost
     {
         private const string Usage =
             "usage: GpsaHost [--tech Swept|IF_FFT|IF_FFT_TIME|Meter|PowerAcq|MCP|RTSA] [--source hw|sim] [--sim Peak|Noise|...]\n" +
-            "                [--cf Hz] [--span Hz] [--points N] [--rbw Hz] [--stepped On|Off|Auto] [--tone Hz,dBm]...";
+            "                [--cf Hz] [--span Hz] [--points N] [--rbw Hz] [--stepped On|Off|Auto] [--acquisitions N] [--counter gate-s]\n" +
+            "                [--tone Hz,dBm]...";
 
         public static int Main(string[] args)
         {
@@ -64,6 +65,20 @@ namespace GpsaHost
                     {
                         Console.WriteLine(string.Format(CultureInfo.InvariantCulture, "meter 1 at {0:0.######} MHz: {1:0.00} dBm",
                             settings.CenterFrequency / 1e6, engine.Sweep.Data[engine.SweepParms.SimultaneousTraces - 1].Y[0]));
+                    }
+                    if (settings.CountGate.HasValue)
+                    {
+                        // The counter counts near marker 1 after each sweep: one more sweep with it on.
+                        engine.FreqCntHandler.CounterOn = true;
+                        engine.FreqCntHandler.SelectedMarker = 1;
+                        engine.FreqCntHandler.GateTime = settings.CountGate.Value;
+                        if (!Sweep(engine, settings.ApplyTo, TimeSpan.FromSeconds(60)))
+                        {
+                            Console.Error.WriteLine("GpsaHost: the counted sweep did not complete");
+                            return 1;
+                        }
+                        Console.WriteLine(string.Format(CultureInfo.InvariantCulture, "marker 1 count: {0:0.###} MHz",
+                            engine.FreqCntHandler.Results[0] / 1e6));
                     }
                 }
                 finally
@@ -120,6 +135,8 @@ namespace GpsaHost
         public int Points = 1001;
         public double Rbw = 1e6;
         public OnOffAuto? Stepped;
+        public double? CountGate;
+        public int Acquisitions = 1;
         public List<KeyValuePair<double, double>> Tones = new List<KeyValuePair<double, double>>();
 
         public void ApplyTo(SweepParms p)
@@ -152,6 +169,10 @@ namespace GpsaHost
                 p.NumDetectors = 1;
                 p.SimultaneousTraces = 2;
             }
+            // RTSA: spectrum and density of that many acquisitions (0 runs until aborted) with 1024-point FFTs
+            p.AcquisitionCount = Acquisitions;
+            p.DoSpectrum[0] = p.DoHistogram = Tech == AcquisitionTech.RTSA;
+            p.FFTWindowLength = 1024;
         }
 
         public static Settings Parse(string[] args)
@@ -175,6 +196,8 @@ namespace GpsaHost
                     case "--points": s.Points = (int)ParseNumber(value, "number of points"); break;
                     case "--rbw": s.Rbw = ParseNumber(value, "RBW"); break;
                     case "--stepped": s.Stepped = ParseEnum<OnOffAuto>(value, "stepped buckets setting"); break;
+                    case "--counter": s.CountGate = ParseNumber(value, "counter gate time"); break;
+                    case "--acquisitions": s.Acquisitions = (int)ParseNumber(value, "acquisition count"); break;
                     case "--tone":
                         string[] parts = value.Split(',');
                         if (parts.Length != 2)
@@ -197,6 +220,10 @@ namespace GpsaHost
             if (s.Span < 0)
             {
                 throw new ArgumentException("the span is below zero");
+            }
+            if (s.CountGate < 0)
+            {
+                throw new ArgumentException("the counter gate time is below zero");
             }
             if (s.Points < 1 || s.Rbw <= 0)
             {

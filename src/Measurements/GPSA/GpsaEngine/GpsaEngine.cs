@@ -556,6 +556,7 @@ namespace Agilent.SA.GPSA
             config["RtsaSteppedDensityMax"] = 160e6;
             config["RtsaMaxStepWhileStreaming"] = 160e6;
             config["UWStopFreqMin"] = -1.0;
+            config["SyncPXIeSupported"] = false;
             return config;
         }
 
@@ -1822,9 +1823,9 @@ namespace Agilent.SA.GPSA
                 UpdateContPeak(dataSet);
             }
 
-            if (dataSet <= Data.PeakSearches) { UpdateBandFunctions(); }
+            if (dataSet <= Data.BandFunctions) { UpdateBandFunctions(); }
 
-            if (dataSet <= Data.BandFunctions) { UpdateNdBPoints(); }
+            if (dataSet <= Data.NdBPoints) { UpdateNdBPoints(); }
 
             if (dataSet == Data.DRITrace) { UpdateDRITrace(); }
         }
