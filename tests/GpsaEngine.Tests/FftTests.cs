@@ -22,6 +22,16 @@ namespace GpsaEngine.Tests
             return Tone - 3.0 * Math.Pow(2.0 * offset / rbw, 2.0);
         }
 
+        /// <summary>IF_FFT over 100 MHz around 1 GHz with a 1 MHz RBW and VBW (100 kHz buckets).</summary>
+        private static void Wide(SweepParms p)
+        {
+            p.AcquisitionTech = AcquisitionTech.IF_FFT;
+            p.CenterFrequency = 1e9;
+            p.Span = 100e6;
+            p.ResolutionBW = 1e6;
+            p.VideoBW1 = 1e6;
+        }
+
         private static double YAt(ISpectrum trace, double x)
         {
             int i = Enumerable.Range(0, trace.NumValidPoints).OrderBy(k => Math.Abs(trace.X[k] - x)).First();
@@ -46,14 +56,7 @@ namespace GpsaEngine.Tests
         {
             using (var engine = Harness.NewEngine(toneHz, Tone))
             {
-                Harness.Sweep(engine, p =>
-                {
-                    p.AcquisitionTech = AcquisitionTech.IF_FFT;
-                    p.CenterFrequency = 1e9;
-                    p.Span = 100e6;
-                    p.ResolutionBW = 1e6;
-                    p.VideoBW1 = 1e6;
-                });
+                Harness.Sweep(engine, Wide);
 
                 Assert.IsType<FftBucketProvider>(engine.Sweep.DIAGProvider);
                 Assert.InRange(engine.Sweep.DIAGFftConfig.Spec.fftPerSpan, 4, 10);
@@ -78,11 +81,7 @@ namespace GpsaEngine.Tests
             {
                 Harness.Sweep(engine, p =>
                 {
-                    p.AcquisitionTech = AcquisitionTech.IF_FFT;
-                    p.CenterFrequency = 1e9;
-                    p.Span = 100e6;
-                    p.ResolutionBW = 1e6;
-                    p.VideoBW1 = 1e6;
+                    Wide(p);
                     p.Detector1 = Detector.Peak;
                 });
                 double expected = Skirt(200e3, 1e6);
@@ -101,10 +100,7 @@ namespace GpsaEngine.Tests
                 engine.Sweep.FftConfigType = FftConfigType.CSAS_None;
                 Harness.Sweep(engine, p =>
                 {
-                    p.AcquisitionTech = AcquisitionTech.IF_FFT;
-                    p.CenterFrequency = 1e9;
-                    p.Span = 100e6;
-                    p.ResolutionBW = 1e6;
+                    Wide(p);
                     p.VideoBW1 = 10e3;
                     p.Detector1 = Detector.Sample;
                 });
@@ -122,11 +118,8 @@ namespace GpsaEngine.Tests
             {
                 Harness.Sweep(engine, p =>
                 {
-                    p.AcquisitionTech = AcquisitionTech.IF_FFT;
+                    Wide(p);
                     p.SteppedBucketEnable = OnOffAuto.On;
-                    p.CenterFrequency = 1e9;
-                    p.Span = 100e6;
-                    p.ResolutionBW = 1e6;
                 });
                 Assert.IsType<SteppedBucketProvider>(engine.Sweep.DIAGProvider);
                 Assert.Equal(1001, engine.UserTraces[0].Result.NumValidPoints);
@@ -226,12 +219,7 @@ namespace GpsaEngine.Tests
         {
             using (var engine = Harness.NewEngine(1.0123e9, Tone))
             {
-                Harness.Sweep(engine, p =>
-                {
-                    p.AcquisitionTech = AcquisitionTech.IF_FFT;
-                    p.CenterFrequency = 1e9;
-                    p.Span = 100e6;
-                });
+                Harness.Sweep(engine, Wide);
                 FftSweepSpec spec = engine.Sweep.DIAGFftConfig.Spec;
                 var bundle = new FftDataBundle();
                 bundle.Setup(engine.SweepParms.DataStore, spec);
