@@ -1,4 +1,5 @@
 using System;
+using System.Collections;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
@@ -8,6 +9,8 @@ using Agilent.SA.GPSA;
 using Agilent.SA.InstInterfaces;
 using Agilent.SA.MAC;
 using Agilent.SA.Types;
+using Agilent.SAPhysics.Power;
+using Agilent.SAPhysics.RealTimeSA;
 
 namespace GpsaHost
 {
@@ -20,7 +23,7 @@ namespace GpsaHost
     {
         private const string Usage =
             "usage: GpsaHost [--tech Swept|IF_FFT|IF_FFT_TIME|Meter|PowerAcq|MCP|RTSA] [--source hw|sim] [--sim Peak|Noise|...]\n" +
-            "                [--cf Hz] [--span Hz] [--points N] [--rbw Hz] [--tone Hz,dBm]...";
+            "                [--cf Hz] [--span Hz] [--points N] [--rbw Hz] [--tone Hz,dBm]... [--channel Hz,Hz]... [--wide-zspan on]";
 
         public static int Main(string[] args)
         {
@@ -43,9 +46,10 @@ namespace GpsaHost
                 physics.Input.AddTone(tone.Key, tone.Value);
             }
 
-            using (GpsaEngine engine = NewEngine(physics))
+            using (GpsaEngine engine = NewEngine(physics, settings.WideZeroSpan ? WideZeroSpanPlatform() : null))
             {
                 engine.PrepareResources();
+                engine.Sweep.UseFastPower = settings.Channels.Count > 0;
                 try
                 {
                     if (!Sweep(engine, settings.ApplyTo, TimeSpan.FromSeconds(60)))
@@ -60,6 +64,10 @@ namespace GpsaHost
                     Console.WriteLine(string.Format(CultureInfo.InvariantCulture,
                         "{0} sweep: {1} points, marker 1 at {2:0.######} MHz, {3:0.00} dBm; trace min {4:0.00} dBm, mean {5:0.00} dBm",
                         settings.TechName, y.Length, engine.Markers[0].X / 1e6, engine.Markers[0].Y, y.Min(), y.Average()));
+                    if (engine.Sweep.ChannelPower != null)
+                    {
+                        Console.WriteLine("channel power (dBm): " + string.Join(", ", engine.Sweep.ChannelPower.Select(c => c.ToString("0.00", CultureInfo.InvariantCulture))));
+                    }
                 }
                 finally
                 {
@@ -78,10 +86,22 @@ namespace GpsaHost
             InstrumentServiceProvider.Register<IUsbPreampService>(new UsbPreampService());
         }
 
-        /// <summary>A GPSA engine on the given physics, with the engine's own platform database and 7 user traces.</summary>
-        public static GpsaEngine NewEngine(PhysicsRequestFactory physics)
+        /// <summary>A GPSA engine on the given physics and platform database (null: the engine's own) with 7 user traces.</summary>
+        public static GpsaEngine NewEngine(PhysicsRequestFactory physics, Hashtable platform = null)
         {
-            return new GpsaEngine(physics, null, new ArrayManagerObserver(), 7);
+            return new GpsaEngine(physics, platform, new ArrayManagerObserver(), 7);
+        }
+
+        /// <summary>The engine's platform database on hardware with the wide zero-span option and its real-time acquisition times.</summary>
+        public static Hashtable WideZeroSpanPlatform()
+        {
+            Hashtable platform = GpsaEngine.BuildFakePlatformDatabase();
+            platform["WideZerospanAvailable"] = true;
+            platform["MinRTSAAcquisitionTimes"] = new ArrayList
+            {
+                new Hashtable { { "ActiveResults", ActiveResults.StandardFft }, { "MaxIFBWSupported", 510e6 }, { "MinAcquisitionTime", 0.0005 } },
+            };
+            return platform;
         }
 
         /// <summary>Sets the measurement, runs one sweep and waits for it; false when it did not complete in time.</summary>
@@ -115,6 +135,8 @@ namespace GpsaHost
         public int Points = 1001;
         public double Rbw = 1e6;
         public List<KeyValuePair<double, double>> Tones = new List<KeyValuePair<double, double>>();
+        public List<ChannelInfo> Channels = new List<ChannelInfo>();
+        public bool WideZeroSpan;
 
         public void ApplyTo(SweepParms p)
         {
@@ -129,6 +151,7 @@ namespace GpsaHost
             p.DataAmount = Points;
             p.ResolutionBW = Rbw;
             p.VideoBW1 = Rbw;
+            p.Channels = Channels.Count > 0 ? Channels.ToArray() : null;
         }
 
         public static Settings Parse(string[] args)
@@ -159,6 +182,15 @@ namespace GpsaHost
                         }
                         s.Tones.Add(new KeyValuePair<double, double>(ParseNumber(parts[0], "tone frequency"), ParseNumber(parts[1], "tone power")));
                         break;
+                    case "--channel":
+                        string[] channel = value.Split(',');
+                        if (channel.Length != 2)
+                        {
+                            throw new ArgumentException("a channel is centre Hz,bandwidth Hz: " + value);
+                        }
+                        s.Channels.Add(new ChannelInfo(ParseNumber(channel[0], "channel centre"), ParseNumber(channel[1], "channel bandwidth")));
+                        break;
+                    case "--wide-zspan": s.WideZeroSpan = value == "on"; break;
                     default: throw new ArgumentException("unknown argument " + args[i]);
                 }
             }

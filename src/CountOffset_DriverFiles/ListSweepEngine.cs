@@ -475,8 +475,8 @@ namespace Agilent.SA.GPSA
 		{
 			while(m_runListSweep)
 			{
-				m_executeListSweep.Reset();
 				m_executeListSweep.WaitOne();
+				m_executeListSweep.Reset();
 				if(m_runListSweep)
 				{
 					if ( m_batchMode==false )

@@ -561,7 +561,6 @@ namespace Agilent.SA.GPSA {
                 throw new ApplicationException("Bad dataAmount");
             }
 
-			SetupResultTraces();  // also builds acqBw
 		
             if (UseFastPower) {
                 if (m_channelPower == null) {
@@ -696,6 +695,7 @@ namespace Agilent.SA.GPSA {
                 }
             }
             
+			SetupResultTraces();  // also builds acqBw
             SetupProvider();
             ShadowAnalogOutParms();
 

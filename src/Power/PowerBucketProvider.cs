@@ -298,6 +298,7 @@ namespace Agilent.SA.GPSA
                 }
                 AbsorbNewData(powerOutput);
                 m_physicsIdle = true;
+                SignalNewData();
                 SignalComplete();
             }
         }

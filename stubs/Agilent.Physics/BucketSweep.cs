@@ -1,4 +1,5 @@
-// Not a platform type: the acquisition loop the stand-in swept, stepped and power-vs-time requests share. It
+// Not a platform type: the acquisition loop the stand-in swept, stepped and power-vs-time requests share, with the
+// hardware limits they share (mixer overload level, frequency range). It
 // computes each point from the request's SimulatedInput, takes about the request's sweep time (in a few parts,
 // each delivered as soon as it is "measured"), writes the values into the client-side buffers the engine
 // registered, and stops early when the request is aborted.
@@ -19,6 +20,13 @@ namespace Agilent.Physics
 
         /// <summary>Power at the first mixer (input power less attenuation), in dBm, above which the ADC overranges.</summary>
         public const double MixerOverloadDbm = 10.0;
+
+        /// <summary>The frequency range the stand-in hardware tunes to, in Hz (the top is the platform database's FreqMax).</summary>
+        public const double MinFrequency = 0;
+        public const double MaxFrequency = 26.5e9;
+
+        /// <summary>Number of the information a sweep reaching outside that range reports.</summary>
+        public const int FrequencyOutOfRange = 1202;
 
         /// <summary>
         /// Auto-coupled sweep time of a swept analyzer: k * span / (RBW * min(RBW, VBW)) with k = 2.5 for a
@@ -105,20 +113,34 @@ namespace Agilent.Physics
             return true;
         }
 
-        /// <summary>True when any value exceeds the mixer overload level after attenuationDb of front-end attenuation.</summary>
-        public static bool Overranged(float[][] data, double attenuationDb)
+        /// <summary>True when any value exceeds the overload level (dBm, default the mixer's) after attenuationDb of front-end attenuation.</summary>
+        public static bool Overranged(float[][] data, double attenuationDb, double overloadDbm = MixerOverloadDbm)
         {
             foreach (float[] values in data)
             {
                 foreach (float value in values)
                 {
-                    if (value - attenuationDb > MixerOverloadDbm)
+                    if (value - attenuationDb > overloadDbm)
                     {
                         return true;
                     }
                 }
             }
             return false;
+        }
+
+        /// <summary>
+        /// The information an acquisition over [low, high] reports: one error when it reaches outside the hardware's
+        /// frequency range (MinFrequency to MaxFrequency), none otherwise.
+        /// </summary>
+        public static PhysicsInformation[] RangeInformation(double low, double high)
+        {
+            if (low >= MinFrequency && high <= MaxFrequency)
+            {
+                return new PhysicsInformation[0];
+            }
+            return new[] { new PhysicsInformation(FrequencyOutOfRange, InformationType.Error,
+                string.Format("Frequency out of range: {0} Hz to {1} Hz reaches outside {2} Hz to {3} Hz", low, high, MinFrequency, MaxFrequency)) };
         }
 
         /// <summary>Waits seconds, or until cancelled; true when cancelled.</summary>

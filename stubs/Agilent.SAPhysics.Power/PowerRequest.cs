@@ -1,7 +1,8 @@
 // Stand-in for the physics server's multi-channel power request. Here one acquisition waits for its trigger (the
 // simulated input triggers at once), the trigger delay and the acquisition time, then measures on the simulated
 // RF input each channel's integrated power (the tones inside it plus the noise in its bandwidth) and, when asked,
-// a power spectrum across the channels' span; with noise correction the noise the analyzer adds is taken out.
+// a power spectrum across the channels' span in buckets one RBW wide; with noise correction the noise the analyzer
+// adds is taken out.
 using System;
 using System.Linq;
 using System.Threading;
@@ -70,9 +71,6 @@ namespace Agilent.SAPhysics.Power
         public double TriggerTimeout { get; set; }
         public bool UsePreSelector { get; set; }
 
-        /// <summary>Points of the power spectrum.</summary>
-        public int DataAmount { get; set; } = 1001;
-
         public event CompleteEventHandler Complete;
         public event EventHandler Triggered;
 
@@ -125,11 +123,11 @@ namespace Agilent.SAPhysics.Power
             return SimulatedInput.MwToDbm(Math.Max(tones, noise * NoiseCorrectionFloor));
         }
 
-        /// <summary>Average-detected power of DataAmount buckets across [low, high] through the RBW filter.</summary>
+        /// <summary>Average-detected power of buckets one RBW wide across [low, high] through the RBW filter.</summary>
         private double[] Spectrum(double low, double high)
         {
-            double[] spectrum = new double[DataAmount];
-            double width = (high - low) / DataAmount;
+            double[] spectrum = new double[Math.Max(1, (int)Math.Round((high - low) / ResolutionBW))];
+            double width = (high - low) / spectrum.Length;
             double noise = Input.NoisePowerMw(ResolutionBW);
             for (int i = 0; i < spectrum.Length; i++)
             {

@@ -1,7 +1,9 @@
 // Stand-in for the physics server's swept-LO bucket sweep. The engine sets the hardware settings (recorded as
 // plain properties) and calls Process(); the stand-in hardware then sweeps the simulated input: DataAmount buckets
-// across CenterFrequency +- Span/2, each detector's power per bucket through the RBW filter, delivered in a few
-// NewData parts and a Complete, taking about SweepTime (the auto sweep time when none is set).
+// across CenterFrequency +- Span/2, each detector's power per bucket through the RBW filter (at most
+// MaxResolutionBW wide), delivered in a few NewData parts and a Complete, taking about SweepTime (the auto sweep
+// time when none is set). Each part flags ADC over-range and, with the RF preselector in use, its overload; the
+// Complete reports a sweep reaching outside the hardware's frequency range in its ResultInformation.
 using System;
 using System.Collections.Generic;
 using System.Threading;
@@ -16,6 +18,12 @@ namespace Agilent.SAPhysics.SweptBuckets
 {
     public class SweptBucketsRequest : PhysicsRequest
     {
+        /// <summary>The widest RBW filter of the swept IF, in Hz.</summary>
+        public const double MaxResolutionBW = 8e6;
+
+        /// <summary>Power at the RF preselector (input power less attenuation), in dBm, above which it overloads.</summary>
+        public const double PreselectorOverloadDbm = 0.0;
+
         public SweptBucketsRequest()
         {
             SoftwareImageSuppressionInfo = new List<SoftwareImageSuppressionInfo>
@@ -185,7 +193,7 @@ namespace Agilent.SAPhysics.SweptBuckets
         /// <summary>What a sweep with the current settings would be, without sweeping (no buckets).</summary>
         public CompleteEventArgs PreviewSettings()
         {
-            double autoSweepTime = BucketSweep.AutoSweepTime(Span, ResolutionBW, VideoBW1);
+            double autoSweepTime = BucketSweep.AutoSweepTime(Span, Math.Min(ResolutionBW, MaxResolutionBW), VideoBW1);
             return new CompleteEventArgs
             {
                 RequestID = RequestID,
@@ -203,12 +211,14 @@ namespace Agilent.SAPhysics.SweptBuckets
             SimulatedInput input = Input;
             double center = CenterFrequency;
             double span = Span;
-            double rbw = ResolutionBW;
+            double rbw = Math.Min(ResolutionBW, MaxResolutionBW);
             int amount = DataAmount;
             DetectorMode[] detectors = BucketSweep.Detectors(NumDetectors, DetectorMode1, DetectorMode2, DetectorMode3);
             double attenuation = (MechanicalAttenuatorBypass ? 0 : MechAttenuation) + (ElecAttBypass ? 0 : ElecAttenuation);
             CompleteEventArgs complete = PreviewSettings();
             complete.RequestID = requestId;
+            complete.ResultInformation = BucketSweep.RangeInformation(center - span / 2, center + span / 2);
+            bool preselector = UseRFPreselector;
             DataMarshallingObject marshalling = PhysicsParameters.DataMarshallingObject;
 
             if (TriggerSource != TriggerSource.Immediate && TriggerSource != TriggerSource.FreeRun)
@@ -227,6 +237,7 @@ namespace Agilent.SAPhysics.SweptBuckets
                     args.Data2 = data.Length > 1 ? data[1] : null;
                     args.Data3 = data.Length > 2 ? data[2] : null;
                     args.ADCOverRange = BucketSweep.Overranged(data, attenuation);
+                    args.RFPreselectorOverloaded = preselector && BucketSweep.Overranged(data, attenuation, PreselectorOverloadDbm);
                     if (isLast)
                     {
                         Complete?.Invoke(this, args);

@@ -70,9 +70,9 @@ namespace Agilent.SA.GPSA
 		/// <summary>
 		/// Thsi one actually fires off the fake sweep
 		/// </summary>
-		public override void Initiate(Spectrum[] traces)
+		public override void Initiate(Spectrum[] traces, ChannelPowerCollection channelPower)
 		{
-			base.Initiate(traces);
+			base.Initiate(traces, channelPower);
             int nPoints = m_config.DataAmount;
             double sweepTime = m_config.SweepTime;
 			m_tickTime = m_config.UpdateInterval;
