@@ -124,7 +124,10 @@ namespace GpsaHost
             return platform;
         }
 
-        /// <summary>Sets the measurement, runs one sweep and waits for it; false when it did not complete in time.</summary>
+        /// <summary>
+        /// Sets the measurement (none: the next sweep of the same one), runs one sweep and waits for it; false when it
+        /// did not complete in time.
+        /// </summary>
         public static bool Sweep(GpsaEngine engine, Action<SweepParms> configure, TimeSpan timeout)
         {
             ManualResetEvent completed = new ManualResetEvent(false);
@@ -132,8 +135,11 @@ namespace GpsaHost
             engine.Completed += onCompleted;
             try
             {
-                configure(engine.SweepParms);
-                engine.Setup();
+                if (configure != null)
+                {
+                    configure(engine.SweepParms);
+                    engine.Setup();
+                }
                 engine.Execute();
                 return completed.WaitOne(timeout);
             }

@@ -31,8 +31,7 @@ namespace GpsaEngine.Tests
         {
             Physics = new PhysicsRequestFactory("localhost");
             Tones(tones);
-            Engine = platform == null ? Program.NewEngine(Physics)
-                : new Agilent.SA.GPSA.GpsaEngine(Physics, platform, new ArrayManagerObserver(), 7);
+            Engine = Program.NewEngine(Physics, platform);
             Engine.PrepareResources();
         }
 
@@ -71,18 +70,7 @@ namespace GpsaEngine.Tests
         /// <summary>The next sweep of the same measurement, as a continuous measurement runs it: no new Setup.</summary>
         public void Again()
         {
-            var completed = new System.Threading.ManualResetEvent(false);
-            EventHandler onCompleted = (sender, e) => completed.Set();
-            Engine.Completed += onCompleted;
-            try
-            {
-                Engine.Execute();
-                Xunit.Assert.True(completed.WaitOne(TimeSpan.FromSeconds(60)), "the sweep did not complete");
-            }
-            finally
-            {
-                Engine.Completed -= onCompleted;
-            }
+            Xunit.Assert.True(Program.Sweep(Engine, null, TimeSpan.FromSeconds(60)), "the sweep did not complete");
         }
 
         /// <summary>The user trace's value at the bucket of frequency x.</summary>

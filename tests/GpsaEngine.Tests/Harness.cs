@@ -1,5 +1,4 @@
 using System;
-using Agilent.Physics;
 using Agilent.SA.GPSA;
 using GpsaHost;
 using Xunit;
@@ -12,22 +11,10 @@ namespace GpsaEngine.Tests
     /// <summary>Builds and runs the engine the way the host example does.</summary>
     internal static class Harness
     {
-        static Harness()
-        {
-            Program.RegisterServices();
-        }
-
         /// <summary>A prepared engine on the stand-in physics whose input carries the given tones (Hz, dBm pairs).</summary>
         public static Agilent.SA.GPSA.GpsaEngine NewEngine(params double[] tones)
         {
-            PhysicsRequestFactory physics = new PhysicsRequestFactory("localhost");
-            for (int i = 0; i + 1 < tones.Length; i += 2)
-            {
-                physics.Input.AddTone(tones[i], tones[i + 1]);
-            }
-            Agilent.SA.GPSA.GpsaEngine engine = Program.NewEngine(physics);
-            engine.PrepareResources();
-            return engine;
+            return new Bench(tones).Engine;
         }
 
         /// <summary>Runs one sweep of the measurement the test sets and waits for it.</summary>
