@@ -172,4 +172,37 @@ namespace Agilent.Physics
             }
         }
     }
+
+    /// <summary>
+    /// One part of a bucket acquisition: the next NumberOfBuckets buckets (points), in dBm, per detector. The
+    /// swept, stepped and power-vs-time results derive from it.
+    /// </summary>
+    [Serializable]
+    public class BucketDataEventArgs : PhysicsResultEventArgs
+    {
+        public int NumberOfBuckets { get; set; }
+
+        /// <summary>Detector 1's buckets of this part.</summary>
+        public float[] Data1 { get; set; }
+
+        /// <summary>Detector 2's buckets of this part (null when the acquisition has fewer detectors).</summary>
+        public float[] Data2 { get; set; }
+
+        /// <summary>Detector 3's buckets of this part (null when the acquisition has fewer detectors).</summary>
+        public float[] Data3 { get; set; }
+
+        /// <summary>Set when the signal exceeded the ADC's range during this part.</summary>
+        public bool ADCOverRange { get; set; }
+
+        /// <summary>Takes over one part of BucketSweep.Run: the detectors' values and whether they overranged.</summary>
+        internal void SetPart(Guid requestId, float[][] data, bool adcOverRange)
+        {
+            RequestID = requestId;
+            NumberOfBuckets = data[0].Length;
+            Data1 = data[0];
+            Data2 = data.Length > 1 ? data[1] : null;
+            Data3 = data.Length > 2 ? data[2] : null;
+            ADCOverRange = adcOverRange;
+        }
+    }
 }

@@ -19,23 +19,10 @@ namespace Agilent.SAPhysics.PowerAcquisition
         }
     }
 
-    /// <summary>One part of an acquisition: the next NumberOfBuckets points in time, in dBm, per detector.</summary>
+    /// <summary>One part of an acquisition: the next points in time.</summary>
     [Serializable]
-    public class NewDataEventArgs : PhysicsResultEventArgs
+    public class NewDataEventArgs : BucketDataEventArgs
     {
-        public int NumberOfBuckets { get; set; }
-
-        /// <summary>Detector 1's points of this part.</summary>
-        public float[] Data1 { get; set; }
-
-        /// <summary>Detector 2's points of this part (null when the acquisition has fewer detectors).</summary>
-        public float[] Data2 { get; set; }
-
-        /// <summary>Detector 3's points of this part (null when the acquisition has fewer detectors).</summary>
-        public float[] Data3 { get; set; }
-
-        /// <summary>Set when the signal at the input exceeded the ADC's range during this part.</summary>
-        public bool ADCOverRange { get; set; }
     }
 
     /// <summary>The last part of an acquisition.</summary>

@@ -106,13 +106,8 @@ namespace Agilent.SAPhysics.PowerAcquisition
                 (first, count, data, isLast) =>
                 {
                     NewDataEventArgs args = isLast ? new CompleteEventArgs() : new NewDataEventArgs();
-                    args.RequestID = requestId;
-                    args.NumberOfBuckets = count;
-                    args.Data1 = data[0];
-                    args.Data2 = data.Length > 1 ? data[1] : null;
-                    args.Data3 = data.Length > 2 ? data[2] : null;
                     // the front-end setup of this request carries no attenuation
-                    args.ADCOverRange = BucketSweep.Overranged(data, 0);
+                    args.SetPart(requestId, data, BucketSweep.Overranged(data, 0));
                     if (isLast)
                     {
                         Complete?.Invoke(this, args);

@@ -19,24 +19,10 @@ namespace Agilent.SAPhysics.SweptBuckets
         }
     }
 
-    /// <summary>One part of a sweep: the next NumberOfBuckets buckets, in dBm, per detector.</summary>
+    /// <summary>One part of a sweep.</summary>
     [Serializable]
-    public class NewDataEventArgs : PhysicsResultEventArgs
+    public class NewDataEventArgs : BucketDataEventArgs
     {
-        public int NumberOfBuckets { get; set; }
-
-        /// <summary>Detector 1's buckets of this part.</summary>
-        public float[] Data1 { get; set; }
-
-        /// <summary>Detector 2's buckets of this part (null when the sweep has fewer detectors).</summary>
-        public float[] Data2 { get; set; }
-
-        /// <summary>Detector 3's buckets of this part (null when the sweep has fewer detectors).</summary>
-        public float[] Data3 { get; set; }
-
-        /// <summary>Set when the signal at the first mixer exceeded the ADC's range during this part.</summary>
-        public bool ADCOverRange { get; set; }
-
         public bool RFPreselectorOverloaded { get; set; }
 
         /// <summary>Per-bucket noise factors (null: the stand-in hardware returns none).</summary>

@@ -216,7 +216,6 @@ namespace Agilent.SAPhysics.SweptBuckets
             DetectorMode[] detectors = BucketSweep.Detectors(NumDetectors, DetectorMode1, DetectorMode2, DetectorMode3);
             double attenuation = (MechanicalAttenuatorBypass ? 0 : MechAttenuation) + (ElecAttBypass ? 0 : ElecAttenuation);
             CompleteEventArgs complete = PreviewSettings();
-            complete.RequestID = requestId;
             complete.ResultInformation = BucketSweep.RangeInformation(center - span / 2, center + span / 2);
             bool preselector = UseRFPreselector;
             DataMarshallingObject marshalling = PhysicsParameters.DataMarshallingObject;
@@ -231,12 +230,8 @@ namespace Agilent.SAPhysics.SweptBuckets
                 (d, first, count) => BucketSweep.Buckets(input, center, span, amount, rbw, detectors[d], first, count),
                 (first, count, data, isLast) =>
                 {
-                    NewDataEventArgs args = isLast ? complete : new NewDataEventArgs { RequestID = requestId };
-                    args.NumberOfBuckets = count;
-                    args.Data1 = data[0];
-                    args.Data2 = data.Length > 1 ? data[1] : null;
-                    args.Data3 = data.Length > 2 ? data[2] : null;
-                    args.ADCOverRange = BucketSweep.Overranged(data, attenuation);
+                    NewDataEventArgs args = isLast ? complete : new NewDataEventArgs();
+                    args.SetPart(requestId, data, BucketSweep.Overranged(data, attenuation));
                     args.RFPreselectorOverloaded = preselector && BucketSweep.Overranged(data, attenuation, PreselectorOverloadDbm);
                     if (isLast)
                     {
