@@ -62,9 +62,12 @@ namespace GpsaHost
                     engine.PeakSearch(1, PeakSearchType.MAX);
                     ISpectrum trace = engine.UserTraces[0].Result;
                     double[] y = trace.Y.Take(trace.NumValidPoints).ToArray();
+                    string markerX = settings.Span > 0
+                        ? string.Format(CultureInfo.InvariantCulture, "{0:0.######} MHz", engine.Markers[0].X / 1e6)
+                        : string.Format(CultureInfo.InvariantCulture, "{0:0.######} s", engine.Markers[0].X);
                     Console.WriteLine(string.Format(CultureInfo.InvariantCulture,
-                        "{0} sweep: {1} points, marker 1 at {2:0.######} MHz, {3:0.00} dBm; trace min {4:0.00} dBm, mean {5:0.00} dBm",
-                        settings.TechName, y.Length, engine.Markers[0].X / 1e6, engine.Markers[0].Y, y.Min(), y.Average()));
+                        "{0} sweep: {1} points, marker 1 at {2}, {3:0.00} dBm; trace min {4:0.00} dBm, mean {5:0.00} dBm",
+                        settings.TechName, y.Length, markerX, engine.Markers[0].Y, y.Min(), y.Average()));
                     if (settings.Tech == AcquisitionTech.Meter)
                     {
                         Console.WriteLine(string.Format(CultureInfo.InvariantCulture, "meter 1 at {0:0.######} MHz: {1:0.00} dBm",
