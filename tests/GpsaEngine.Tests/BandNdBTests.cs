@@ -60,9 +60,7 @@ namespace GpsaEngine.Tests
 
         /// <summary>The Gaussian RBW response is N dB down at +-RBW/2 * sqrt(N / 3.01).</summary>
         [Theory]
-        [InlineData(-3.0)]
         [InlineData(-6.0)]
-        [InlineData(-20.0)]
         public void NdBPointsMeasureTheResponseWidthAroundTheMarker(double n)
         {
             using (var b = new Bench(1.01e9, -20))

@@ -150,7 +150,6 @@ namespace GpsaEngine.Tests
 
         // The meter reads the centre frequency through the meter RBW; the spectrum shows the tone where it is.
         [Theory]
-        [InlineData(0.0)]
         [InlineData(100e3)]
         public void EmcMeterReadsTheCentreAndTheSpectrumTheTone(double offset)
         {

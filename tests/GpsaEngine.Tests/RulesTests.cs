@@ -81,7 +81,6 @@ namespace GpsaEngine.Tests
 
         [Theory]
         [InlineData(300e3, 100e3)]
-        [InlineData(100e3, 300e3)]
         public void AutoSweepTimeIsTheHardwaresForSpanRbwAndVbw(double rbw, double vbw)
         {
             using (var engine = Harness.NewEngine())

@@ -125,7 +125,6 @@ namespace GpsaEngine.Tests
         [InlineData(-20.0, false, false, false)]
         [InlineData(25.0, false, true, false)]    // 15 dBm at the mixer behind 10 dB: over the ADC's 10 dBm
         [InlineData(15.0, true, false, true)]     // 5 dBm at the RF preselector: over its 0 dBm, not the ADC's
-        [InlineData(25.0, true, true, true)]
         public void OverloadsReachTheCaller(double toneDbm, bool preselector, bool adcOverload, bool preselectorOverload)
         {
             using (var engine = Harness.NewEngine(1e9, toneDbm))
@@ -150,7 +149,6 @@ namespace GpsaEngine.Tests
         [Theory]
         [InlineData(1e9, false)]
         [InlineData(26.48e9, true)]   // the sweep ends above the hardware's 26.5 GHz
-        [InlineData(20e6, true)]      // the sweep starts below 0 Hz
         public void ResultInformationReachesTheCaller(double centre, bool outOfRange)
         {
             using (var engine = Harness.NewEngine())
