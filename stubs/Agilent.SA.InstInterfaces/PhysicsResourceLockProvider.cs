@@ -1,7 +1,7 @@
 // Stand-in for the instrument's physics resource locks: hardware resources (e.g. the spectral-estimation engine
 // an RTSA or wide zero-span acquisition needs) are locked under one system lock, whose Guid the requests carry
-// as their ResourceHandle. Here the instrument has one user, so every lock asked for is granted; the provider
-// records the resources added to the system list and the ones held, and gives the held lock one Guid until
+// as their ResourceHandle. Here the instrument has one user, so every resource is on the system list and every
+// lock asked for is granted; the provider records the resources held and gives the held lock one Guid until
 // everything is released. Physics never takes the locks itself here (ResourceLocksAcquiredByPhysics is false),
 // so the engine acquires them.
 using System;
@@ -30,33 +30,17 @@ namespace Agilent.SA.InstInterfaces
     public class PhysicsResourceLockProvider : IPhysicsResourceLockProvider
     {
         private readonly object _lock = new object();
-        private readonly HashSet<ResourcesToAcquireEnum> _systemResources = new HashSet<ResourcesToAcquireEnum>();
         private readonly HashSet<ResourcesToAcquireEnum> _held = new HashSet<ResourcesToAcquireEnum>();
         private Guid _lockGuid = Guid.Empty;
-
-        /// <summary>The resources added to the system resource list.</summary>
-        public ResourcesToAcquireEnum[] SystemResources
-        {
-            get { lock (_lock) { return _systemResources.ToArray(); } }
-        }
-
-        /// <summary>The resources locked now.</summary>
-        public ResourcesToAcquireEnum[] HeldResources
-        {
-            get { lock (_lock) { return _held.ToArray(); } }
-        }
 
         public List<ResourcesToAcquireEnum> ToResourcesToAcquireEnumList(List<Enum> resources)
         {
             return resources.OfType<ResourcesToAcquireEnum>().ToList();
         }
 
+        /// <summary>One user: every resource is on the system list already.</summary>
         public void AddToSystemResourceList(List<ResourcesToAcquireEnum> resources)
         {
-            lock (_lock)
-            {
-                _systemResources.UnionWith(resources);
-            }
         }
 
         public bool ResourceLocksAcquiredByPhysics()
