@@ -21,11 +21,6 @@ namespace GpsaHost
     /// </summary>
     public static class Program
     {
-        private const string Usage =
-            "usage: GpsaHost [--tech Swept|IF_FFT|IF_FFT_TIME|Meter|PowerAcq|MCP|RTSA] [--source hw|sim] [--sim Peak|Noise|...]\n" +
-            "                [--cf Hz] [--span Hz] [--points N] [--rbw Hz] [--stepped On|Off|Auto] [--acquisitions N] [--counter gate-s]\n" +
-            "                [--channel Hz,Hz]... [--wide-zspan on] [--tone Hz,dBm]...";
-
         public static int Main(string[] args)
         {
             Settings settings;
@@ -36,7 +31,6 @@ namespace GpsaHost
             catch (ArgumentException e)
             {
                 Console.Error.WriteLine("GpsaHost: " + e.Message);
-                Console.Error.WriteLine(Usage);
                 return 2;
             }
 
