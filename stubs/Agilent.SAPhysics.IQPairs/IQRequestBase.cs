@@ -1,5 +1,5 @@
 // Not a platform type: the settings block (IIQPairsParams18) that the stand-in I/Q-type requests (I/Q pairs,
-// EMC monitor spectrum, EMC time domain, APD) share, and the running of the requests that stream results: one
+// EMC monitor spectrum, EMC time domain, APD, real-time SA) share, and the running of the requests that stream results: one
 // Process starts a stream of acquisitions on a worker thread, which runs until Abort, Dispose or the next Process.
 using System;
 using System.Threading;

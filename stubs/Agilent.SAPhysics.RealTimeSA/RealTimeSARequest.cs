@@ -25,7 +25,7 @@ using Keysight.SAPhysics.RealTimeSA;
 
 namespace Agilent.SAPhysics.RealTimeSA
 {
-    public class RealTimeSARequest : PhysicsRequest, Agilent.SAPhysics.IQPairs.IIQPairsParams18
+    public class RealTimeSARequest : Agilent.SAPhysics.IQPairs.IQRequestBase
     {
         /// <summary>Bins of one power-vs-time slice.</summary>
         public const int PvtBins = 1024;
@@ -65,17 +65,9 @@ namespace Agilent.SAPhysics.RealTimeSA
         /// <summary>Capture memory the stored scans go to.</summary>
         public Guid CaptureID { get; set; }
 
-        public double CenterFrequency { get; set; }
-
-        public double IFBW { get; set; }
-
         public double PreFilterBW { get; set; }
 
-        public IFTypes IFType { get; set; }
-
         public double IFGain { get; set; }
-
-        public RBWType FilterShape { get; set; }
 
         public bool ExtendIfFlatness { get; set; }
 
@@ -143,140 +135,6 @@ namespace Agilent.SAPhysics.RealTimeSA
         public double TriggerTimeQualifyDuration1 { get; set; }
 
         public double TriggerTimeQualifyDuration2 { get; set; }
-
-        #endregion
-
-        #region Front end, data source and trigger settings
-
-        // The I/Q settings (IIQPairsParams18) that the real-time stand-in only stores: it streams whole slices
-        // in double precision, always time-corrected, at its own rate.
-        public int AcquisitionPoints { get; set; }
-
-        public bool ArbitrarySampleRate { get; set; }
-
-        public Agilent.SAPhysics.IQPairs.DataFormat DataFormat { get; set; }
-
-        public Agilent.SAPhysics.PowerRanging.IFrontEndSetup FrontEndSetup { get; set; }
-
-        public Agilent.SAPhysics.IQPairs.PreFilterEnable PreFilterEnable { get; set; }
-
-        public OnOff TimeCorrections { get; set; }
-
-        public AutoManual VideoDecimationMode { get; set; }
-
-        public ADCDitherMode ADCDither { get; set; }
-
-        public double ArbIFOutFreq { get; set; }
-
-        public double AutoFeGain { get; set; }
-
-        public bool AutoFeGainMode { get; set; }
-
-        public AuxIFOutType AuxIFOutType { get; set; }
-
-        public bool CustomUserPortEnabled { get; set; }
-
-        public string DataSourceLocation { get; set; }
-
-        public DataSource.LocationType DataSourceLocationType { get; set; }
-
-        public DataSource.SimulationType DataSourceSimulationType { get; set; }
-
-        public bool DCCoupled { get; set; }
-
-        public bool ElecAttBypass { get; set; }
-
-        public double ElecAttenuation { get; set; }
-
-        public double ExternalReferenceFrequency { get; set; }
-
-        public ExternalReferenceLockBWType ExternalReferenceLockBWType { get; set; }
-
-        public ExternalSignalInput ExternalRxInSwitch { get; set; }
-
-        public bool ExternalRxPreampOn { get; set; }
-
-        public bool ForceFrameTrigSync { get; set; }
-
-        public double FrameTriggerPeriod { get; set; }
-
-        public PeriodTrigSyncSource FrameTriggerSync { get; set; }
-
-        public double FrameTrigOffsetOnce { get; set; }
-
-        public FrequencyMaskTriggerSetup FrequencyMaskTriggerSetup { get; set; }
-
-        public FrequencyReferenceType FrequencyReferenceSource { get; set; }
-
-        public int IFGainOffset { get; set; }
-
-        public int IOBCustomOutput { get; set; }
-
-        public LOMode LOMode { get; set; }
-
-        public bool LowBandSwitchBypass { get; set; }
-
-        public double MechAttenuation { get; set; }
-
-        public bool MechanicalAttenuatorBypass { get; set; }
-
-        public MixerSetup MixerSetup { get; set; } = new MixerSetup();
-
-        public PreAmpMode PreAmpMode { get; set; }
-
-        public double PreSelectorOffset { get; set; }
-
-        public bool RelativeWBBurstTrigger { get; set; }
-
-        public Guid ResourceHandle { get; set; }
-
-        public RFPresel_BandLockEnum RFPresel_BandLock { get; set; }
-
-        public RFPresel_CalPathEnum RFPresel_CalPath { get; set; }
-
-        public double RFPresel_DDSFrequency { get; set; }
-
-        public double RFPresel_FilterTuningFrequency { get; set; }
-
-        public double SecondInputAttenuation { get; set; }
-
-        public bool SetupOnly { get; set; }
-
-        public SignalInput SignalInput { get; set; }
-
-        public SignalPathOptimizationMode SignalPathOptimization { get; set; }
-
-        public TriggerOutType Trigger1Output { get; set; }
-
-        public TriggerOutPolarity Trigger1OutputPolarity { get; set; }
-
-        public TriggerOutType Trigger2Output { get; set; }
-
-        public TriggerOutPolarity Trigger2OutputPolarity { get; set; }
-
-        public double TriggerDelay { get; set; }
-
-        public double TriggerGlitchMaskHigh { get; set; }
-
-        public double TriggerGlitchMaskLow { get; set; }
-
-        public double TriggerHoldoff { get; set; }
-
-        public double TriggerLevel { get; set; }
-
-        public TriggerSlope TriggerSlope { get; set; }
-
-        public TriggerSource TriggerSource { get; set; }
-
-        public double TriggerTimeout { get; set; }
-
-        public bool UseExternalSwitchBox { get; set; }
-
-        public bool UsePreSelector { get; set; }
-
-        public bool UseRFPreselector { get; set; }
-
-        public bool YtfLowNoise { get; set; }
 
         #endregion
 
@@ -587,7 +445,7 @@ namespace Agilent.SAPhysics.RealTimeSA
         /// <summary>Input power (dBm) that fills the ADC with the current attenuation and IF gain.</summary>
         private double AdcFullScale()
         {
-            return AdcFullScaleDbm + (MechanicalAttenuatorBypass ? 0 : MechAttenuation) + (ElecAttBypass ? 0 : ElecAttenuation) - IFGain;
+            return AdcFullScaleDbm + InputAttenuation - IFGain;
         }
 
         /// <summary>Input volts per count of the streamed data: the ADC's full-scale peak voltage over 16 bits.</summary>
