@@ -11,52 +11,31 @@ using Agilent.SAPhysics.PowerRanging;
 
 namespace Agilent.SAPhysics.PowerAcquisition
 {
-    public class PowerAcquisitionRequest : PhysicsRequest
+    public class PowerAcquisitionRequest : BucketRequestBase
     {
         public event CompleteEventHandler Complete;
         public event NewDataEventHandler NewData;
 
-        /// <summary>Raised when the acquisition is triggered.</summary>
-        public event EventHandler Trigger;
-
         // Frequency, bandwidths, detectors, data
-        public double CenterFrequency { get; set; }
         public double AcquisitionBW { get; set; } = 1e6;
         public RBWType FilterShape { get; set; }
         public int AcquisitionPoints { get; set; } = 1001;
         public double AcquisitionTime { get; set; }
-        public int DataOffset { get; set; }
         public DataFormat DataFormat { get; set; }
-        public int NumDetectors { get; set; } = 1;
-        public DetectorMode DetectorMode1 { get; set; }
-        public DetectorMode DetectorMode2 { get; set; }
-        public DetectorMode DetectorMode3 { get; set; }
-        public double VideoBW1 { get; set; }
-        public double VideoBW2 { get; set; }
-        public double VideoBW3 { get; set; }
         public VBWAverageType AverageDetectorType1 { get; set; }
         public VBWAverageType AverageDetectorType2 { get; set; }
         public VBWAverageType AverageDetectorType3 { get; set; }
-        public double UpdateInterval { get; set; } = 0.05;
 
         // Front end, LO and input
-        public SignalInput SignalInput { get; set; }
-        public bool DCCoupled { get; set; }
-        public IFrontEndSetup FrontEndSetup { get; set; }
         public LOMode LOMode { get; set; }
         public MixerSetup MixerSetup { get; set; } = new MixerSetup();
         public Guid ResourceHandle { get; set; }
-        public FrequencyReferenceType FrequencyReferenceSource { get; set; }
-        public double ExternalReferenceFrequency { get; set; }
-        public ExternalReferenceLockBWType ExternalReferenceLockBWType { get; set; }
         public bool UseExternalSwitchBox { get; set; }
         public ExternalSignalInput ExternalRxInSwitch { get; set; }
 
         // Outputs
         public AuxIFOutType AuxIFOutType { get; set; }
         public double ArbIFOutFreq { get; set; }
-        public TriggerOutType Trigger1Output { get; set; }
-        public TriggerOutPolarity Trigger1OutputPolarity { get; set; }
         public TriggerOutType Trigger2Output { get; set; }
         public TriggerOutPolarity Trigger2OutputPolarity { get; set; }
         public TriggerOutType Trigger3Output { get; set; }
@@ -65,24 +44,9 @@ namespace Agilent.SAPhysics.PowerAcquisition
         public TriggerOutPolarity Trigger4OutputPolarity { get; set; }
 
         // Trigger
-        public TriggerSource TriggerSource { get; set; } = TriggerSource.Immediate;
-        public TriggerSlope TriggerSlope { get; set; }
-        public double TriggerLevel { get; set; }
-        public double TriggerDelay { get; set; }
-        public double TriggerHoldoff { get; set; }
-        public double TriggerGlitchMaskLow { get; set; }
-        public double TriggerGlitchMaskHigh { get; set; }
-        public double AutoTriggerTime { get; set; }
-        public double FrameTrigPeriod { get; set; }
         public double FrameTrigOffsetOnce { get; set; }
-        public PeriodTrigSyncSource FrameTrigSync { get; set; }
-        public double FrameTrigSyncGlitchMaskHigh { get; set; }
-        public double FrameTrigSyncGlitchMaskLow { get; set; }
 
         // Data source
-        public DataSource.LocationType DataSourceLocationType { get; set; }
-        public DataSource.SimulationType DataSourceSimulationType { get; set; }
-        public string DataSourceLocation { get; set; }
 
         protected override void Acquire(Guid requestId, CancellationToken cancel)
         {
@@ -94,11 +58,7 @@ namespace Agilent.SAPhysics.PowerAcquisition
             double acquisitionTime = Math.Max(BucketSweep.MinSweepTime, AcquisitionTime);
             DataMarshallingObject marshalling = PhysicsParameters.DataMarshallingObject;
 
-            if (TriggerSource != TriggerSource.Immediate && TriggerSource != TriggerSource.FreeRun)
-            {
-                RaiseWaitForTrigger(requestId, true);
-            }
-            Trigger?.Invoke(this, EventArgs.Empty);
+            ArmTrigger(requestId);
 
             // zero span: every point is at the centre frequency, one after the other in time
             BucketSweep.Run(points, detectors.Length, acquisitionTime, UpdateInterval, marshalling, cancel,

@@ -10,33 +10,20 @@ using Agilent.SAPhysics.PowerRanging;
 
 namespace Agilent.SAPhysics.SteppedBuckets
 {
-    public class SteppedBucketsRequest : PhysicsRequest
+    public class SteppedBucketsRequest : BucketRequestBase
     {
         public event CompleteEventHandler Complete;
         public event NewDataEventHandler NewData;
 
-        /// <summary>Raised when the sweep is triggered.</summary>
-        public event EventHandler Trigger;
-
         // Frequency, bandwidths, detectors, data
-        public double CenterFrequency { get; set; }
         public double Span { get; set; }
         public int DataAmount { get; set; } = 1001;
-        public int DataOffset { get; set; }
         public DataFormat DataFormat { get; set; }
-        public int NumDetectors { get; set; } = 1;
-        public DetectorMode DetectorMode1 { get; set; }
-        public DetectorMode DetectorMode2 { get; set; }
-        public DetectorMode DetectorMode3 { get; set; }
         public double ResolutionBW { get; set; } = 1e6;
         public RBWType RBWType { get; set; }
-        public double VideoBW1 { get; set; }
-        public double VideoBW2 { get; set; }
-        public double VideoBW3 { get; set; }
         public VBWAverageType VBWAverageType1 { get; set; }
         public VBWAverageType VBWAverageType2 { get; set; }
         public VBWAverageType VBWAverageType3 { get; set; }
-        public double UpdateInterval { get; set; } = 0.05;
 
         // Sweep time
         public double SweepTime { get; set; }
@@ -44,31 +31,11 @@ namespace Agilent.SAPhysics.SteppedBuckets
         public bool SweepAccuracyMode { get; set; }
 
         // Front end and input
-        public SignalInput SignalInput { get; set; }
-        public bool DCCoupled { get; set; }
-        public IFrontEndSetup FrontEndSetup { get; set; }
         public FreqConversionMode FreqConversion { get; set; }
         public bool LODither { get; set; }
-        public FrequencyReferenceType FrequencyReferenceSource { get; set; }
-        public double ExternalReferenceFrequency { get; set; }
-        public ExternalReferenceLockBWType ExternalReferenceLockBWType { get; set; }
-        public TriggerOutType Trigger1Output { get; set; }
-        public TriggerOutPolarity Trigger1OutputPolarity { get; set; }
 
         // Trigger
-        public TriggerSource TriggerSource { get; set; } = TriggerSource.Immediate;
-        public TriggerSlope TriggerSlope { get; set; }
-        public double TriggerLevel { get; set; }
-        public double TriggerDelay { get; set; }
-        public double TriggerHoldoff { get; set; }
-        public double TriggerGlitchMaskLow { get; set; }
-        public double TriggerGlitchMaskHigh { get; set; }
-        public double AutoTriggerTime { get; set; }
         public bool ForceFrameTrigSync { get; set; }
-        public double FrameTrigPeriod { get; set; }
-        public PeriodTrigSyncSource FrameTrigSync { get; set; }
-        public double FrameTrigSyncGlitchMaskHigh { get; set; }
-        public double FrameTrigSyncGlitchMaskLow { get; set; }
 
         // Gate
         public bool GateEnable { get; set; }
@@ -79,9 +46,6 @@ namespace Agilent.SAPhysics.SteppedBuckets
         public double GateLength { get; set; }
 
         // Data source
-        public DataSource.LocationType DataSourceLocationType { get; set; }
-        public DataSource.SimulationType DataSourceSimulationType { get; set; }
-        public string DataSourceLocation { get; set; }
 
         /// <summary>What a stepped sweep with the current settings would be, without sweeping (no buckets).</summary>
         public CompleteEventArgs PreviewSettings()
@@ -105,11 +69,7 @@ namespace Agilent.SAPhysics.SteppedBuckets
             double sweepTime = SweepTime > 0 ? SweepTime : equivalentSweepTime;
             DataMarshallingObject marshalling = PhysicsParameters.DataMarshallingObject;
 
-            if (TriggerSource != TriggerSource.Immediate && TriggerSource != TriggerSource.FreeRun)
-            {
-                RaiseWaitForTrigger(requestId, true);
-            }
-            Trigger?.Invoke(this, EventArgs.Empty);
+            ArmTrigger(requestId);
 
             BucketSweep.Run(amount, detectors.Length, sweepTime, UpdateInterval, marshalling, cancel,
                 (d, first, count) => BucketSweep.Buckets(input, center, span, amount, rbw, detectors[d], first, count),

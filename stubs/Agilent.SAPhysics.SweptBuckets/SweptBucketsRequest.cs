@@ -16,7 +16,7 @@ using Keysight.SAPhysics.SweptBuckets;
 
 namespace Agilent.SAPhysics.SweptBuckets
 {
-    public class SweptBucketsRequest : PhysicsRequest
+    public class SweptBucketsRequest : BucketRequestBase
     {
         /// <summary>The widest RBW filter of the swept IF, in Hz.</summary>
         public const double MaxResolutionBW = 8e6;
@@ -37,28 +37,15 @@ namespace Agilent.SAPhysics.SweptBuckets
         public event CompleteEventHandler Complete;
         public event NewDataEventHandler NewData;
 
-        /// <summary>Raised when the sweep is triggered.</summary>
-        public event EventHandler Trigger;
-
         // Frequency, bandwidths, detectors, data
-        public double CenterFrequency { get; set; }
         public double Span { get; set; }
         public int DataAmount { get; set; } = 1001;
-        public int DataOffset { get; set; }
         public DataFormat DataFormat { get; set; }
-        public int NumDetectors { get; set; } = 1;
-        public DetectorMode DetectorMode1 { get; set; }
-        public DetectorMode DetectorMode2 { get; set; }
-        public DetectorMode DetectorMode3 { get; set; }
         public double ResolutionBW { get; set; } = 1e6;
         public RBWType RBWType { get; set; }
-        public double VideoBW1 { get; set; }
-        public double VideoBW2 { get; set; }
-        public double VideoBW3 { get; set; }
         public VBWAverageType VBWAverageType1 { get; set; }
         public VBWAverageType VBWAverageType2 { get; set; }
         public VBWAverageType VBWAverageType3 { get; set; }
-        public double UpdateInterval { get; set; } = 0.05;
         public bool Repeat { get; set; }
         public bool SetupOnly { get; set; }
         public bool StripChartMode { get; set; }
@@ -71,14 +58,11 @@ namespace Agilent.SAPhysics.SweptBuckets
         public bool StimulusResponse { get; set; }
 
         // Front end, LO and input
-        public SignalInput SignalInput { get; set; }
-        public bool DCCoupled { get; set; }
         public double MechAttenuation { get; set; }
         public bool MechanicalAttenuatorBypass { get; set; }
         public double ElecAttenuation { get; set; }
         public bool ElecAttBypass { get; set; }
         public double SecondInputAttenuation { get; set; }
-        public IFrontEndSetup FrontEndSetup { get; set; }
         public PreAmpMode PreAmpMode { get; set; }
         public double AutoFeGain { get; set; }
         public bool AutoFeGainMode { get; set; }
@@ -105,9 +89,6 @@ namespace Agilent.SAPhysics.SweptBuckets
         public IList<SoftwareImageSuppressionInfo> SoftwareImageSuppressionInfo { get; set; }
         public MixerSetup MixerSetup { get; set; } = new MixerSetup();
         public Guid ResourceHandle { get; set; }
-        public FrequencyReferenceType FrequencyReferenceSource { get; set; }
-        public double ExternalReferenceFrequency { get; set; }
-        public ExternalReferenceLockBWType ExternalReferenceLockBWType { get; set; }
         public bool UseExternalSwitchBox { get; set; }
         public ExternalSignalInput ExternalRxInSwitch { get; set; }
         public bool ExternalRxPreampOn { get; set; }
@@ -127,8 +108,6 @@ namespace Agilent.SAPhysics.SweptBuckets
         public bool CustomUserPortEnabled { get; set; }
         public int IOBCustomOutput { get; set; }
         public LISNUserPortDirection UserPort1Direction { get; set; }
-        public TriggerOutType Trigger1Output { get; set; }
-        public TriggerOutPolarity Trigger1OutputPolarity { get; set; }
         public TriggerOutType Trigger2Output { get; set; }
         public TriggerOutPolarity Trigger2OutputPolarity { get; set; }
         public TriggerOutType PxiTriggerOutput { get; set; }
@@ -136,25 +115,13 @@ namespace Agilent.SAPhysics.SweptBuckets
         public int PxiTriggerOutputIndex { get; set; }
 
         // Trigger
-        public TriggerSource TriggerSource { get; set; } = TriggerSource.Immediate;
-        public TriggerSlope TriggerSlope { get; set; }
-        public double TriggerLevel { get; set; }
-        public double TriggerDelay { get; set; }
         public bool TriggerDelayMode { get; set; }
         public bool CompensateZeroSpanTriggerDelay { get; set; }
-        public double TriggerHoldoff { get; set; }
         public bool TriggerHoldoffMode { get; set; }
-        public double TriggerGlitchMaskLow { get; set; }
-        public double TriggerGlitchMaskHigh { get; set; }
         public bool AutoTriggerMode { get; set; }
-        public double AutoTriggerTime { get; set; }
         public bool RelativeWBBurstTrigger { get; set; }
         public bool ForceFrameTrigSync { get; set; }
-        public double FrameTrigPeriod { get; set; }
         public double FrameTrigOffsetOnce { get; set; }
-        public PeriodTrigSyncSource FrameTrigSync { get; set; }
-        public double FrameTrigSyncGlitchMaskHigh { get; set; }
-        public double FrameTrigSyncGlitchMaskLow { get; set; }
         public int TVTriggerLine { get; set; }
         public TVTriggerField TVTriggerField { get; set; }
         public TVTriggerStandard TVTriggerStandard { get; set; }
@@ -186,9 +153,6 @@ namespace Agilent.SAPhysics.SweptBuckets
         public double TGFrequencyStop { get; set; }
 
         // Data source
-        public DataSource.LocationType DataSourceLocationType { get; set; }
-        public DataSource.SimulationType DataSourceSimulationType { get; set; }
-        public string DataSourceLocation { get; set; }
 
         /// <summary>What a sweep with the current settings would be, without sweeping (no buckets).</summary>
         public CompleteEventArgs PreviewSettings()
@@ -220,11 +184,7 @@ namespace Agilent.SAPhysics.SweptBuckets
             bool preselector = UseRFPreselector;
             DataMarshallingObject marshalling = PhysicsParameters.DataMarshallingObject;
 
-            if (TriggerSource != TriggerSource.Immediate && TriggerSource != TriggerSource.FreeRun)
-            {
-                RaiseWaitForTrigger(requestId, true);
-            }
-            Trigger?.Invoke(this, EventArgs.Empty);
+            ArmTrigger(requestId);
 
             BucketSweep.Run(amount, detectors.Length, complete.EstimatedTotalSweepTime, UpdateInterval, marshalling, cancel,
                 (d, first, count) => BucketSweep.Buckets(input, center, span, amount, rbw, detectors[d], first, count),
