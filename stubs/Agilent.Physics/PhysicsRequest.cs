@@ -122,11 +122,15 @@ namespace Agilent.Physics
         public event AbortCompleteEventHandler AbortComplete;
         public event WaitForTriggerEventHandler WaitForTrigger;
 
-        /// <summary>Starts one acquisition on the server's thread and returns at once.</summary>
+        /// <summary>Starts one acquisition on the server's thread and returns at once; it supersedes one still running.</summary>
         public virtual void Process()
         {
             lock (_lock)
             {
+                if (_cancel != null)
+                {
+                    _cancel.Cancel();
+                }
                 _cancel = new CancellationTokenSource();
                 CancellationToken token = _cancel.Token;
                 Guid id = RequestID;

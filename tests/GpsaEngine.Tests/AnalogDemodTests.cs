@@ -48,7 +48,7 @@ namespace GpsaEngine.Tests
                     Stopwatch time = Stopwatch.StartNew();
                     Harness.Sweep(engine, Swept);
                     Assert.InRange(time.Elapsed.TotalSeconds, 0.3, 5.0);
-                    NoiseSourceTests.WaitFor(() => completed == sweep);
+                    Harness.WaitFor(() => completed == sweep);
                     Assert.Null(physics.Input.ListeningAt);
                 }
                 engine.ReleaseResources();
@@ -62,7 +62,7 @@ namespace GpsaEngine.Tests
             using (var engine = Listener(physics, 10.0, true))
             {
                 engine.AnalogDemod.Active = true;
-                NoiseSourceTests.WaitFor(() => physics.Input.ListeningAt == Tone);
+                Harness.WaitFor(() => physics.Input.ListeningAt == Tone);
 
                 // The sweeps go on beside it: no sweep waits for the 10 s demodulation.
                 Stopwatch time = Stopwatch.StartNew();
@@ -90,7 +90,7 @@ namespace GpsaEngine.Tests
 
                 engine.Setup();
                 engine.Execute();
-                NoiseSourceTests.WaitFor(() => physics.Input.ListeningAt == Tone);
+                Harness.WaitFor(() => physics.Input.ListeningAt == Tone);
                 engine.Abort();   // returns once the engine is idle again
 
                 Assert.Equal(0, sweepsCompleted);

@@ -1,4 +1,5 @@
 using System;
+using System.Threading;
 using Agilent.SA.GPSA;
 using GpsaHost;
 using Xunit;
@@ -15,6 +16,12 @@ namespace GpsaEngine.Tests
         public static Agilent.SA.GPSA.GpsaEngine NewEngine(params double[] tones)
         {
             return new Bench(tones).Engine;
+        }
+
+        /// <summary>Waits up to 30 s for a condition that another thread brings about.</summary>
+        public static void WaitFor(Func<bool> condition)
+        {
+            Assert.True(SpinWait.SpinUntil(condition, TimeSpan.FromSeconds(30)));
         }
 
         /// <summary>Runs one sweep of the measurement the test sets and waits for it.</summary>

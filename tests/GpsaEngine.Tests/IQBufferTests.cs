@@ -194,7 +194,7 @@ namespace GpsaEngine.Tests
                 var data = Acquire<RfIQAcqBuffer.RfIQAcqBufferEventArgs>(master);
                 Assert.Equal(100e3, ToneOffset(data.DataFloat.ToArray(), 2048, data.Attributes.SampleInterval), 0);
                 var remoteData = AcqBufferBase.AcqBufferEventArgs.AcqDataDictionary[remoteAddress];
-                NoiseSourceTests.WaitFor(() => remoteData.AcqDataFloatIsReady);
+                Harness.WaitFor(() => remoteData.AcqDataFloatIsReady);
                 Assert.Equal(-100e3, ToneOffset(remoteData.AcqDataFloat.ToArray(), 2048, remoteData.Attributes.SampleInterval), 0);
             }
             finally

@@ -14,16 +14,6 @@ namespace GpsaEngine.Tests
     /// <summary>The noise source through the engine, on a host that registers its physics server (J21).</summary>
     public class NoiseSourceTests
     {
-        /// <summary>Waits up to 2 s for a condition that another thread brings about.</summary>
-        internal static void WaitFor(Func<bool> condition)
-        {
-            for (int i = 0; i < 100 && !condition(); i++)
-            {
-                Thread.Sleep(20);
-            }
-            Assert.True(condition());
-        }
-
         [Fact]
         public void SmartNoiseSourceIsSeenSwitchedAndRead()
         {
@@ -58,9 +48,9 @@ namespace GpsaEngine.Tests
                     Assert.Equal((double[])table["ENR"], (double[])eeprom.EepromData["ENR"]);
 
                     engine.NoiseSourceStateUpdate(OnOffValue.On);
-                    WaitFor(() => server.Input.NoiseSourceOn);
+                    Harness.WaitFor(() => server.Input.NoiseSourceOn);
                     engine.NoiseSourceStateUpdate(OnOffValue.Off);
-                    WaitFor(() => !server.Input.NoiseSourceOn);
+                    Harness.WaitFor(() => !server.Input.NoiseSourceOn);
 
                     // Unplugged: the engine tells so, and a read of the (absent) EEPROM fails.
                     server.Input.SmartNoiseSourceConnected = false;

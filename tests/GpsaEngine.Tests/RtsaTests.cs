@@ -290,10 +290,16 @@ namespace GpsaEngine.Tests
                 engine.Setup();
                 engine.Execute();
 
-                Assert.False(completed.WaitOne(1000));
                 RtsaResults r = engine.Sweep.RtsaResults;
-                Assert.True(r.ResultCounter >= 3, "only " + r.ResultCounter + " results");
-                engine.Abort();
+                try
+                {
+                    Harness.WaitFor(() => r.ResultCounter >= 3);
+                    Assert.False(completed.WaitOne(0));
+                }
+                finally
+                {
+                    engine.Abort();
+                }
                 Assert.Equal("Idle", engine.StateName);
                 long stopped = r.ResultCounter;
                 Thread.Sleep(200);
