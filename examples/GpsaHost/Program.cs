@@ -101,6 +101,7 @@ namespace GpsaHost
             InstrumentServiceProvider.Register<IInstrumentEventNotifier>(new InstrumentEventNotifier());
             InstrumentServiceProvider.Register<IPhysicsResourceLockProvider>(new PhysicsResourceLockProvider());
             InstrumentServiceProvider.Register<IUsbPreampService>(new UsbPreampService());
+            InstrumentServiceProvider.Register<IRemoteConnectionInfoManager>(new RemoteConnectionInfoManager());
         }
 
         /// <summary>A GPSA engine on the given physics and platform database (null: the engine's own) with 7 user traces.</summary>

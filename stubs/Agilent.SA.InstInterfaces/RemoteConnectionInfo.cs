@@ -1,6 +1,6 @@
 // Stand-in for the instrument's remote-connection registry (other analyzers acquiring in sync with this one over
-// the network or a PXIe chassis). Only the interfaces the remote IQ buffer reads; a host without remote
-// instruments registers nothing.
+// the network or a PXIe chassis): the interfaces the remote IQ buffer reads and a plain registry holding the
+// connections a host adds. An address it does not hold finds no connection; no PXIe modules are active.
 using System.Collections.Generic;
 
 namespace Agilent.SA.InstInterfaces
@@ -22,5 +22,51 @@ namespace Agilent.SA.InstInterfaces
 
         /// <summary>The connection to the instrument at ipAddress and instrumentPort, or null.</summary>
         IRemoteConnectionInfo FindConnectionInfoByIpAndInstrumentPort(string ipAddress, string instrumentPort);
+    }
+
+    /// <summary>One remote instrument: its address, instrument port, whether it is selected and its buffer index.</summary>
+    public class RemoteConnectionInfo : IRemoteConnectionInfo
+    {
+        public RemoteConnectionInfo(string ipAddress, string instrumentPort, bool selected, int channelIndex)
+        {
+            IPAddress = ipAddress;
+            InstrumentPort = instrumentPort;
+            Selected = selected;
+            ChannelIndex = channelIndex;
+        }
+
+        public string IPAddress { get; private set; }
+
+        public string InstrumentPort { get; private set; }
+
+        public bool Selected { get; private set; }
+
+        public int ChannelIndex { get; private set; }
+    }
+
+    public class RemoteConnectionInfoManager : IRemoteConnectionInfoManager
+    {
+        private readonly List<RemoteConnectionInfo> _connections = new List<RemoteConnectionInfo>();
+
+        /// <summary>The connections the host added.</summary>
+        public List<RemoteConnectionInfo> Connections
+        {
+            get { return _connections; }
+        }
+
+        public int ActiveMasterPXIeModuleID
+        {
+            get { return 0; }
+        }
+
+        public List<int> ActiveSlavePXIeModuleIDList
+        {
+            get { return new List<int>(); }
+        }
+
+        public IRemoteConnectionInfo FindConnectionInfoByIpAndInstrumentPort(string ipAddress, string instrumentPort)
+        {
+            return _connections.Find(c => c.IPAddress == ipAddress && c.InstrumentPort == instrumentPort);
+        }
     }
 }

@@ -87,10 +87,5 @@ namespace GpsaEngine.Tests
         }
 
         private bool _configured;
-
-        /// <summary>The LegacyEmuMode setting a host's platform database holds to run the engine the legacy way.</summary>
-        public sealed class LegacyEmulation : Agilent.Common.Data.IEnumParameter
-        {
-        }
     }
 }

@@ -143,22 +143,6 @@ namespace GpsaEngine.Tests
             }
         }
 
-        private class Remotes : IRemoteConnectionInfoManager, IRemoteConnectionInfo
-        {
-            public bool Selected { get { return true; } }
-
-            public int ChannelIndex { get { return 1; } }
-
-            public int ActiveMasterPXIeModuleID { get { return 0; } }
-
-            public List<int> ActiveSlavePXIeModuleIDList { get { return new List<int>(); } }
-
-            public IRemoteConnectionInfo FindConnectionInfoByIpAndInstrumentPort(string ipAddress, string instrumentPort)
-            {
-                return ipAddress == "localhost" ? this : null;
-            }
-        }
-
         [Fact]
         public void RemoteCaptureFillsTheMasterAndTheRemoteBuffer()
         {
@@ -167,8 +151,9 @@ namespace GpsaEngine.Tests
             SystemDataService system = new SystemDataService();
             system.DataDictionary["PlatformDatabase"] = Agilent.SA.GPSA.GpsaEngine.BuildFakePlatformDatabase();
             InstrumentServiceProvider.Register<ISystemDataService>(system);
-            InstrumentServiceProvider.Register<IRemoteConnectionInfoManager>(new Remotes());
             PhysicsRequestFactory physics = Physics(1.0001e9);
+            var remotes = (RemoteConnectionInfoManager)InstrumentServiceProvider.SafeGetService<IRemoteConnectionInfoManager>();
+            remotes.Connections.Add(new RemoteConnectionInfo("localhost", "5025", true, 1));
             IQPairsRequest masterRequest = (IQPairsRequest)physics.ConstructRequest("IQPairs");
             IQPairsRequest remoteRequest = (IQPairsRequest)physics.ConstructRequest("IQPairs");
             foreach (IQPairsRequest request in new[] { masterRequest, remoteRequest })
@@ -196,6 +181,12 @@ namespace GpsaEngine.Tests
                 var remoteData = AcqBufferBase.AcqBufferEventArgs.AcqDataDictionary[remoteAddress];
                 Harness.WaitFor(() => remoteData.AcqDataFloatIsReady);
                 Assert.Equal(-100e3, ToneOffset(remoteData.AcqDataFloat.ToArray(), 2048, remoteData.Attributes.SampleInterval), 0);
+
+                // An address the registry does not hold: no connection, the buffer stays unbound.
+                using (RemoteRfIQAcqBuffer unknown = new RemoteRfIQAcqBuffer((IQPairsRequest)physics.ConstructRequest("IQPairs"), "otherhost:5025"))
+                {
+                    Assert.Equal(string.Empty, unknown.RemoteIPAddress);
+                }
             }
             finally
             {
@@ -203,7 +194,6 @@ namespace GpsaEngine.Tests
                 master.Dispose();
                 remote.Dispose();
                 InstrumentServiceProvider.Register<ISystemDataService>(null);
-                InstrumentServiceProvider.Register<IRemoteConnectionInfoManager>(null);
             }
         }
     }

@@ -22,7 +22,7 @@ namespace GpsaEngine.Tests
             var platform = Agilent.SA.GPSA.GpsaEngine.BuildFakePlatformDatabase();
             if (legacy)
             {
-                platform["LegacyEmuMode"] = new Bench.LegacyEmulation();
+                platform["LegacyEmuMode"] = new Agilent.Common.Data.EnumParameter();
             }
             using (var b = new Bench(platform, 1.0e9, -40))
             {

@@ -110,7 +110,7 @@ namespace GpsaEngine.Tests
         public void LegacyTracesHoldAndSubtractLikeTheEmulatedAnalyzer()
         {
             var platform = Agilent.SA.GPSA.GpsaEngine.BuildFakePlatformDatabase();
-            platform["LegacyEmuMode"] = new Bench.LegacyEmulation();
+            platform["LegacyEmuMode"] = new Agilent.Common.Data.EnumParameter();
             using (var b = new Bench(platform, 1.01e9, -26))
             {
                 IUserTraces traces = b.Engine.UserTraceHandler;
