@@ -732,10 +732,10 @@ namespace Agilent.SA.GPSA
             m_pkResult.Y = double.MinValue;
             m_pkResult.Valid = false;
 
-            for (int i = 0; i < m_traceData.NumValidSlots; i++)
+            for (int i = 0; i < trace.NumValidSlots; i++)
             {
                 m_currentZIndex = i;
-                DoubleArray pYArray = m_traceData.FindYArrayFromZIndex(m_currentZIndex);
+                DoubleArray pYArray = trace.FindYArrayFromZIndex(m_currentZIndex);
                 m_currentX = trace.X[0];
                 m_currentY = pYArray[0];
 
