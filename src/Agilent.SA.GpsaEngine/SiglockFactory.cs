@@ -79,7 +79,7 @@ namespace Agilent.SA.GPSA
             List<Tuple<float, float>> cache = task.WorkingList;
             float[] data = task.Bins;
             int offset = task.BinOffset;
-            int upperBound = offset + task.Bins.Length;
+            int upperBound = task.Bins.Length;
             fixed (float* realBins = data)
             {
                 float constOne = binWidth*binWidth*-3.58f;
@@ -92,6 +92,9 @@ namespace Agilent.SA.GPSA
                 {
                     float pm1, p0, pp1;
 
+                    if (i - 1 < 0 || i + 1 >= data.Length)
+                        continue; // neighbours outside the array
+
                     pm1 = realBins[i - 1];
                     p0 = realBins[i];
                     pp1 = realBins[i + 1];
@@ -100,13 +103,13 @@ namespace Agilent.SA.GPSA
 						continue; // not a local max
 
                     float pm2, p1, pm3, p2;
-                    pm2 = realBins[i - 2];
-                    p1 = realBins[i + 2];
+                    pm2 = i - 2 >= 0 ? realBins[i - 2] : float.NegativeInfinity;
+                    p1 = i + 2 < data.Length ? realBins[i + 2] : float.NegativeInfinity;
                     if (pm2 > pm1 || p1 > pp1)
                         continue; // not a local max
 
-                    pm3 = realBins[i - 3];
-                    p2 = realBins[i + 3];
+                    pm3 = i - 3 >= 0 ? realBins[i - 3] : float.NegativeInfinity;
+                    p2 = i + 3 < data.Length ? realBins[i + 3] : float.NegativeInfinity;
                     if (pm3 > pm1 || p2 > pp1)
                         continue; // not a local max
 
