@@ -616,7 +616,8 @@ namespace Agilent.SA.MAC
             {
                 if (_clientProcessingBuffer != null)
                 {
-                    _freeBuffers.Enqueue(_clientProcessingBuffer);
+                    if (_clientProcessingBuffer != _physicsFillingBuffer && !_freeBuffers.Contains(_clientProcessingBuffer))
+                        _freeBuffers.Enqueue(_clientProcessingBuffer);
                     _clientProcessingBuffer = null;
                 }
             }
