@@ -1,8 +1,10 @@
 using System;
+using System.Collections;
 using System.Linq;
 using Agilent.Physics;
 using Agilent.SA.GPSA;
 using Agilent.SA.Types;
+using Agilent.SAPhysics.RealTimeSA;
 using GpsaHost;
 using Xunit;
 
@@ -118,6 +120,23 @@ namespace GpsaEngine.Tests
                 Assert.Equal(501, trace.NumValidPoints);
                 Assert.InRange(trace.Y.Take(501).Min(), -20 + responseDb - 0.1, -20 + responseDb + 0.1);
                 Assert.InRange(trace.Y.Take(501).Max(), -20 + responseDb - 0.1, -20 + responseDb + 0.1);
+            }
+        }
+
+        [Fact]
+        public void WideZeroSpanTakesTheSmallestAcquisitionTimeThatFitsTheRbw()
+        {
+            Hashtable platform = Program.WideZeroSpanPlatform();
+            platform["MinRTSAAcquisitionTimes"] = new ArrayList
+            {
+                new Hashtable { { "ActiveResults", ActiveResults.StandardFft }, { "MaxIFBWSupported", 510e6 }, { "MinAcquisitionTime", 0.0005 } },
+                new Hashtable { { "ActiveResults", ActiveResults.StandardFft }, { "MaxIFBWSupported", 40e6 }, { "MinAcquisitionTime", 0.0002 } },
+            };
+            using (var calc = new WideZSpanCalc(null, platform))
+            {
+                // one slice of points takes one acquisition
+                Assert.Equal(0.0002, calc.MinSweepTime(10e6, 1));
+                Assert.Equal(0.0005, calc.MinSweepTime(100e6, 1));
             }
         }
 

@@ -71,7 +71,6 @@ namespace Agilent.SA.GPSA
                 {
                     _minAcqTimes.Add(new Tuple<double, double>((double)ht["MaxIFBWSupported"],
                                                                   (double)ht["MinAcquisitionTime"]));
-                    break;
                 }
             }
 
