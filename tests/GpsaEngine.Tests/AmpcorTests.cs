@@ -8,7 +8,7 @@ namespace GpsaEngine.Tests
     /// <summary>Amplitude corrections added to the swept trace: tables, groups, multiport adapter (J19).</summary>
     public class AmpcorTests
     {
-        public enum Table { Ampcor, AmpcorLogFreq, AmpcorOtherPort, Group, MPAdapter }
+        public enum Table { Ampcor, AmpcorLogFreq, AmpcorOtherPort, AmpcorOffset, Group, MPAdapter }
 
         private static XYList Line(double x0, double y0, double x1, double y1)
         {
@@ -21,10 +21,12 @@ namespace GpsaEngine.Tests
         // A -20 dBm tone at 1.0123 GHz (on a bucket). The tables: 0 dB at 0.9 GHz to 20 dB at 1.1 GHz gives
         // 11.23 dB at the tone; 0 dB at 100 MHz to 20 dB at 10 GHz on a log frequency axis 10 log10(10.123) dB;
         // flat -10 dB (group) and +5 dB (multiport adapter). The multiport adapter's table applies only while the
-        // adapter is in use, the other tables only while it is not; a table for another RF port not at all.
+        // adapter is in use, the other tables only while it is not; a table for another RF port not at all. A table's
+        // amplitude offset (3 dB) adds to its values.
         [Theory]
         [InlineData(Table.Ampcor, false, 11.23)]
         [InlineData(Table.AmpcorLogFreq, false, 10.053)]
+        [InlineData(Table.AmpcorOffset, false, 14.23)]
         [InlineData(Table.Group, false, -10.0)]
         [InlineData(Table.MPAdapter, true, 5.0)]
         [InlineData(Table.Ampcor, true, 0.0)]
@@ -62,6 +64,10 @@ namespace GpsaEngine.Tests
                             if (table == Table.AmpcorOtherPort)
                             {
                                 ampcor.RfPort = RfCorrectionPort.RFIO1;
+                            }
+                            if (table == Table.AmpcorOffset)
+                            {
+                                ampcor.YOffset = 3.0;
                             }
                             break;
                     }

@@ -502,6 +502,8 @@ namespace Agilent.SA.GPSA
 				this.NumPoints = tr.NumPoints;
 			}
 
+			BuildFromXY();
+
 			for (int i = from; i < to; i++)
 				tr.Y[i] += m_spectrum.Y[i];
 		}
@@ -536,7 +538,7 @@ namespace Agilent.SA.GPSA
 
 			for (int k = 0; k < m_spectrum.NumPoints; k++)
 			{
-				m_spectrum.Y[k] = prevy;
+				m_spectrum.Y[k] = prevy + yOffset;
 			}
 			m_spectrum.NumValidPoints = m_spectrum.NumPoints;
 			m_changed = true;
@@ -627,6 +629,7 @@ namespace Agilent.SA.GPSA
 				}
 				else
 					m_spectrum.Y[i] = SegmentYAtX(xyloc, x);
+				m_spectrum.Y[i] += yOffset;
 
 
 			}
