@@ -278,7 +278,7 @@ namespace Agilent.SA.GPSA
                                 Spectrum t1 = traces[i];
                                 double noiseNorm = 25;
 
-                                for (int j = 200; j < 800; j++)
+                                for (int j = 200; j < 800 && j < t1.Y.Length; j++)
                                 {
                                     int pnt = j - 200;
                                     double x = Math.Abs(-2.2 + .00734 * pnt) - 1.498;
@@ -312,9 +312,12 @@ namespace Agilent.SA.GPSA
                                 {
                                     double random = -20 + noiseNorm * (m_rand.NextDouble() - .5);
 
-                                    t1.Y[j] = random;
-                                    t1.Y[j + 330] = random;
-                                    t1.Y[j + 660] = random;
+                                    if (j < t1.Y.Length)
+                                        t1.Y[j] = random;
+                                    if (j + 330 < t1.Y.Length)
+                                        t1.Y[j + 330] = random;
+                                    if (j + 660 < t1.Y.Length)
+                                        t1.Y[j + 660] = random;
                                 }
                                 break;
                             }
