@@ -485,6 +485,7 @@ namespace Agilent.SA.GPSA
 						{
 							if(ParamList[CurrentIndex].PreselectorCenter)
 							{
+								m_listPreselectorEventArgs.CenterFrequency = ParamList[CurrentIndex].Freq;
 								ListRunPreselectorCenter(this, m_listPreselectorEventArgs);
 							}
 						}
