@@ -577,6 +577,7 @@ namespace Agilent.SA.GPSA
             }
 
             //m_spectrum may be reallocated in BuildFromXY().
+            BuildFromXY();
             for (int i = from; i < to; i++)
             {
                 traceSrc.Y[i] += m_spectrum.Y[i];
@@ -616,7 +617,7 @@ namespace Agilent.SA.GPSA
 
             for (int j = 0; j < m_spectrum.NumPoints; j++)
             {
-                m_spectrum.Y[j] = correction;
+                m_spectrum.Y[j] = correction + yOffset;
             }
 
             m_spectrum.NumValidPoints = m_spectrum.NumPoints;
@@ -739,6 +740,7 @@ namespace Agilent.SA.GPSA
                         m_spectrum.Y[n] = SegmentYAtX(i, specPts);
                     }
                 }
+                m_spectrum.Y[n] += yOffset;
 
             }
 
