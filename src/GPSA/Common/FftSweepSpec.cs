@@ -115,7 +115,7 @@ namespace Agilent.SA.GPSA
             int upper = lower + 1;
             int length = freqDomainWindowLength;
             if (lower >= length - 1)
-                return freqDomainWindow[length - 1];
+                return 10.0 * Math.Log10(freqDomainWindow[length - 1]);
 
             double lowerDb = 10.0 * Math.Log10(freqDomainWindow[lower]);
             double upperDb = 10.0 * Math.Log10(freqDomainWindow[upper]);
