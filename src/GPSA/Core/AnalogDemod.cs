@@ -144,7 +144,7 @@ namespace Agilent.SA.GPSA
             }
             m_done = false;
             m_reconfig = true;
-            m_idle.Set();
+            m_idle.Reset();
             m_req.Abort();
             m_idle.WaitOne();
             m_reconfig = false;
