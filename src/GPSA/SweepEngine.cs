@@ -550,7 +550,7 @@ namespace Agilent.SA.GPSA {
 
             ApplySAInputOutputEnforceSettings();
                 
-    	    if (!m_parms.Dirty) return;    // speed up repeat setups
+    	    if (!m_parms.Dirty && m_provider != null) return;    // speed up repeat setups
     	    
     	    Trace.WriteLineIf(m_debug.TraceVerbose, "Rebuilding structures, config changed", m_name);
 
@@ -1195,6 +1195,9 @@ namespace Agilent.SA.GPSA {
 
             if (!m_allowFft && !IoUtils.IsSteppedBucketsForceEnabled) {
                 AssertUtil.DebugAssert("Asked to do FFT, but not constructed to allow FFTs" + m_name, false);
+                if (m_fakeProvider == null) {
+                    m_fakeProvider = new FakeBucketProvider(m_platformConfig, m_arrManObserver, m_syncRoot);
+                }
                 return m_fakeProvider;
             }
             

@@ -52,5 +52,19 @@ namespace GpsaEngine.Tests
                 Assert.InRange(engine.Markers[0].Y, -21.0, -19.0);
             }
         }
+
+        [Fact]
+        public void SweepsAgainAfterTheResourcesAreReleasedAndPrepared()
+        {
+            // The same measurement set up again finds no changed parameter, yet the release dropped its provider.
+            using (var bench = new Bench(1.01e9, -20.0))
+            {
+                bench.Sweep();
+                bench.Engine.ReleaseResources();
+                bench.Engine.PrepareResources();
+                bench.Sweep();
+                Assert.InRange(bench.TraceAt(0, 1.01e9), -21.0, -19.0);
+            }
+        }
     }
 }
