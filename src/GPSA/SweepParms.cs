@@ -1363,40 +1363,40 @@ namespace Agilent.SA.GPSA
 
         public double WidebandStreamingMark2Level
         {
-            get { return m_parms.widebandStreamingLevel1; }
+            get { return m_parms.widebandStreamingLevel2; }
             set
             {
-                m_parms.widebandStreamingLevel1 = value;
+                m_parms.widebandStreamingLevel2 = value;
                 m_dirty = true;
             }
         }
 
         public Slope WidebandStreamingMark2Slope
         {
-            get { return m_parms.widebandStreamingSlope1; }
+            get { return m_parms.widebandStreamingSlope2; }
             set
             {
-                m_parms.widebandStreamingSlope1 = value;
+                m_parms.widebandStreamingSlope2 = value;
                 m_dirty = true;
             }
         }
 
         public double WidebandStreamingMark2Delay
         {
-            get { return m_parms.widebandStreamingDelay1; }
+            get { return m_parms.widebandStreamingDelay2; }
             set
             {
-                m_parms.widebandStreamingDelay1 = value;
+                m_parms.widebandStreamingDelay2 = value;
                 m_dirty = true;
             }
         }
 
         public bool WidebandStreamingMark2DelayState
         {
-            get { return m_parms.widebandStreamingDelayState1; }
+            get { return m_parms.widebandStreamingDelayState2; }
             set
             {
-                m_parms.widebandStreamingDelayState1 = value;
+                m_parms.widebandStreamingDelayState2 = value;
                 m_dirty = true;
             }
         }
