@@ -66,7 +66,7 @@ namespace Agilent.SA.GPSA
 				}
 				else
 				{
-					double power = Math.Pow(10.0, (operand1.Y[a] / 10)) + Math.Pow(10.0, (operand2.Y[a] / 10));
+					double power = 10 * Math.Log10(Math.Pow(10.0, (operand1.Y[a] / 10)) + Math.Pow(10.0, (operand2.Y[a] / 10)));
 					if (power >= m_MaxTraceValue)
 					{
 						power = m_MaxTraceValue;
@@ -75,7 +75,7 @@ namespace Agilent.SA.GPSA
 					{
 						power = m_MinTraceValue;
 					}
-					dest.Y[a] = 10 * Math.Log10(power) - offsetCorrection;
+					dest.Y[a] = power - offsetCorrection;
 				}			
 			}
 		}
@@ -219,7 +219,7 @@ namespace Agilent.SA.GPSA
 					// calculation in volts (linear)
 					double pwr = Math.Pow(10.0, dest.Y[a] / 20);
 					double subpwr = Math.Pow(10.0, operand2.Y[a] / 20);
-					dest.Y[a] = Math.Log10(pwr - subpwr) * 20;
+					dest.Y[a] = (pwr > subpwr) ? Math.Log10(pwr - subpwr) * 20 : m_MinTraceValue;
 				}
 			}
 		}
@@ -248,7 +248,7 @@ namespace Agilent.SA.GPSA
 					// calculation in volts (linear)
 					double pwr = Math.Pow(10.0, dest.Y[a] / 20);
 					double subpwr = Math.Pow(10.0, operand2.Y[a] / 20);
-					dest.Y[a] = Math.Log10(pwr - subpwr) * 20 + constant;
+					dest.Y[a] = (pwr > subpwr) ? Math.Log10(pwr - subpwr) * 20 + constant : m_MinTraceValue;
 				}
 			}
 		}
