@@ -887,8 +887,8 @@ namespace Agilent.SA.GPSA
             acq.ForceFrameTrigSync = config.ForceFrameTrigSync;
             acq.FrameTriggerPeriod = config.TriggerTimerPeriod;
             acq.FrameTriggerSync = config.TriggerTimerSyncSource.ToPhysics(config.PxiBackplaneTrigInLine);
-            if (acq.FrameTriggerSync == PeriodTrigSyncSource.IFOverload && config.RfBurstTriggerBandwidth == RfBurstTriggerBandwidth.Narrow
-                || disableNarrowTrigger)
+            if (acq.FrameTriggerSync == PeriodTrigSyncSource.IFOverload && (config.RfBurstTriggerBandwidth == RfBurstTriggerBandwidth.Narrow
+                || disableNarrowTrigger))
             {
                 acq.FrameTriggerSync = PeriodTrigSyncSource.PreselOverload;
             }
@@ -1209,7 +1209,7 @@ namespace Agilent.SA.GPSA
 
             if (replaceDataWithZeros)
             {
-                m_dspBuffer = new float[m_directive.InpLength * 2];
+                m_dspBuffer = new float[Math.Max(m_curAcqPoints, m_directive.InpLength) * 2];
                 for (int i = 0; i < m_dspBuffer.Length; i++)
                     m_dspBuffer[i] = 0f;
             }
