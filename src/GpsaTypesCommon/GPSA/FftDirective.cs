@@ -1499,7 +1499,7 @@ namespace Agilent.SA.GPSA
                 m_spec.videoDec = value;
                 if (m_iqReq != null)
                 {
-                    m_iqReq.VideoDecimationMode = AutoManual.AUTO;
+                    m_iqReq.VideoDecimationMode = AutoManual.MANUAL;
                 }
             }
         }
