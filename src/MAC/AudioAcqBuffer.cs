@@ -147,12 +147,15 @@ namespace Agilent.SA.MAC
             base.OnAcqComplete(sender, args);
             CompleteEventArgs completeArgs = (CompleteEventArgs)args;
             
-            CopyCompleteDataFromPhysics(completeArgs);
-            _acqState = AcqStateType.Idle;
-            ResetSweepingState();
-            GiveFilledBufferToClient();
-            bool isSuccess = IsAcqSuccessful(_clientProcessingBuffer);
-            RaiseCompleteEvent(this, _clientProcessingBuffer);
+            lock (_acqStateLock)
+            {
+                CopyCompleteDataFromPhysics(completeArgs);
+                _acqState = AcqStateType.Idle;
+                ResetSweepingState();
+                GiveFilledBufferToClient();
+                bool isSuccess = IsAcqSuccessful(_clientProcessingBuffer);
+                RaiseCompleteEvent(this, _clientProcessingBuffer);
+            }
         }
         protected override void CopyCompleteDataFromPhysics(PhysicsResultEventArgs physicsArgs)
         {
@@ -215,7 +218,7 @@ namespace Agilent.SA.MAC
             {
                 ;
             }
-            private bool[] _sharedArraySegmentUsed = new bool[2];
+            private static bool[] _sharedArraySegmentUsed = new bool[2];
 
             protected static object _syncRootForSharedArrSegments = new object();
             private static bool _sharedArraySegmentsCreated = false;
@@ -228,6 +231,12 @@ namespace Agilent.SA.MAC
                 {
                     if (DataFloat != null)
                     {
+                        lock (_syncRootForSharedArrSegments)
+                        {
+                            int sharedIndex = _sharedArraySegments.IndexOf(DataFloat);
+                            if (sharedIndex >= 0)
+                                _sharedArraySegmentUsed[sharedIndex] = false;
+                        }
                         ArrayManager<float> arrManFloat = DataFloat.Parent;
                         if (arrManFloat != null)
                         {
