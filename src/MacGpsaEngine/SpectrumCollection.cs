@@ -39,6 +39,11 @@ namespace Agilent.SA.GPSA
 		public static void Smooth(ISpectrum source, int points)
 		{
 			int length = source.NumPoints;
+			double[] original = new double[length];
+			for (int k = 0; k < length; k++)
+			{
+				original[k] = source.Y[k];
+			}
 
 			for (int j = 0; j < length; j++)
 			{
@@ -57,7 +62,7 @@ namespace Agilent.SA.GPSA
 
 				for (int i = upperOffset; i <= lowerOffset; i++)
 				{
-					runningTotal += source.Y[j + i];
+					runningTotal += original[j + i];
 				}
 				source.Y[j] = runningTotal / (lowerOffset - upperOffset + 1);
 			}
