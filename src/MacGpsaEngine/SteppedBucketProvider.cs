@@ -156,7 +156,13 @@ namespace Agilent.SA.GPSA
 					m_sweep.GateDelay = p.GateDelay;
 					m_sweep.GateLength = p.GateLength;
 
-					if (IsGateSourceLevelInAbsolutePower(m_sweep.GateSource, m_sweep.FrameTrigSync))
+					PeriodTrigSyncSource gateFrameTrigSync = p.TriggerTimerSyncSource.ToPhysics(p.PxiBackplaneTrigInLine);
+					if (gateFrameTrigSync == PeriodTrigSyncSource.RfBurstTrigger &&
+						p.RfBurstTriggerBandwidth == RfBurstTriggerBandwidth.Narrowband)
+					{
+						gateFrameTrigSync = PeriodTrigSyncSource.RfBurstNarrowband;
+					}
+					if (IsGateSourceLevelInAbsolutePower(m_sweep.GateSource, gateFrameTrigSync))
 					{
 						m_sweep.GateLevel = p.GateLevel + p.ExtAmpGain;
 					}
