@@ -1,6 +1,7 @@
 using System;
 using System.Collections;
 using System.Text;
+using System.Globalization;
 
 namespace Agilent.SA.GPSA
 {
@@ -161,7 +162,7 @@ namespace Agilent.SA.GPSA
 			StringBuilder sb = new StringBuilder(20 * array.Count);
 
 			foreach (XYPair pair in this)
-				sb.Append(pair.X.ToString() + "," + pair.Y.ToString() + ",");
+				sb.Append(pair.X.ToString(CultureInfo.InvariantCulture) + "," + pair.Y.ToString(CultureInfo.InvariantCulture) + ",");
 			if (sb.Length > 0)
 				sb.Length = sb.Length - 1;
 			return sb.ToString();
@@ -197,7 +198,7 @@ namespace Agilent.SA.GPSA
             int dataSetSize = trace.NumValidPoints + 1;
             array.Clear();
 
-            if (dataSetSize < 2)
+            if (dataSetSize < 4)
             {
                 return;
             }
@@ -430,7 +431,7 @@ namespace Agilent.SA.GPSA
             int dataSetSize = trace.NumValidPoints + 1;
             array.Clear();
 
-            if (dataSetSize < 2)
+            if (dataSetSize < 4)
             {
                 return;
             }
@@ -580,7 +581,7 @@ namespace Agilent.SA.GPSA
             // I assume trace is in sorted frequency order when num points >= 3
             int dataSetSize = trace.NumPoints + 1;
             array.Clear();
-            if (dataSetSize < 2)
+            if (dataSetSize < 4)
                 return;
 
             // array of original x values and array of original y values
