@@ -236,12 +236,13 @@ namespace Agilent.SA.GPSA
         /// </summary>
         public Int64 NumberOfUpdates(Int64 oldEdition)
         {
-            if (m_edition < oldEdition)
+            Int64 currentEdition = m_edition;
+            if (currentEdition < oldEdition)
             {
                 // there was a wraparound, bump edition.
-                m_edition = m_edition + RollWrap;
+                currentEdition = currentEdition + RollWrap;
             }
-            return m_edition - oldEdition;
+            return currentEdition - oldEdition;
         }
 
         public static Int64 NumberOfUpdates(Int64 oldEdition, Int64 newEdition)
