@@ -1007,10 +1007,11 @@ namespace Agilent.SA.MAC
 
             if (_physicsRequest is Agilent.SAPhysics.IQPairs.IQPairsRequest || _physicsRequest is Agilent.SAPhysics.EMCTimeDomain.EMCTimeDomainRequest)
             {
-                fromDiLO = dataBuffer.Attributes.ADCOverRange;
+                PhysicsResultEventArgs resArgs = (_physicsRequest is Agilent.SAPhysics.IQPairs.IQPairsRequest) ? (dataBuffer.Attributes as PhysicsResultEventArgs) : dataBuffer.TDSAttributes;
+                fromDiLO = (_physicsRequest is Agilent.SAPhysics.IQPairs.IQPairsRequest) ? dataBuffer.Attributes.ADCOverRange : dataBuffer.TDSAttributes.ADCOverRange;
 
                 // Indicates new acqs are coming in
-                PhysicsInformation[] resInfoSA = (dataBuffer.Attributes as PhysicsResultEventArgs).ResultInformation;
+                PhysicsInformation[] resInfoSA = resArgs.ResultInformation;
 
 
                 foreach (PhysicsInformation resItem in resInfoSA)
