@@ -204,7 +204,13 @@ namespace Agilent.SA.GPSA
 						m_sweep.GateSource = GateSource.WBTriggerSource;
 					}
 
-					if (IsGateSourceLevelInAbsolutePower(m_sweep.GateSource, m_sweep.FrameTrigSync))
+					var gateFrameTrigSync = PhysicsTypeRules.ToPhysics(p.TriggerTimerSyncSource, p.PxiBackplaneTrigInLine);
+					if (gateFrameTrigSync == PeriodTrigSyncSource.TriggerSource && p.RfBurstTriggerBandwidth == RfBurstTriggerBandwidth.WideBW)
+					{
+						gateFrameTrigSync = PeriodTrigSyncSource.WBTriggerSource;
+					}
+
+					if (IsGateSourceLevelInAbsolutePower(m_sweep.GateSource, gateFrameTrigSync))
 					{
 						m_sweep.GateLevel = p.GateLevel + p.ExtAmpGain -
 											GetAmpCorValue(p.CenterFrequency - p.Span/2);
