@@ -639,7 +639,7 @@ namespace Agilent.SA.GPSA
                 if (m_userTraces[traceIndex].SupportStorage)
                 {
                     ((SpectrumCollection)m_userTraces[traceIndex].Result).StorageOn = storageOn;
-                    if (((SpectrumCollection)m_userTraces[traceIndex].SourceTrace) != null)
+                    if ((m_userTraces[traceIndex].SourceTrace as SpectrumCollection) != null)
                     {
                         ((SpectrumCollection)m_userTraces[traceIndex].SourceTrace).StorageOn = storageOn;
                     }
