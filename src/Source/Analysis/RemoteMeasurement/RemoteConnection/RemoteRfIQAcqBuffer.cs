@@ -330,8 +330,15 @@ namespace Agilent.SA.MAC
                 {
                     // Master, if any GroupSlave(s) exist, wait until they have all arrived
                     bool groupSlaveArmTriggerArrived = false;
+                    int groupSyncStartTime = Environment.TickCount;
                     while (!groupSlaveArmTriggerArrived)
                     {
+                        if (Environment.TickCount - groupSyncStartTime >= AcqBufferBase.SYNC_TIMEOUT)
+                        {
+                            AddTimeStamp(RemoteIPAddressPort, "Master2 StartPhysicsRequest() - GroupSlave ArmTrigger wait timed out");
+                            break;
+                        }
+
                         groupSlaveArmTriggerArrived = true;
                         foreach (KeyValuePair<string, AcqBufferEventArgs.AcqBufferDataReady> kvp in AcqBufferEventArgs.AcqDataDictionary)
                         {
