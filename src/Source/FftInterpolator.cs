@@ -71,7 +71,7 @@ namespace Agilent.SA.GPSA
             m_lastBucketGenerated = -1;
             m_partialPeak = 0;
             m_runningAvg = 0;
-            m_partialPeak = -999.9;
+            m_partialPeak = NoPartialPeak;
             m_partialPit = 999.0;
             m_previousDone = true;
             m_linBins = spec.binsWorking;          
@@ -675,7 +675,7 @@ namespace Agilent.SA.GPSA
                 if (posPeak && partialPeak < peak)
                 {
                     partialPeak = peak;
-                }else if(!posPeak  && partialPeak > peak)
+                }else if(!posPeak  && (partialPeak == NoPartialPeak || partialPeak > peak))
                 {
                     partialPeak = peak;
                 }
