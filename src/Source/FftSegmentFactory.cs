@@ -46,7 +46,7 @@ namespace Agilent.SA.GPSA
                     // we've already got signal at beginning of the span
                     while (bandIndex < hwBands.Count)
                     {
-                        if (hwBands[bandIndex].Contains(stc))
+                        if (hwBands[bandIndex].Contains(stc) || hwBands[bandIndex].Start > stc)
                         {
                             break;
                         }
@@ -58,6 +58,17 @@ namespace Agilent.SA.GPSA
                 while (bandIndex < hwBands.Count && currentEnd < spc)
                 {
                     FilterSegment entry = hwBands[bandIndex];
+                    if (entry.Start > currentEnd)
+                    {
+                        double gapEnd = System.Math.Min(spc, entry.Start);
+                        SetEntry(destList, firstIndex, currentEnd, gapEnd, double.MaxValue);
+                        firstIndex++;
+                        currentEnd = gapEnd;
+                        if (currentEnd >= spc)
+                        {
+                            break;
+                        }
+                    }
                     currentEnd = System.Math.Min(spc, entry.Stop);
                     double start = System.Math.Max(stc, entry.Start);
                     double segSpan = currentEnd - start;
