@@ -42,23 +42,22 @@ namespace Agilent.SA.GPSA
             if (phys == null)
             {
                 Simulate = true;
-                return;
             }
             else
             {
                 _req = (DANLBucketsRequest)phys.ConstructRequest("DANLBuckets");
 
-                _maxDataAmount = maxDataAmount;
-
                 HwDataProvider hwProv = new HwDataProvider(phys);
                 _peak = new AutoPeakCriteria(hwProv);
                 _peak.AlwaysReallocOnResize = _forceCorrectLength;
+            }
 
-                _predictedNoise = new ArraySegmentEx<float>[MaxTraces];
-                for (int i = 0; i < _predictedNoise.Length; i++)
-                {
-                    _predictedNoise[i] = new ArraySegmentEx<float>();
-                }
+            _maxDataAmount = maxDataAmount;
+
+            _predictedNoise = new ArraySegmentEx<float>[MaxTraces];
+            for (int i = 0; i < _predictedNoise.Length; i++)
+            {
+                _predictedNoise[i] = new ArraySegmentEx<float>();
             }
 
             _cP = -10.0 * Math.Log10(1 - Math.Pow(10, -_mFullP / 10.0));
@@ -165,7 +164,7 @@ namespace Agilent.SA.GPSA
 
             _extAmpGain = externalGainInData;
 
-            if(!force)
+            if(!force && !Simulate)
             {
                 bool different = CompareSpec(s);
                 if (!different && !_isNoiseDataDirtyDueToRealloc)
@@ -576,7 +575,7 @@ namespace Agilent.SA.GPSA
                 for (int i = b1; i < b2; i++)
                 {
                     double Sna = uncorrected[i];
-                    double signalMinusNoise = Sna - predNoise[i] + _extAmpGain;
+                    double signalMinusNoise = Sna - (predNoise[i] + _extAmpGain);
                     double corrDb;
 
                     if (signalMinusNoise > corner)
@@ -959,7 +958,7 @@ namespace Agilent.SA.GPSA
                     double diff1 = Sna - dfn;
 
                     double Sn_lin = Math.Pow(10, Sna/A);
-                    double pn_lin = Math.Pow(10, predNoise[i]/A);
+                    double pn_lin = Math.Pow(10, dfn/A);
                     double diffLin = Sn_lin - pn_lin;
                     sna[i] = NoiseSubtraction(diff1, threshold, Sna, M, A, diffLin, disableTapering, slope);
                     noiseFactor[i] = (float)(diffLin/Math.Pow(10, sna[i]/A));
