@@ -132,6 +132,7 @@ namespace Agilent.SA.GPSA
          bool validPointsChanged = (desTrace.NumValidPoints != NumValidPoints);
          bool updateTimeForVNASingleMeas = !desTrace.IsFreqDomain &&
                                            desTrace.NumValidPoints > 0 &&
+                                           desTrace.Time.Length > 1 &&
                                            desTrace.Time[1] - desTrace.Time[0] == 0.0;
          bool tgFreqInit = desTrace.FreqInitialized;
          desTrace.MetaData = MetaData;
@@ -1284,6 +1285,9 @@ namespace Agilent.SA.GPSA
 
          if (fract == 0)
             return lowVal;
+
+         if (highIndex >= m_length)
+            return Double.NaN;
 
          double highVal = FindYArrayFromZIndex(slotNum)[highIndex];
 
