@@ -5,7 +5,7 @@ using Xunit;
 
 namespace GpsaEngine.Tests
 {
-    /// <summary>Amplitude corrections added to the swept trace: tables, groups, multiport adapter (J19).</summary>
+    /// <summary>Amplitude corrections added to the swept trace: tables, groups, multiport adapter.</summary>
     public class AmpcorTests
     {
         public enum Table { Ampcor, AmpcorLogFreq, AmpcorOtherPort, AmpcorOffset, Group, MPAdapter }

@@ -9,7 +9,7 @@ using Xunit;
 
 namespace GpsaEngine.Tests
 {
-    /// <summary>Tune and listen: once after each sweep, or continuously beside the sweeps (J23).</summary>
+    /// <summary>Tune and listen: once after each sweep, or continuously beside the sweeps.</summary>
     public class AnalogDemodTests
     {
         private const double Tone = 1.0123e9;

@@ -5,7 +5,7 @@ using Xunit;
 
 namespace GpsaEngine.Tests
 {
-    /// <summary>The frequency counter after each sweep: zoom in on the marker, then count (J14).</summary>
+    /// <summary>The frequency counter after each sweep: zoom in on the marker, then count.</summary>
     public class FreqCountTests
     {
         private static void Swept(SweepParms p)

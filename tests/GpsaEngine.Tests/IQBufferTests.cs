@@ -14,7 +14,7 @@ using Xunit;
 
 namespace GpsaEngine.Tests
 {
-    /// <summary>The capture buffers a caller drives itself, on requests of the stand-in physics (J24).</summary>
+    /// <summary>The capture buffers a caller drives itself, on requests of the stand-in physics.</summary>
     public class IQBufferTests
     {
         private static PhysicsRequestFactory Physics(double toneHz)

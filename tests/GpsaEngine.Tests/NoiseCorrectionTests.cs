@@ -5,7 +5,7 @@ using Xunit;
 
 namespace GpsaEngine.Tests
 {
-    /// <summary>Noise floor extension on a swept trace, from the DANL prediction of the physics (J20).</summary>
+    /// <summary>Noise floor extension on a swept trace, from the DANL prediction of the physics.</summary>
     public class NoiseCorrectionTests
     {
         private static double Median(ISpectrum trace)

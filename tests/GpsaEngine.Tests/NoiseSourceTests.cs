@@ -11,7 +11,7 @@ using StatusArgs = Agilent.SAPhysics.PhysicsStatus.CompleteEventArgs;
 
 namespace GpsaEngine.Tests
 {
-    /// <summary>The noise source through the engine, on a host that registers its physics server (J21).</summary>
+    /// <summary>The noise source through the engine, on a host that registers its physics server.</summary>
     public class NoiseSourceTests
     {
         [Fact]

@@ -10,7 +10,7 @@ using Xunit;
 namespace GpsaEngine.Tests
 {
     /// <summary>
-    /// Real-time SA (J8): density, spectrum, spectrogram, power vs time and powergram, on the engine's own
+    /// Real-time SA: density, spectrum, spectrogram, power vs time and powergram, on the engine's own
     /// simulator (RtsaSim) and on the real-time request of the physics stand-in.
     /// </summary>
     public class RtsaTests
