@@ -88,7 +88,7 @@ namespace Agilent.SA.Types
         Rms = Power,
         LogPower = Voltage,
         PowerMagnitude = Log,
-        // SweepEngine.cs:749 sets RMS for the EMI noise parameters; NoiseCorrections.cs:445 handles it as Power
+        // SweepEngine.cs:749 sets RMS for the EMI noise parameters; NoiseCorrections.cs:444 handles it as Power
         // ("This path is used for Normal detector RMS average").
         RMS = Power,
     }
@@ -157,7 +157,7 @@ namespace Agilent.SA.Types
         NormalVideo = Normal,
         NORMAL_DETECTOR = Normal,
         // Average: ToPhysics (AVERAGE), FftDirective.cs:676 (AVERage), ZoomSearch.cs:50 sets AverageLog for its zoom
-        // sweeps, SteppedBucketProvider.cs:298 looks for Center where SweptBucketProvider.cs:563 looks for Average,
+        // sweeps, SteppedBucketProvider.cs:304 looks for Center where SweptBucketProvider.cs:569 looks for Average,
         // TraceTypeForDetector (AVERAGE_DETECTOR).
         AVERAGE = Average,
         AVERage = Average,
@@ -182,7 +182,7 @@ namespace Agilent.SA.Types
         SampleDetector = Sample,
         SampleTraceDet = Sample,
         CIS_E3000_DETECtOR_SAMPL = Sample,
-        // Negative peak: SweptBucketProvider.cs:581 (Negative, the alternate EMI trace) where SteppedBucketProvider.cs:317
+        // Negative peak: SweptBucketProvider.cs:587 (Negative, the alternate EMI trace) where SteppedBucketProvider.cs:323
         // looks for NormalIQ, ToPhysics/ToPhysicsEMI (NEGATIVE), FftInterpolator (NegativePeak), GpsaSim (PeakNegative),
         // DetectorRule (MinPeak), AutoPeakCriteria.cs:277 sets NegativePeakVideo for BandNoise (NegPeak),
         // NoiseCorrections (..._NEGPK).
@@ -195,7 +195,7 @@ namespace Agilent.SA.Types
         NormalIQ = NegPeak,
         CIS_E3000_DETECtOR_NEGPK = NegPeak,
         // Quasi-peak: ToPhysics (QPEAK), CISPRRules/BandNoise/DetectorRule (QuasiPeak), AutoPeakCriteria (Quasi_Peak),
-        // GpsaSim (CisprQuasiPeak), NoiseCorrections.cs:369-371 runs the "QPeak NFE" for ..._CISSPR.
+        // GpsaSim (CisprQuasiPeak), NoiseCorrections.cs:368-370 runs the "QPeak NFE" for ..._CISSPR.
         QPEAK = QPeak,
         QuasiPeak = QPeak,
         Quasi_Peak = QPeak,
@@ -208,9 +208,9 @@ namespace Agilent.SA.Types
         CisprAveragePower = EMIAverage,
         CISPR_LOG_Average = EMIAverage,
         CIS_E3000_DETECtOR_AVER = EMIAverage,
-        // RMS average: SweptBucketProvider.cs:572 (RMSAverage) where SteppedBucketProvider.cs:308 looks for Volts,
+        // RMS average: SweptBucketProvider.cs:578 (RMSAverage) where SteppedBucketProvider.cs:314 looks for Volts,
         // DetectorRule/BandNoise (Rms), ToPhysics (RMS), SweepTimeRule (EMIRMSAverage), GpsaSim (CisprRmsAverage),
-        // NoiseCorrections.cs:378 (..._RMS, linear compensation).
+        // NoiseCorrections.cs:377 (..._RMS, linear compensation).
         Rms = RMSAverage,
         RMS = RMSAverage,
         EMIRMSAverage = RMSAverage,
@@ -311,8 +311,8 @@ namespace Agilent.SA.Types
         RealImagFnorm,
         RealImagFshift,
 
-        // The alternate-mixing (signal identification) pass: SweptBucketProvider.cs:642/854 test SignalIdentification
-        // where SteppedBucketProvider.cs:490 tests Auto, in the same copy-or-combine decision.
+        // The alternate-mixing (signal identification) pass: SweptBucketProvider.cs:648/860 test SignalIdentification
+        // where SteppedBucketProvider.cs:496 tests Auto, in the same copy-or-combine decision.
         SignalIdentification = Auto,
     }
 
@@ -388,7 +388,7 @@ namespace Agilent.SA.Types
         PortG,
         PortH,
 
-        // The correction of a multiport-adapter port (AmpCorLocal.cs:33, 441-464) names the eight adapter inputs RF0..RF7;
+        // The correction of a multiport-adapter port (MPAdapterAmpcor.cs:33, 441-464) names the eight adapter inputs RF0..RF7;
         // the sweep converts the same setting to physics by PortA..PortH (PhysicsTypeRules.ToPhysics, :497-513).
         RF0 = PortA,
         RF1 = PortB,
@@ -406,7 +406,7 @@ namespace Agilent.SA.Types
         On,
         Auto,
 
-        // YtfLowNoise: SweepParms.cs:41 sets Auto and FftBucketProvider.cs:997 tests Auto; SweptBucketProvider.cs:483
+        // YtfLowNoise: SweepParms.cs:41 sets Auto and FftBucketProvider.cs:997 tests Auto; SweptBucketProvider.cs:489
         // tests Default for the same automatic choice.
         Default = Auto,
     }
@@ -509,7 +509,7 @@ namespace Agilent.SA.Types
         ExternalMixing,
 
         // The main RF input: PhysicsTypeRules.ToPhysics (:398) knows it as Main; SweepTimeRule.cs:193/378 passes RFInput
-        // to it by default. SweptBucketProvider.cs:300 (RFInput), FftBucketProvider.cs:832 (InputOne) and FreqCount.cs:159
+        // to it by default. SweptBucketProvider.cs:306 (RFInput), FftBucketProvider.cs:832 (InputOne) and FreqCount.cs:159
         // (Direct) make the same test before setting the second input's attenuation.
         RFInput = Main,
         InputOne = Main,
@@ -543,7 +543,7 @@ namespace Agilent.SA.Types
         WideBW,
         Bw100MHz,
 
-        // FftBucketProvider.cs:887/987 test Narrow where SteppedBucketProvider.cs:230 tests Narrowband, each switching
+        // FftBucketProvider.cs:887/987 test Narrow where SteppedBucketProvider.cs:236 tests Narrowband, each switching
         // the frame-trigger sync to its narrowband variant.
         Narrowband = Narrow,
     }
@@ -604,11 +604,11 @@ namespace Agilent.SA.Types
 
         // The standard RF input: PhysicsTypeRules.ToPhysics (:407) tests RFIN_RF; SweepTimeRule.cs:194/379 passes
         // Standard to it by default; the corrections apply on the plain RF input as Input1 (Ampcor.cs:389) and
-        // Input50Ohm (AmpCorLocal.cs:31, 441).
+        // Input50Ohm (MPAdapterAmpcor.cs:31, 441).
         Standard = RFIN_RF,
         Input1 = RFIN_RF,
         Input50Ohm = RFIN_RF,
-        // The second RF input, before setting its attenuation: SweptBucketProvider.cs:300 (Port2),
+        // The second RF input, before setting its attenuation: SweptBucketProvider.cs:306 (Port2),
         // FftBucketProvider.cs:833 (One), FreqCount.cs:159 (Frequency2).
         One = Port2,
         Frequency2 = Port2,
@@ -652,7 +652,7 @@ namespace Agilent.SA.Types
         Logarithmic,
 
         // SweepEngine.cs:1007 writes LINEAR into the trace metadata, BaseMathTransformer.cs:206/235 test Linear;
-        // SweptBucketProvider.cs:325 writes Logarithmic, LegacyTraces tests LOG.
+        // SweptBucketProvider.cs:331 writes Logarithmic, LegacyTraces tests LOG.
         LINEAR = Linear,
         LOG = Logarithmic,
     }
@@ -684,8 +684,8 @@ namespace Agilent.SA.Types
         Stimulus,
         User,
 
-        // ZoomSearch.cs:51 sets Accy into SweepParms.SweepTimeRule; SweptBucketProvider.cs:337 tests Accuracy and
-        // SteppedBucketProvider.cs:185 tests SweepTimeAccuracy on the same setting.
+        // ZoomSearch.cs:51 sets Accy into SweepParms.SweepTimeRule; SweptBucketProvider.cs:343 tests Accuracy and
+        // SteppedBucketProvider.cs:191 tests SweepTimeAccuracy on the same setting.
         Accy = Accuracy,
         SweepTimeAccuracy = Accuracy,
     }
@@ -736,7 +736,7 @@ namespace Agilent.SA.Types
         Positive,
         Sample,
 
-        // NoiseCorrections.TraceTypeForDetector (NoiseCorrections.cs:1258-1280) returns Max/Min as the write mode that
+        // NoiseCorrections.TraceTypeForDetector (NoiseCorrections.cs:1257-1279) returns Max/Min as the write mode that
         // AutoPeakCriteria.DenomCalc (AutoPeakCriteria.cs:251-255) tests as Maximum/Minimum.
         Maximum = Max,
         Minimum = Min,

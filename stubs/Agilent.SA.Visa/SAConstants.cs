@@ -1,5 +1,5 @@
 // Stand-in for the SCPI/VISA constants of the analyzer. SWEEPT is the swept acquisition technique that
-// UserTrace.cs:865 compares with a trace's metadata sweep type.
+// UserTraceHandler.cs:865 compares with a trace's metadata sweep type.
 using Agilent.SA.Types;
 
 namespace Agilent.SA.Visa

@@ -11,9 +11,9 @@ namespace Keysight.Physics
         Spectrum,
         Trace,
 
-        // Image protection per active trace, where every active trace is acquired: SweptBucketProvider.cs:249/669/707
-        // test Trace, SweepEngine.cs:974/1417 test AllActive (both choosing ActiveTraces over SimultaneousTraces), and
-        // SweptAcqBuffer.cs:95 tests AllocateAndEnable on the request that got the same setting (SweptBucketProvider.cs:237).
+        // Image protection per active trace, where every active trace is acquired: SweptBucketProvider.cs:255/675/713
+        // test Trace, SweepEngine.cs:974/1420 test AllActive (both choosing ActiveTraces over SimultaneousTraces), and
+        // SweptAcqBuffer.cs:95 tests AllocateAndEnable on the request that got the same setting (SweptBucketProvider.cs:243).
         AllActive = Trace,
         AllocateAndEnable = Trace,
     }
@@ -36,7 +36,7 @@ namespace Keysight.Physics
         RealImagFnorm,
         RealImagFshift,
 
-        // SweptBucketProvider.cs:646-652 pairs High with image-shift mixing on and Low with it off, where
+        // SweptBucketProvider.cs:652-658 pairs High with image-shift mixing on and Low with it off, where
         // PhysicsTypeRules.ToPhysics(ImageShiftMixingLockEnum, bool) (:1221-1233) gives FrequencyShifted and FrequencyNormal.
         Low = FrequencyNormal,
         High = FrequencyShifted,
