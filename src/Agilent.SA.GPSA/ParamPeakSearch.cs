@@ -206,7 +206,7 @@ namespace Agilent.SA.GPSA
                 m_pkIndex = 0;
                 m_currentPeaksIndex = 0;
                 m_endSearchIndex = (int)(trace.NumPoints - 1);
-                m_threshold = (UseThreshold) ? Threshold : System.Double.MinValue;
+                m_threshold = Threshold;
                 m_excursion = Excursion;
 
                 DoubleArray tempTraceY = trace.FindYArrayFromZIndex(m_currentZIndex);
@@ -387,7 +387,7 @@ namespace Agilent.SA.GPSA
                 m_fallEnd = m_traceData.FindIFromVal(xRef + xTol);
                 m_pkIndex = m_riseStart;
                 m_endSearchIndex = m_fallEnd;
-                m_threshold = (UseThreshold) ? Threshold : System.Double.MinValue;
+                m_threshold = Threshold;
 
                 DoubleArray tempTraceY = m_traceData.FindYArrayFromZIndex(m_currentZIndex);
 

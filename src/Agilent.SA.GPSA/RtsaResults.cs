@@ -236,13 +236,7 @@ namespace Agilent.SA.GPSA
         /// </summary>
         public Int64 NumberOfUpdates(Int64 oldEdition)
         {
-            Int64 currentEdition = m_edition;
-            if (currentEdition < oldEdition)
-            {
-                // there was a wraparound, bump edition.
-                currentEdition = currentEdition + RollWrap;
-            }
-            return currentEdition - oldEdition;
+            return NumberOfUpdates(oldEdition, m_edition);
         }
 
         public static Int64 NumberOfUpdates(Int64 oldEdition, Int64 newEdition)

@@ -92,7 +92,7 @@ namespace Agilent.SA.GPSA
                 {
                     float pm1, p0, pp1;
 
-                    if (i - 1 < 0 || i + 1 >= data.Length)
+                    if (i - 1 < 0 || i + 1 >= upperBound)
                         continue; // neighbours outside the array
 
                     pm1 = realBins[i - 1];
@@ -104,12 +104,12 @@ namespace Agilent.SA.GPSA
 
                     float pm2, p1, pm3, p2;
                     pm2 = i - 2 >= 0 ? realBins[i - 2] : float.NegativeInfinity;
-                    p1 = i + 2 < data.Length ? realBins[i + 2] : float.NegativeInfinity;
+                    p1 = i + 2 < upperBound ? realBins[i + 2] : float.NegativeInfinity;
                     if (pm2 > pm1 || p1 > pp1)
                         continue; // not a local max
 
                     pm3 = i - 3 >= 0 ? realBins[i - 3] : float.NegativeInfinity;
-                    p2 = i + 3 < data.Length ? realBins[i + 3] : float.NegativeInfinity;
+                    p2 = i + 3 < upperBound ? realBins[i + 3] : float.NegativeInfinity;
                     if (pm3 > pm1 || p2 > pp1)
                         continue; // not a local max
 
