@@ -452,7 +452,7 @@ namespace Agilent.SA.GPSA
 			{
 				switch (settings.Detector1)
 				{
-					case Agilent.SA.Types.Detector.PeakNegative:
+					case Agilent.SA.Types.Detector.PeakPositive:
 					case Agilent.SA.Types.Detector.Normal:
 						ParallelBatch.For(0, width, (start, end) =>
 						{
@@ -473,7 +473,7 @@ namespace Agilent.SA.GPSA
 							}
 						});
 						break;
-					case Agilent.SA.Types.Detector.PeakPositive:
+					case Agilent.SA.Types.Detector.PeakNegative:
 						ParallelBatch.For(0, width, (start, end) =>
 						{
 							for (int i = start; i < end; i++)
@@ -481,7 +481,7 @@ namespace Agilent.SA.GPSA
 								int traceHighVal = 0;
 								int histIndex = ((m_height - 1) * m_width) + i;
 
-								for (int row = m_height - 1; row > 0; --row)
+								for (int row = m_height - 1; row >= 0; --row)
 								{
 									if (hist[histIndex] > 0)
 										traceHighVal = row;
@@ -590,7 +590,7 @@ namespace Agilent.SA.GPSA
 
 		public void SimulateRtPvT(SweepParms settings)
 		{
-			if (Results.Trace.Length > 1)
+			if (Results.Trace.Length > 3)
 			{
 				int currentAccToRtResultRatio = (int)(settings.UpdateInterval / settings.SweepTime);
 				if (currentAccToRtResultRatio < 1)
@@ -651,7 +651,7 @@ namespace Agilent.SA.GPSA
 
 		public void SimulateRtPowergram(SweepParms settings)
 		{
-			if (Results.Trace.Length > 1)
+			if (Results.Trace.Length > 3)
 			{
 				int currentAccToRtResultRatio = (int)(settings.UpdateInterval / settings.SweepTime);
 				if (currentAccToRtResultRatio < 1)
@@ -712,7 +712,7 @@ namespace Agilent.SA.GPSA
 
 		public void SimulateRtSpectrogram(SweepParms settings)
 		{
-			if (Results.Trace.Length > 1)
+			if (Results.Trace.Length > 2)
 			{
 				int currentAccToRtResultRatio = (int)(settings.UpdateInterval / settings.SweepTime);
 				if (currentAccToRtResultRatio < 1)

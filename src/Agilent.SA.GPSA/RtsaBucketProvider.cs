@@ -1676,7 +1676,7 @@ namespace Agilent.SA.GPSA
                     }
                 }
                 m_traceAccum = true;
-                if (m_config.DoRtSpectrogram)
+                if (m_config.DoRtSpectrogram && m_traces.Length > 2)
                 {
                     m_traces[2].PrepareHistoricalData(false, false);
                     m_traces[2].UpdateHistoricalData(false);
@@ -2092,7 +2092,7 @@ namespace Agilent.SA.GPSA
                 CopyToStandardTrace(srcOffset, src, index, true);
 
                 // Simple passthrough, does not need further processing
-                if (m_config.DoRtPowergram)
+                if (m_config.DoRtPowergram && m_traces.Length > 3)
                 {
                     m_traces[3].PrepareHistoricalData(false, false);
                     m_traces[3].UpdateHistoricalData(false);

@@ -276,6 +276,26 @@ namespace GpsaEngine.Tests
             }
         }
 
+        // With fewer than four traces the real-time spectrogram and powergram have no trace of their own to fill.
+        [Theory]
+        [InlineData(true)]
+        [InlineData(false)]
+        public void RealTimeGramsWithoutTheirTracesLeaveTheSweepRunning(bool sim)
+        {
+            using (var engine = Harness.NewEngine(Cf, -20.0))
+            {
+                Sweep(engine, p =>
+                {
+                    Rtsa(p, sim, 2);
+                    TimeDomain(p, 2);
+                    p.DoRtPvt = true;
+                    p.DoRtSpectrogram = true;
+                    p.DoRtPowergram = true;
+                });
+                Assert.Equal(2, engine.Sweep.RtsaResults.ResultCounter);
+            }
+        }
+
         [Theory]
         [InlineData(true)]
         [InlineData(false)]
@@ -304,6 +324,30 @@ namespace GpsaEngine.Tests
                 long stopped = r.ResultCounter;
                 Thread.Sleep(200);
                 Assert.Equal(stopped, r.ResultCounter);
+            }
+        }
+
+        // The white trace takes, per column of a density map, the highest lit row for the positive peak detector and
+        // the lowest for the negative one. Column 0 is lit at rows 0, 10 and 50.
+        [Theory]
+        [InlineData(Detector.PeakPositive, 50)]
+        [InlineData(Detector.PeakNegative, 0)]
+        public void WhiteTraceTakesTheDetectorsRowOfTheDensity(Detector detector, int row)
+        {
+            using (var engine = Harness.NewEngine(Cf, -20.0))
+            {
+                Sweep(engine, p => Rtsa(p, false, 1));
+                RtsaResults r = engine.Sweep.RtsaResults;
+                int[] density = new int[r.Width * r.Height];
+                foreach (int lit in new[] { 0, 10, 50 })
+                {
+                    density[lit * r.Width] = 1;
+                }
+                engine.SweepParms.Detector1 = detector;
+                var sim = new RtsaSim();
+                sim.SetResultBuffer(r);
+                sim.SimulateWhiteTrace(engine.SweepParms, density);
+                Assert.Equal(Bottom + row * Range / r.Height, r.Trace[0].Y[0], 3);
             }
         }
 
