@@ -238,8 +238,8 @@ namespace Agilent.SA.GPSA
 						m_refMarker.Plot        = m_plot;
 						m_refMarker.X           = m_config.X;
 						m_refMarker.Y           = m_result.Y;
-						m_refMarker.CalcYFromTrace();  // Work around setting the Y property all the time
 						m_refMarker.ZIndex      = m_config.ZIndex;
+						m_refMarker.CalcYFromTrace();  // Work around setting the Y property all the time
 						m_refMarker.Mode        = MarkerMode.Fixed;
 					}
 				}

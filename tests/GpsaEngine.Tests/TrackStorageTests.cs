@@ -117,6 +117,11 @@ namespace GpsaEngine.Tests
                 Assert.True(e.PeakSearch(1, PeakSearchType.MaxPeakAll));
                 Assert.Equal(0.95e9, m.X);
                 Assert.Equal(2, m.ZIndex);
+                m.Mode = MarkerMode.Delta;                            // its reference, marker 2, is off: fixed on slot 2
+                e.DataChanged(Data.BaseMarkers);
+                Assert.Equal(-10, e.Markers[1].Y, 0.01);
+                Assert.Equal(0, m.DeltaY, 0.01);
+                m.Mode = MarkerMode.Normal;
 
                 var paused = new ManualResetEvent(false);
                 e.Paused += (sender, args) => paused.Set();
