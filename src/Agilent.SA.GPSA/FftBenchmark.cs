@@ -160,13 +160,16 @@ namespace Agilent.SA.GPSA
                     stopper.Stop();
 
                     elapsed[i] = stopper.ElapsedMilliseconds/3.0;
-                    double coefTime = (elapsed[i] - acquires[i] - elapsed[0])/1000.0;
+                    double coefTime = (elapsed[i] - acquires[i]*1000.0 - elapsed[0])/1000.0;
                     times[i] = coefTime;
 
                     coeffcients[i] = CValue(coefTime, lens[i]);
                     if (_debug.TraceVerbose)
                         Debug.WriteLine("size {0}, length {1}, acq time {2}, time {3}, calc {4}", lens[i], fftlens[i], acquires[i], times[i], coeffcients[i]);
                 }
+
+                _results.CompCoefficient = coeffcients[len - 1];
+                _results.AcqOverhead = elapsed[0]/1000.0;
             }
 
             if (RunHops)

@@ -212,6 +212,19 @@ namespace GpsaEngine.Tests
             }
         }
 
+        // Timing the FFT sweep over falling RBWs gives the computation coefficient of its largest FFT.
+        [Fact]
+        public void FftBenchmarkMeasuresItsComputation()
+        {
+            using (var engine = Harness.NewEngine(1e9, Tone))
+            {
+                var bench = new FftBenchmark(engine.Sweep);
+                Assert.True(Task.Run(() => bench.Run()).Wait(TimeSpan.FromSeconds(60)), "the benchmark did not finish");
+                Assert.True(bench.Results.CompCoefficient > 0);
+                bench.Dispose();
+            }
+        }
+
         // An FFT sweep's settings, buckets and signal locks stored as a data bundle come back from the file.
         [Fact]
         public void FftDataBundleRecallsWhatWasStored()
