@@ -165,7 +165,7 @@ namespace Agilent.SA.GPSA
             m_dirty = true;
             if (wait)
             {
-                m_idle.Set();
+                m_idle.Reset();
             }
             else
             {
@@ -215,6 +215,7 @@ namespace Agilent.SA.GPSA
             if (!m_reconfig)
             {
                 SignalAborted();
+                m_idle.Set();
             }
             else
             {
